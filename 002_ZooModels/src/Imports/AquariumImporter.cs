@@ -1,0 +1,285 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Text.Json;
+using System.Web;
+using System.Xml;
+
+namespace Zoo.Models.Imports
+{
+    public class AquariumImporter : ZooBaseImporter
+    {
+        #region Constructors
+        public AquariumImporter()
+        {
+            this.CanImportXML = true;
+            this.LastError = "";
+        }
+        #endregion
+        #region FromXml methods
+        public override ZooBase FromXml(string xml)
+        {
+            Aquarium test = new Aquarium();
+            this.LastError = string.Empty;
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml(xml);
+                if (doc.HasChildNodes)
+                {
+                    test = FromXml(doc.ChildNodes[0]) as Aquarium;
+                }
+            }
+            catch (Exception ex)
+            {
+                this.LastError = string.Format("Error importing xml for " + typeof(Aquarium).Name + " - {0}", ex.ToString());
+            }
+            return test;
+        }
+        public override ZooBase FromXml(XmlNode node)
+        {
+            if (!this.CanImportXML)
+            {
+                this.LastError = "User doesn't have permission to import a " + typeof(Aquarium).Name + " via XML.";
+                return new Aquarium();
+            }
+            this.LastError = string.Empty;
+            Aquarium obj = new Aquarium(base.FromXml(node)); ;
+            var CollectionList = new ObservableCollection<Change>(obj.Changes.ToList());
+            // old reference, so we have to update
+            foreach (XmlNode graph_loopVariable in node)
+            {
+                if ((graph_loopVariable.NodeType == XmlNodeType.Comment))
+                {
+                    continue;
+                }
+
+                switch (graph_loopVariable.Name.ToLower())
+                {
+                    case "fish":
+                        int count = 1;
+                        foreach (XmlNode refNode in graph_loopVariable)
+                        {
+                            FishImporter importer = new FishImporter();
+                            var gotObj = importer.DerivedFromXml(refNode) as Fish;
+                            if (!string.IsNullOrWhiteSpace(importer.LastError))
+                            {
+                                this.LastError = importer.LastError;
+                                return new Aquarium();
+                            }
+                            obj.Fish.Add(gotObj);
+                            count++;
+                        }
+                        break;
+                    case "addressline1":
+                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        {
+                            obj.AddressLine1 = HttpUtility.HtmlDecode(graph_loopVariable.InnerText);
+                        }
+                        break;
+                    case "addressline2":
+                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        {
+                            obj.AddressLine2 = HttpUtility.HtmlDecode(graph_loopVariable.InnerText);
+                        }
+                        break;
+                    case "city":
+                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        {
+                            obj.City = HttpUtility.HtmlDecode(graph_loopVariable.InnerText);
+                        }
+                        break;
+                    case "state":
+                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        {
+                            obj.State = HttpUtility.HtmlDecode(graph_loopVariable.InnerText);
+                        }
+                        break;
+                    case "zip":
+                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        {
+                            obj.Zip = HttpUtility.HtmlDecode(graph_loopVariable.InnerText);
+                        }
+                        break;
+                    case "phonenumber":
+                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        {
+                            obj.PhoneNumber = HttpUtility.HtmlDecode(graph_loopVariable.InnerText);
+                        }
+                        break;
+                    case "version":
+                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        {
+                            obj.Version = Convert.ToInt32(graph_loopVariable.InnerText);
+                        }
+                        break;
+                    case "versionid":
+                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        {
+                            Guid gVal = System.Guid.Empty;
+                            if (System.Guid.TryParse(graph_loopVariable.InnerText, out gVal))
+                            {
+                                obj.VersionId = gVal;
+                            }
+                        }
+                        break;
+                }
+            }
+            obj.Changes = CollectionList;
+            return obj;
+        }
+        public override List<ZooBase> FromCollectionXml(string xml)
+        {
+            List<ZooBase> objs = new List<ZooBase>();
+            this.LastError = string.Empty;
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml(xml);
+                if (doc.HasChildNodes)
+                {
+                    XmlElement root = doc.DocumentElement;
+                    if (root != null)
+                    {
+                        return FromCollectionXml(root);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                this.LastError = string.Format("Error importing xml for " + typeof(Aquarium).Name + " - {0}", ex.ToString());
+            }
+            return new List<ZooBase>();
+        }
+        public override List<ZooBase> FromCollectionXml(XmlNode rootNode)
+        {
+            List<ZooBase> objs = new List<ZooBase>();
+            this.LastError = string.Empty;
+            try
+            {
+                if (rootNode != null && rootNode.HasChildNodes)
+                {
+                    foreach (XmlNode node in rootNode.ChildNodes)
+                    {
+                        Aquarium obj = FromXml(node) as Aquarium;
+                        if (obj == null || !string.IsNullOrWhiteSpace(this.LastError))
+                        {
+                            // had an error so bail
+                            return new List<ZooBase>();
+                        }
+
+                        objs.Add(obj);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                this.LastError = string.Format("Error importing xml for " + typeof(Aquarium).Name + " - {0}", ex.ToString());
+            }
+            return objs;
+        }
+        #endregion
+
+        #region FromJson methods
+        public override ZooBase FromJson(string json)
+        {
+            if (!this.CanImportJson)
+            {
+                this.LastError = "User doesn't have permission to import a " + typeof(Aquarium).Name + " via Json.";
+                return new Aquarium();
+            }
+            this.LastError = string.Empty;
+            try
+            {
+                Aquarium obj = new Aquarium(base.FromJson(json));
+                var CollectionList = obj.Changes;
+                JsonDocument jsonDoc = JsonDocument.Parse(json);
+                var rootElement = jsonDoc.RootElement;
+
+                if (rootElement.TryGetProperty("fish", out JsonElement fishProperty))
+                {
+                    var enumerator = fishProperty.EnumerateArray();
+                    var innerList = new ObservableCollection<Fish>();
+                    for (int i = 0; i < fishProperty.GetArrayLength(); i++)
+                    {
+                        FishImporter importer = new FishImporter();
+                        innerList.Add(importer.DerivedFromJson(fishProperty[i].GetRawText()) as Fish);
+                        if (!string.IsNullOrWhiteSpace(importer.LastError))
+                        {
+                            // had an error so bail
+                            this.LastError = importer.LastError;
+                            return new Aquarium();
+                        }
+                    }
+                    obj.Fish = innerList;
+                }
+                if (rootElement.TryGetProperty("addressLine1", out JsonElement addressLine1Property)) obj.AddressLine1 = addressLine1Property.GetString();
+                if (rootElement.TryGetProperty("addressLine2", out JsonElement addressLine2Property)) obj.AddressLine2 = addressLine2Property.GetString();
+                if (rootElement.TryGetProperty("city", out JsonElement cityProperty)) obj.City = cityProperty.GetString();
+                if (rootElement.TryGetProperty("state", out JsonElement stateProperty)) obj.State = stateProperty.GetString();
+                if (rootElement.TryGetProperty("zip", out JsonElement zipProperty)) obj.Zip = zipProperty.GetString();
+                if (rootElement.TryGetProperty("phoneNumber", out JsonElement phoneNumberProperty)) obj.PhoneNumber = phoneNumberProperty.GetString();
+                if (rootElement.TryGetProperty("version", out JsonElement versionProperty))
+                {
+                    if (versionProperty.TryGetInt32(out int versionVal))
+                        obj.Version = versionVal;
+                }
+                if (rootElement.TryGetProperty("versionId", out JsonElement versionIdProperty))
+                {
+                    if (versionIdProperty.TryGetGuid(out Guid gotGuid))
+                        obj.VersionId = gotGuid;
+                }
+                obj.Changes = CollectionList;
+                return obj;
+            }
+            catch (Exception ex)
+            {
+                this.LastError = string.Format("Error importing json for " + typeof(Aquarium).Name + " - {0}", ex.ToString());
+                return new Aquarium();
+            }
+        }
+        public override IEnumerable<ZooBase> FromCollectionJson(string json, string rootName = "Aquariums")
+        {
+            this.LastError = string.Empty;
+            if (!this.CanImportJson)
+            {
+                this.LastError = "User doesn't have permission to import a " + typeof(Aquarium).Name + " via Json.";
+                return new List<ZooBase>();
+            }
+
+            try
+            {
+                var retList = new List<Aquarium>();
+                JsonDocument jsonDoc = JsonDocument.Parse(json);
+                var rootElement = jsonDoc.RootElement;
+
+                if (rootElement.TryGetProperty(rootName, out JsonElement objects))
+                {
+                    var enumerator = objects.EnumerateArray();
+                    var innerList = new List<Aquarium>();
+                    for (int i = 0; i < objects.GetArrayLength(); i++)
+                    {
+                        AquariumImporter importer = new AquariumImporter();
+                        innerList.Add(importer.FromJson(objects[i].GetRawText()) as Aquarium);
+                        if (!string.IsNullOrWhiteSpace(importer.LastError))
+                        {
+                            // had an error so bail
+                            this.LastError = importer.LastError;
+                            return new List<Aquarium>();
+                        }
+                    }
+                    retList = innerList;
+                }
+                return retList;
+            }
+            catch (Exception ex)
+            {
+                this.LastError = string.Format("Error importing json collection for " + typeof(Aquarium).Name + "s - {0}", ex.ToString());
+                return new List<ZooBase>();
+            }
+
+        }
+        #endregion
+    }
+}
