@@ -7,7 +7,7 @@ namespace Zoo.Models
     using System.ComponentModel.DataAnnotations.Schema;
     using System.Linq;
     using System.Text.Json.Serialization;
-    using Zoo.Models.Interfaces;
+    using global::Zoo.Models.Interfaces;
 
     /// <summary>
     /// (Animal) Class This is the base for being able to use mammals and fish. 
@@ -240,7 +240,7 @@ namespace Zoo.Models
             base.Clone(result);
 
             // Keep the changes the new instance holds so far
-            System.Collections.ObjectModel.ObservableCollection<Zoo.Models.Change> StoredChanges = new ObservableCollection<Change>(result.Changes.ToList());
+            System.Collections.ObjectModel.ObservableCollection<global::Zoo.Models.Change> StoredChanges = new ObservableCollection<Change>(result.Changes.ToList());
 
             // Switch to the new instance
             result._legs = this._legs;

@@ -1,7 +1,7 @@
 namespace Zoo.Models
 {
-    using Zoo.Models.Exports;
-    using Zoo.Models.Imports;
+    using global::Zoo.Models.Exports;
+    using global::Zoo.Models.Imports;
 
     /// <summary>
     /// Simple factory for getting importers and exporters and about anything else that needs to be created as

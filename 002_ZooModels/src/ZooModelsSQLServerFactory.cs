@@ -3,8 +3,8 @@ namespace Zoo.Models
     using System.Data.SqlClient;
     using System.IO;
     using System.Text.RegularExpressions;
-    using Zoo.Models.Logging;
-    using Zoo.Models.Repositories;
+    using global::Zoo.Models.Logging;
+    using global::Zoo.Models.Repositories;
 
     /// <summary>
     /// Same as <see cref="ZooModelsFactory"/> but used only when you always want SQL Server for all the Repositories.

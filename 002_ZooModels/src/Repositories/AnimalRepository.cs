@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Data.SqlClient;
 using System.Dynamic;
-using Zoo.Models.Data;
 using Zoo.Models.DataAccess;
 using Zoo.Models.Interfaces;
 using Zoo.Models.Logging;

@@ -4,11 +4,11 @@ namespace Zoo.Models.Repositories {
     using System.Collections.ObjectModel;
     using System.Linq;
     using DataAccess;
-    using Zoo.Models;
-    using Zoo.Models.Logging;
-    using Zoo.Models.QueryProviders.Query;
-    using Zoo.Models.QueryProviders;
-    using Zoo.Models.Interfaces;
+    using global::Zoo.Models;
+    using global::Zoo.Models.Logging;
+    using global::Zoo.Models.QueryProviders.Query;
+    using global::Zoo.Models.QueryProviders;
+    using global::Zoo.Models.Interfaces;
     using System.Data.SqlClient;
     using System.Data;
 
@@ -297,7 +297,7 @@ namespace Zoo.Models.Repositories {
             da.Connection = this.Connection;
 
             try {
-                if (Model.IsDirty || SaveOptions != SaveOptions.None) {
+                if (Model.IsDirty || SaveOptions != SaveOptions.Dirty) {
                     if (!da.Save(Model)) {
                         this.LastError = da.LastError;
                         return false;

@@ -625,7 +625,7 @@ namespace Zoo.Models.Repositories
             try
             {
                 // Call our Save() function only if the object is dirty.
-                if ( _model.IsDirty || SaveOptions != SaveOptions.None )
+                if ( _model.IsDirty || SaveOptions != SaveOptions.Dirty )
                 {
                     if ( !base.Save( _model, SaveOptions ) )
                     {

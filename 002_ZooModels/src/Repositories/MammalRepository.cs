@@ -386,9 +386,9 @@ namespace Zoo.Models.Repositories
                 {
                     var repo = ZooModelsSQLServerFactory.GetRepository(mammal.ModelType, ConnectionString);
 
-                    if (repo.GetType().Name != mammal.ModelType + nameof(Repository))
+                    if (repo.GetType().Name != mammal.ModelType + "Repository")
                     {
-                        string message = nameof(MammalRepository) + "::" + nameof(SaveDerived) + " - " + "Failed: " + "The factory returned a " + repo.GetType().Name + " and we were expecting a " + mammal.ModelType + nameof(Repository) + ".";
+                        string message = nameof(MammalRepository) + "::" + nameof(SaveDerived) + " - " + "Failed: " + "The factory returned a " + repo.GetType().Name + " and we were expecting a " + mammal.ModelType + "Repository" + ".";
                         ZooModelsLogger.LogError(message);
                         LastError = message;
                         return false;
@@ -474,7 +474,7 @@ namespace Zoo.Models.Repositories
 
             try
             {
-                if (mammal.IsDirty || SaveOptions != Zoo.Models.SaveOptions.Dirty)
+                if (mammal.IsDirty || SaveOptions != global::Zoo.Models.SaveOptions.Dirty)
                 {
                     if (!base.Save(mammal, SaveOptions))
                     {

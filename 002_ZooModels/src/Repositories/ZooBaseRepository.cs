@@ -69,7 +69,7 @@ namespace Zoo.Models.Repositories
             {
                 try
                 {
-                    this.Connection = Zoo.Models.DataAccess.DataAccessBase.OpenConnection(this.ConnectionString);
+                    this.Connection = global::Zoo.Models.DataAccess.DataAccessBase.OpenConnection(this.ConnectionString);
                 }
                 catch (Exception ex)
                 {
@@ -84,7 +84,7 @@ namespace Zoo.Models.Repositories
             if (!ShouldClose || this.Connection == null)
                 return;
 
-            Zoo.Models.DataAccess.DataAccessBase.CloseConnection(this.Connection);
+            global::Zoo.Models.DataAccess.DataAccessBase.CloseConnection(this.Connection);
             this.Connection = null;
         }
 

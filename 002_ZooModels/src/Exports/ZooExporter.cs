@@ -1,0 +1,6 @@
+namespace Zoo.Models.Exports
+{
+    public class ZooExporter : ZooBaseExporter
+    {
+    }
+}

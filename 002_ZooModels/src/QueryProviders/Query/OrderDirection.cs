@@ -1,0 +1,8 @@
+namespace Zoo.Models.QueryProviders.Query
+{
+    internal enum OrderDirection
+    {
+        Ascending,
+        Descending
+    }
+}
