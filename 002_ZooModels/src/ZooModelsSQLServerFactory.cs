@@ -154,7 +154,7 @@ namespace Zoo.Models
                 {
 
                     conn.Open();
-                    string Scripts = File.ReadAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, @"DatabaseScripts\Zoo.Models.sql"));
+                    string Scripts = File.ReadAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "DatabaseScripts", "Zoo.Models.sql"));
 
                     var sections = Regex.Split(Scripts, @"^\s*GO\s*$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 

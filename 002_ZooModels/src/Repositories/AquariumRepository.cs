@@ -362,7 +362,7 @@ namespace Zoo.Models.Repositories {
             ZooModelsLogger.LogInfo(_ts, "Enter Get_Fish");
             
 
-            bool fNewConnection = false;
+            bool fNewConnection = StartConnection(this.Connection);
             
             try {
                 if (ParentId == Guid.Empty) {
