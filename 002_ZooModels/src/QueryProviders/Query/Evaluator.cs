@@ -41,8 +41,9 @@ namespace Zoo.Models.QueryProviders.Query
         {
             // For x => x.Age > limit + 1, the subtree limit + 1 contains no parameter and becomes
             // a constant such as 6. x.Age and every node above it contain x, so they stay as they
-            // are.
-            return expression.NodeType != ExpressionType.Parameter;
+            // are. The query source itself stays too, so a call such as First() on it is left to
+            // the provider instead of being run here again.
+            return expression.NodeType != ExpressionType.Parameter && !(expression is ConstantExpression c && c.Value is IQueryable);
         }
 
         /// <summary>
