@@ -139,9 +139,9 @@ namespace Zoo.Models.Exports
                 // add each property
                 if (currentModel.Id != Guid.Empty) builder.AppendLine(new string(indent, indents + 1) + "<Id>" + currentModel.Id.ToString() + "</Id>");
                 if (!string.IsNullOrEmpty(currentModel.Name)) builder.AppendLine(new string(indent, indents + 1) + "<Name>" + System.Web.HttpUtility.HtmlEncode(currentModel.Name) + "</Name>");
-                builder.AppendLine(new string(indent, indents + 1) + "<CreatedDate>" + TimeZoneInfo.ConvertTimeToUtc(currentModel.CreatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt") + "</CreatedDate>");
+                builder.AppendLine(new string(indent, indents + 1) + "<CreatedDate>" + TimeZoneInfo.ConvertTimeToUtc(currentModel.CreatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "</CreatedDate>");
                 if (!string.IsNullOrEmpty(currentModel.CreatedBy)) builder.AppendLine(new string(indent, indents + 1) + "<CreatedBy>" + System.Web.HttpUtility.HtmlEncode(currentModel.CreatedBy) + "</CreatedBy>");
-                builder.AppendLine(new string(indent, indents + 1) + "<UpdatedDate>" + TimeZoneInfo.ConvertTimeToUtc(currentModel.UpdatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt") + "</UpdatedDate>");
+                builder.AppendLine(new string(indent, indents + 1) + "<UpdatedDate>" + TimeZoneInfo.ConvertTimeToUtc(currentModel.UpdatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "</UpdatedDate>");
                 if (!string.IsNullOrEmpty(currentModel.UpdatedBy)) builder.AppendLine(new string(indent, indents + 1) + "<UpdatedBy>" + System.Web.HttpUtility.HtmlEncode(currentModel.UpdatedBy) + "</UpdatedBy>");
                 if (currentModel.Changes.Count > 0 && !Change.TrackingOff)
                 {
@@ -321,9 +321,9 @@ namespace Zoo.Models.Exports
                 // add properties 
                 if (currentModel.Id != Guid.Empty) properties.Add(new string('\t', indents + 1) + "\"id\":\"" + currentModel.Id.ToString() + "\"");
                 if (!string.IsNullOrEmpty(currentModel.Name)) properties.Add(new string('\t', indents + 1) + "\"name\":\"" + System.Web.HttpUtility.HtmlEncode(currentModel.Name) + "\"");
-                properties.Add(new string('\t', indents + 1) + "\"createdDate\":" + "\"" + TimeZoneInfo.ConvertTimeToUtc(currentModel.CreatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt") + "\"");
+                properties.Add(new string('\t', indents + 1) + "\"createdDate\":" + "\"" + TimeZoneInfo.ConvertTimeToUtc(currentModel.CreatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "\"");
                 if (!string.IsNullOrEmpty(currentModel.CreatedBy)) properties.Add(new string('\t', indents + 1) + "\"createdBy\":\"" + System.Web.HttpUtility.HtmlEncode(currentModel.CreatedBy) + "\"");
-                properties.Add(new string('\t', indents + 1) + "\"updatedDate\":" + "\"" + TimeZoneInfo.ConvertTimeToUtc(currentModel.UpdatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt") + "\"");
+                properties.Add(new string('\t', indents + 1) + "\"updatedDate\":" + "\"" + TimeZoneInfo.ConvertTimeToUtc(currentModel.UpdatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "\"");
                 if (!string.IsNullOrEmpty(currentModel.UpdatedBy)) properties.Add(new string('\t', indents + 1) + "\"updatedBy\":\"" + System.Web.HttpUtility.HtmlEncode(currentModel.UpdatedBy) + "\"");
                 if (currentModel.Changes.Count > 0 && !Change.TrackingOff) properties.Add(ToJsonChanges(model, indents));
             }

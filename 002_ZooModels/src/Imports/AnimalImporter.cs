@@ -157,7 +157,7 @@ namespace Zoo.Models.Imports
             try
             {
                 Animal obj = new Animal(base.FromJson(json));
-                var CollectionList = obj.Changes;
+                var CollectionList = new ObservableCollection<Change>(obj.Changes.ToList());
                 JsonDocument jsonDoc = JsonDocument.Parse(json);
                 var rootElement = jsonDoc.RootElement;
 
@@ -166,7 +166,7 @@ namespace Zoo.Models.Imports
                     if (legsProperty.TryGetInt32(out int legsVal))
                         obj.Legs = legsVal;
                 }
-                if (rootElement.TryGetProperty("modelType", out JsonElement modelTypeProperty)) obj.ModelType = modelTypeProperty.GetString();
+                if (rootElement.TryGetProperty("modelType", out JsonElement modelTypeProperty)) obj.ModelType = HttpUtility.HtmlDecode(modelTypeProperty.GetString());
                 if (rootElement.TryGetProperty("version", out JsonElement versionProperty))
                 {
                     if (versionProperty.TryGetInt32(out int versionVal))
@@ -362,7 +362,7 @@ namespace Zoo.Models.Imports
             JsonDocument jsonDoc = JsonDocument.Parse(json);
             var rootElement = jsonDoc.RootElement;
             string importExportType = string.Empty;
-            if (rootElement.TryGetProperty("ExportType", out JsonElement exportProp))
+            if (rootElement.TryGetProperty("modelType", out JsonElement exportProp))
             {
                 importExportType = exportProp.GetString();
             }

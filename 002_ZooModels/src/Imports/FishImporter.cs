@@ -45,8 +45,8 @@ namespace Zoo.Models.Imports
                 return new Fish();
             }
             this.LastError = string.Empty;
-            Fish obj = new Fish(base.FromXml(node) as Animal) ; ;
-            var CollectionList = new ObservableCollection<Change>(obj.Changes.ToList());
+            Animal baseObj = base.FromXml(node) as Animal; Fish obj = new Fish(baseObj);
+            var CollectionList = new ObservableCollection<Change>(baseObj.Changes.ToList());
             // old reference, so we have to update
             foreach (XmlNode graph_loopVariable in node)
             {
@@ -126,8 +126,8 @@ namespace Zoo.Models.Imports
             this.LastError = string.Empty;
             try
             {
-                Fish obj = new Fish(base.FromJson(json) as Animal);
-                var CollectionList = obj.Changes; 
+                Animal baseObj = base.FromJson(json) as Animal; Fish obj = new Fish(baseObj);
+                var CollectionList = new ObservableCollection<Change>(baseObj.Changes.ToList());
                 JsonDocument jsonDoc = JsonDocument.Parse(json); 
                 var rootElement = jsonDoc.RootElement;
 

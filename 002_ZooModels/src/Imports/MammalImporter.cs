@@ -53,8 +53,8 @@ namespace Zoo.Models.Imports
             }
 
             LastError = string.Empty;
-            Mammal mammal = new Mammal(base.FromXml(node) as Animal);
-            var cachedChanges = new ObservableCollection<Change>(mammal.Changes.ToList()); // save off the changes, so that setting props doesn't cause more changes.
+            Animal baseObj = base.FromXml(node) as Animal; Mammal mammal = new Mammal(baseObj);
+            var cachedChanges = new ObservableCollection<Change>(baseObj.Changes.ToList()); // save off the changes, so that setting props doesn't cause more changes.
 
             foreach (XmlNode childNode in node)
             {
@@ -144,8 +144,8 @@ namespace Zoo.Models.Imports
 
             try
             {
-                Mammal mammal = new Mammal(base.FromJson(json) as Animal);
-                var cachedChanges = mammal.Changes; // save off the changes, so that setting props doesn't cause more changes.
+                Animal baseObj = base.FromJson(json) as Animal; Mammal mammal = new Mammal(baseObj);
+                var cachedChanges = new ObservableCollection<Change>(baseObj.Changes.ToList()); // save off the changes, so that setting props doesn't cause more changes.
 
                 var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;

@@ -134,7 +134,7 @@ namespace Zoo.Models.Imports
                     {
                         if (!string.IsNullOrEmpty(childNode.InnerText))
                         {
-                            zooBase.CreatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(childNode.InnerText),TimeZoneInfo.Local); // times should be saved as Utc and let's us localize the time.
+                            zooBase.CreatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(childNode.InnerText, System.Globalization.CultureInfo.InvariantCulture),TimeZoneInfo.Local); // times should be saved as Utc and let's us localize the time.
                         }
                         break;
                     }
@@ -150,7 +150,7 @@ namespace Zoo.Models.Imports
                     {
                         if (!string.IsNullOrEmpty(childNode.InnerText))
                         {
-                            zooBase.UpdatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(childNode.InnerText),TimeZoneInfo.Local); // times should be saved as Utc and let's us localize the time.
+                            zooBase.UpdatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(childNode.InnerText, System.Globalization.CultureInfo.InvariantCulture),TimeZoneInfo.Local); // times should be saved as Utc and let's us localize the time.
                         }
                         break;
                     }
@@ -298,11 +298,11 @@ namespace Zoo.Models.Imports
                 var root = doc.RootElement;
 
                 if (root.TryGetProperty("id", out JsonElement id)) { Guid idTemp; if (id.TryGetGuid(out idTemp)) zooBase.Id = idTemp; }
-                if (root.TryGetProperty("name", out JsonElement name)) zooBase.Name = name.GetString();
-                if (root.TryGetProperty("createdDate", out JsonElement createdDate)) zooBase.CreatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(createdDate.GetString()),TimeZoneInfo.Local); 
-                if (root.TryGetProperty("createdBy", out JsonElement createdBy)) zooBase.CreatedBy = createdBy.GetString();
-                if (root.TryGetProperty("updatedDate", out JsonElement updatedDate)) zooBase.UpdatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(updatedDate.GetString()),TimeZoneInfo.Local); 
-                if (root.TryGetProperty("updatedBy", out JsonElement updatedBy)) zooBase.UpdatedBy = updatedBy.GetString();
+                if (root.TryGetProperty("name", out JsonElement name)) zooBase.Name = HttpUtility.HtmlDecode(name.GetString());
+                if (root.TryGetProperty("createdDate", out JsonElement createdDate)) zooBase.CreatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(createdDate.GetString(), System.Globalization.CultureInfo.InvariantCulture),TimeZoneInfo.Local); 
+                if (root.TryGetProperty("createdBy", out JsonElement createdBy)) zooBase.CreatedBy = HttpUtility.HtmlDecode(createdBy.GetString());
+                if (root.TryGetProperty("updatedDate", out JsonElement updatedDate)) zooBase.UpdatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(updatedDate.GetString(), System.Globalization.CultureInfo.InvariantCulture),TimeZoneInfo.Local); 
+                if (root.TryGetProperty("updatedBy", out JsonElement updatedBy)) zooBase.UpdatedBy = HttpUtility.HtmlDecode(updatedBy.GetString());
                 if (root.TryGetProperty("Changes", out JsonElement changesArray))
                 {
                     if(!Change.TrackingOff) 
@@ -318,8 +318,8 @@ namespace Zoo.Models.Imports
                             changes.Add(cachedChange);
                         }
                     }
-                    zooBase.Changes = changes;
                 }
+                zooBase.Changes = changes;
 
                 return zooBase;
             }
