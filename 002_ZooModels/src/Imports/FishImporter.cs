@@ -45,7 +45,8 @@ namespace Zoo.Models.Imports
                 return new Fish();
             }
             this.LastError = string.Empty;
-            Animal baseObj = base.FromXml(node) as Animal; Fish obj = new Fish(baseObj);
+            Animal baseObj = base.FromXml(node) as Animal;
+            Fish obj = new Fish(baseObj);
             var CollectionList = new ObservableCollection<Change>(baseObj.Changes.ToList());
             // old reference, so we have to update
             foreach (XmlNode graph_loopVariable in node)
@@ -126,7 +127,8 @@ namespace Zoo.Models.Imports
             this.LastError = string.Empty;
             try
             {
-                Animal baseObj = base.FromJson(json) as Animal; Fish obj = new Fish(baseObj);
+                Animal baseObj = base.FromJson(json) as Animal;
+                Fish obj = new Fish(baseObj);
                 var CollectionList = new ObservableCollection<Change>(baseObj.Changes.ToList());
                 JsonDocument jsonDoc = JsonDocument.Parse(json); 
                 var rootElement = jsonDoc.RootElement;

@@ -53,7 +53,8 @@ namespace Zoo.Models.Imports
             }
 
             LastError = string.Empty;
-            Animal baseObj = base.FromXml(node) as Animal; Mammal mammal = new Mammal(baseObj);
+            Animal baseObj = base.FromXml(node) as Animal;
+            Mammal mammal = new Mammal(baseObj);
             var cachedChanges = new ObservableCollection<Change>(baseObj.Changes.ToList()); // save off the changes, so that setting props doesn't cause more changes.
 
             foreach (XmlNode childNode in node)
@@ -144,7 +145,8 @@ namespace Zoo.Models.Imports
 
             try
             {
-                Animal baseObj = base.FromJson(json) as Animal; Mammal mammal = new Mammal(baseObj);
+                Animal baseObj = base.FromJson(json) as Animal;
+                Mammal mammal = new Mammal(baseObj);
                 var cachedChanges = new ObservableCollection<Change>(baseObj.Changes.ToList()); // save off the changes, so that setting props doesn't cause more changes.
 
                 var doc = JsonDocument.Parse(json);
