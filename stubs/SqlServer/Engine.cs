@@ -1,7 +1,8 @@
 // Stand-in for SQL Server / System.Data.SqlClient, written for this project's tests and sample run:
-// a small T-SQL interpreter. Control flow (BEGIN/END, IF/ELSE, DECLARE, SET, SELECT @v = ..., RETURN)
-// and stored procedures are handled here; every expression, condition and other statement is handed
-// to SQLite as written, with the T-SQL variables bound as @-parameters.
+// a small T-SQL interpreter. Control flow (BEGIN/END, IF/ELSE, SET @v = ..., SELECT @v = ...), stored
+// procedures with OUTPUT parameters and CREATE/DROP DATABASE are handled here; every expression,
+// condition and other statement is handed to SQLite as written, with the T-SQL variables bound as
+// @-parameters.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -10,382 +11,521 @@ using System.Text.RegularExpressions;
 
 namespace System.Data.SqlClient
 {
-    internal readonly record struct Tok(int S, int E, string T, char K, string U);
+    // Words (with @variables), 'strings', [quoted] names, numbers and punctuation; comments are dropped.
+    internal enum TokenKind
+    {
+        Word,
+        String,
+        QuotedName,
+        Number,
+        Punctuation
+    }
 
-    internal sealed class Proc { public string Name, Src; public List<Tok> T; public int Body; public List<PDef> Params = new(); }
+    internal readonly record struct Token(int Start, int End, string Text, TokenKind Kind, string Upper);
 
-    internal sealed class PDef { public string Name, Type; public int DefA = -1, DefB; public bool Output; }
+    internal sealed class Procedure
+    {
+        public string Name;
+        public string Source;
+        public List<Token> Tokens;
+        public int Body;
+        public List<ParameterDefinition> Parameters = new();
+    }
 
-    internal sealed class Var { public string Type; public object V; public Var(string t, object v) { Type = t; V = v; } }
+    internal sealed class ParameterDefinition
+    {
+        public string Name;
+        public string Type;
+        public int DefaultStart = -1;
+        public int DefaultEnd;
+        public bool Output;
+    }
+
+    internal sealed class Variable
+    {
+        public string Type;
+        public object Value;
+
+        public Variable(string type, object value)
+        {
+            Type = type;
+            Value = value;
+        }
+    }
 
     internal sealed class Engine
     {
-        sealed class Ret : Exception { }
-
-        static readonly HashSet<string> Starts = new() { "BEGIN", "SET", "SELECT", "INSERT", "UPDATE", "DELETE", "RETURN", "DECLARE", "IF", "WITH" };
-        readonly Db db;
-        readonly Dictionary<string, Var> V = new(StringComparer.OrdinalIgnoreCase);
-        string Src; List<Tok> T; int N;
-        internal readonly List<(string[], List<object[]>)> Sets = new();
+        static readonly HashSet<string> StatementStarts = new() { "BEGIN", "SET", "SELECT", "INSERT", "UPDATE", "DELETE", "IF" };
+        readonly Database database;
+        readonly Dictionary<string, Variable> Variables = new(StringComparer.OrdinalIgnoreCase);
+        string Source;
+        List<Token> Tokens;
+        int Count;
+        internal readonly List<(string[], List<object[]>)> ResultSets = new();
         internal int Affected = -1;
-        int rowCount;
 
-        internal Engine(Db database) { db = database; }
+        internal Engine(Database database)
+        {
+            this.database = database;
+        }
 
         internal static string Key(string name) => "@" + (name ?? "").TrimStart('@');
 
-        static SqlException Err(string m) => new(m);
+        static SqlException Error(string message) => new(message);
 
         // ---- entry points ----
 
-        internal void Batch(string sql, List<SqlParameter> ps)
+        internal void Batch(string sql, List<SqlParameter> parameters)
         {
-            var dbName = ps.Find(p => Key(p.ParameterName).Equals("@DatabaseName", StringComparison.OrdinalIgnoreCase));
-            if (dbName != null && Regex.IsMatch(sql, @"\bDROP\s+DATABASE\b", RegexOptions.IgnoreCase))
+            var databaseName = parameters.Find(parameter => Key(parameter.ParameterName).Equals("@DatabaseName", StringComparison.OrdinalIgnoreCase));
+            if (databaseName != null && Regex.IsMatch(sql, @"\bDROP\s+DATABASE\b", RegexOptions.IgnoreCase))
             {
-                if (dbName.Value is string n) Db.Drop(n);
+                if (databaseName.Value is string name) Database.Drop(name);
                 return;
             }
-            var m = Regex.Match(sql, @"^\s*CREATE\s+DATABASE\s+(\[(?:[^\]]|\]\])+\]|\w+)", RegexOptions.IgnoreCase);
-            if (m.Success) { Db.Create(Unq(m.Groups[1].Value)); return; }
-            Load(sql, Lex(sql));
-            if (N > 1 && (T[0].U == "CREATE" || T[0].U == "ALTER") && (T[1].U is "PROC" or "PROCEDURE" or "OR")) { Define(); return; }
-            foreach (var p in ps) V[Key(p.ParameterName)] = new Var(null, ToDb(p.Value));
+            var create = Regex.Match(sql, @"^\s*CREATE\s+DATABASE\s+(\[(?:[^\]]|\]\])+\]|\w+)", RegexOptions.IgnoreCase);
+            if (create.Success)
+            {
+                Database.Create(Unquote(create.Groups[1].Value));
+                return;
+            }
+            Load(sql, Tokenize(sql));
+            if (Count > 1 && Tokens[0].Upper == "CREATE" && Tokens[1].Upper is "PROC" or "PROCEDURE")
+            {
+                Define();
+                return;
+            }
             Run(0);
         }
 
-        internal void Call(string name, List<SqlParameter> ps)
+        internal void Call(string name, List<SqlParameter> parameters)
         {
-            name = Unq(name.Split('.').Last());
-            if (!db.Procs.TryGetValue(name, out var pr)) throw Err($"Could not find stored procedure '{name}'.");
-            Load(pr.Src, pr.T);
-            foreach (var p in ps)
-                if (p.Direction != ParameterDirection.ReturnValue && Def(pr, p) == null)
-                    throw Err($"Procedure or function {pr.Name} has too many arguments specified.");
-            foreach (var d in pr.Params)
+            name = Unquote(name.Split('.').Last());
+            if (!database.Procedures.TryGetValue(name, out var procedure)) throw Error($"Could not find stored procedure '{name}'.");
+            Load(procedure.Source, procedure.Tokens);
+            foreach (var parameter in parameters)
             {
-                var p = ps.Find(x => x.Direction != ParameterDirection.ReturnValue && Def(pr, x) == d);
-                object v;
-                if (p != null && (p.Value != null || p.Direction != ParameterDirection.Input)) v = p.Value;
-                else if (d.DefA >= 0) v = Eval(d.DefA, d.DefB);
-                else throw Err($"Procedure or function '{pr.Name}' expects parameter '{d.Name}', which was not supplied.");
-                V[d.Name] = new Var(d.Type, Coerce(d.Type, v));
+                if (FindDefinition(procedure, parameter) == null) throw Error($"Procedure or function {procedure.Name} has too many arguments specified.");
             }
-            Run(pr.Body);
-            foreach (var p in ps)
-                if (p.Direction is ParameterDirection.Output or ParameterDirection.InputOutput && Def(pr, p) is { Output: true } d)
-                    p.Value = Conv(d.Type, V[d.Name].V);
-            foreach (var p in ps) if (p.Direction == ParameterDirection.ReturnValue) p.Value = 0;
+            foreach (var definition in procedure.Parameters)
+            {
+                var parameter = parameters.Find(candidate => FindDefinition(procedure, candidate) == definition);
+                object value;
+                if (parameter != null && (parameter.Value != null || parameter.Direction != ParameterDirection.Input)) value = parameter.Value;
+                else if (definition.DefaultStart >= 0) value = Evaluate(definition.DefaultStart, definition.DefaultEnd);
+                else throw Error($"Procedure or function '{procedure.Name}' expects parameter '{definition.Name}', which was not supplied.");
+                Variables[definition.Name] = new Variable(definition.Type, Coerce(definition.Type, value));
+            }
+            Run(procedure.Body);
+            foreach (var parameter in parameters)
+            {
+                if (parameter.Direction == ParameterDirection.Output && FindDefinition(procedure, parameter) is { Output: true } definition)
+                {
+                    parameter.Value = FromDatabase(definition.Type, Variables[definition.Name].Value);
+                }
+            }
         }
 
-        static PDef Def(Proc pr, SqlParameter p) => pr.Params.Find(d => d.Name.Equals(Key(p.ParameterName), StringComparison.OrdinalIgnoreCase));
+        static ParameterDefinition FindDefinition(Procedure procedure, SqlParameter parameter) =>
+            procedure.Parameters.Find(definition => definition.Name.Equals(Key(parameter.ParameterName), StringComparison.OrdinalIgnoreCase));
 
-        // CREATE [OR ALTER] PROC[EDURE] name [(] @p TYPE [= default] [OUTPUT], ... [)] AS body
+        // CREATE PROC[EDURE] name [(] @p TYPE [= default] [OUTPUT], ... [)] AS body
         void Define()
         {
-            bool replace = T[0].U == "ALTER" || T[1].U == "OR";
-            int p = T[1].U == "OR" ? 4 : 2;
-            var pr = new Proc { Src = Src, T = T, Name = Unq(T[p++].T) };
-            while (p + 1 < N && T[p].T == ".") { pr.Name = Unq(T[p + 1].T); p += 2; }
-            int a = p, d = 0;
-            while (p < N && !(d == 0 && T[p].U == "AS")) d += Depth(p++);
-            if (p >= N) throw Err($"Incorrect syntax near '{pr.Name}'.");
-            pr.Body = p + 1;
-            int b = p;
-            if (a < b && T[a].T == "(" && T[b - 1].T == ")") { a++; b--; }
-            foreach (var (x, y) in Split(a, b))
+            int position = 2;
+            var procedure = new Procedure { Source = Source, Tokens = Tokens, Name = Unquote(Tokens[position++].Text) };
+            while (position + 1 < Count && Tokens[position].Text == ".")
             {
-                var pd = new PDef { Name = T[x].T };
-                int te = x + 1;
-                while (te < y && T[te].T != "=" && T[te].U is not ("OUTPUT" or "OUT" or "READONLY")) te++;
-                pd.Type = Text(x + 1, te);
-                for (int i = te; i < y; i++)
-                    if (T[i].U is "OUTPUT" or "OUT") pd.Output = true;
-                    else if (T[i].T == "=" && pd.DefA < 0) { pd.DefA = i + 1; pd.DefB = i + 1; }
-                    else if (pd.DefA >= 0 && T[i].U != "READONLY" && !pd.Output) pd.DefB = i + 1;
-                pr.Params.Add(pd);
+                procedure.Name = Unquote(Tokens[position + 1].Text);
+                position += 2;
             }
-            if (db.Procs.ContainsKey(pr.Name) && !replace) throw Err($"There is already an object named '{pr.Name}' in the database.");
-            db.Procs[pr.Name] = pr;
+            int start = position;
+            int depth = 0;
+            while (position < Count && !(depth == 0 && Tokens[position].Upper == "AS"))
+            {
+                depth += Depth(position++);
+            }
+            if (position >= Count) throw Error($"Incorrect syntax near '{procedure.Name}'.");
+            procedure.Body = position + 1;
+            int end = position;
+            if (start < end && Tokens[start].Text == "(" && Tokens[end - 1].Text == ")")
+            {
+                start++;
+                end--;
+            }
+            foreach (var (first, last) in Split(start, end))
+            {
+                var definition = new ParameterDefinition { Name = Tokens[first].Text };
+                int typeEnd = first + 1;
+                while (typeEnd < last && Tokens[typeEnd].Text != "=" && Tokens[typeEnd].Upper is not ("OUTPUT" or "OUT" or "READONLY")) typeEnd++;
+                definition.Type = Text(first + 1, typeEnd);
+                for (int index = typeEnd; index < last; index++)
+                {
+                    if (Tokens[index].Upper is "OUTPUT" or "OUT")
+                    {
+                        definition.Output = true;
+                    }
+                    else if (Tokens[index].Text == "=" && definition.DefaultStart < 0)
+                    {
+                        definition.DefaultStart = index + 1;
+                        definition.DefaultEnd = index + 1;
+                    }
+                    else if (definition.DefaultStart >= 0 && Tokens[index].Upper != "READONLY" && !definition.Output)
+                    {
+                        definition.DefaultEnd = index + 1;
+                    }
+                }
+                procedure.Parameters.Add(definition);
+            }
+            if (database.Procedures.ContainsKey(procedure.Name)) throw Error($"There is already an object named '{procedure.Name}' in the database.");
+            database.Procedures[procedure.Name] = procedure;
         }
 
         // ---- statements ----
 
-        void Load(string src, List<Tok> t) { Src = src; T = t; N = t.Count; }
-
-        void Run(int p)
+        void Load(string source, List<Token> tokens)
         {
-            try { while (p < N) Stmt(ref p, true); }
-            catch (Ret) { }
+            Source = source;
+            Tokens = tokens;
+            Count = tokens.Count;
         }
 
-        string U(int i) => i < N ? T[i].U : "";
-        bool IsVar(int i) => i < N && T[i].K == 'w' && T[i].T.StartsWith('@') && !T[i].T.StartsWith("@@");
-        int Depth(int i) => T[i].T == "(" ? 1 : T[i].T == ")" ? -1 : 0;
-
-        // Parses one statement at p; runs it only when run is true (skipped branches are only parsed).
-        void Stmt(ref int p, bool run)
+        void Run(int position)
         {
-            while (p < N && T[p].T == ";") p++;
-            if (p >= N) return;
-            string u = T[p].U;
-            if (u == "BEGIN" && !U(p + 1).StartsWith("TRAN"))
+            while (position < Count) Statement(ref position, true);
+        }
+
+        string UpperAt(int index) => index < Count ? Tokens[index].Upper : "";
+        bool IsVariable(int index) => index < Count && Tokens[index].Kind == TokenKind.Word && Tokens[index].Text.StartsWith('@') && !Tokens[index].Text.StartsWith("@@");
+        int Depth(int index) => Tokens[index].Text == "(" ? 1 : Tokens[index].Text == ")" ? -1 : 0;
+
+        void SkipSemicolons(ref int position)
+        {
+            while (position < Count && Tokens[position].Text == ";") position++;
+        }
+
+        // Parses one statement at position; runs it only when run is true (skipped branches are only parsed).
+        void Statement(ref int position, bool run)
+        {
+            SkipSemicolons(ref position);
+            if (position >= Count) return;
+            string word = Tokens[position].Upper;
+            if (word == "BEGIN" && !UpperAt(position + 1).StartsWith("TRAN"))
             {
-                p++;
+                position++;
                 for (; ; )
                 {
-                    while (p < N && T[p].T == ";") p++;
-                    if (p >= N) throw Err("Incorrect syntax: BEGIN without END.");
-                    if (T[p].U == "END") { p++; return; }
-                    Stmt(ref p, run);
+                    SkipSemicolons(ref position);
+                    if (position >= Count) throw Error("Incorrect syntax: BEGIN without END.");
+                    if (Tokens[position].Upper == "END")
+                    {
+                        position++;
+                        return;
+                    }
+                    Statement(ref position, run);
                 }
             }
-            if (u == "IF")
+            if (word == "IF")
             {
-                int a = ++p, d = 0;
-                while (p < N && (d > 0 || !Starts.Contains(T[p].U))) d += Depth(p++);
-                if (p >= N || a == p) throw Err("Incorrect syntax near 'IF'.");
-                bool c = run && Cond(a, p);
-                Stmt(ref p, c);
-                int q = p;
-                while (q < N && T[q].T == ";") q++;
-                if (U(q) == "ELSE") { p = q + 1; Stmt(ref p, run && !c); }
+                int conditionStart = ++position;
+                int depth = 0;
+                while (position < Count && (depth > 0 || !StatementStarts.Contains(Tokens[position].Upper))) depth += Depth(position++);
+                if (position >= Count || conditionStart == position) throw Error("Incorrect syntax near 'IF'.");
+                bool condition = run && Condition(conditionStart, position);
+                Statement(ref position, condition);
+                int next = position;
+                SkipSemicolons(ref next);
+                if (UpperAt(next) == "ELSE")
+                {
+                    position = next + 1;
+                    Statement(ref position, run && !condition);
+                }
                 return;
             }
-            if (u == "SET" && !IsVar(p + 1)) { p += 3; return; } // SET NOCOUNT ON and other options
-            int s = p, e = End(ref p);
-            if (e == s) throw Err($"Incorrect syntax near '{T[s].T}'.");
+            if (word == "SET" && !IsVariable(position + 1))
+            {
+                position += 3; // SET NOCOUNT ON and other options
+                return;
+            }
+            int start = position;
+            int end = StatementEnd(ref position);
+            if (end == start) throw Error($"Incorrect syntax near '{Tokens[start].Text}'.");
             if (!run) return;
-            if (u == "RETURN") throw new Ret();
-            if (u == "DECLARE")
+            if (word == "SET")
             {
-                foreach (var (x, y) in Split(s + 1, e))
-                {
-                    if (!IsVar(x)) throw Err($"Incorrect syntax near '{T[x].T}'.");
-                    int eq = x + 1;
-                    while (eq < y && T[eq].T != "=") eq++;
-                    string type = Text(x + 1, eq);
-                    V[T[x].T] = new Var(type, eq < y ? Coerce(type, Eval(eq + 1, y)) : null);
-                }
+                if (UpperAt(start + 2) != "=") throw Error($"Incorrect syntax near '{Tokens[start + 1].Text}'.");
+                var variable = GetVariable(Tokens[start + 1].Text);
+                variable.Value = Coerce(variable.Type, Evaluate(start + 3, end));
             }
-            else if (u == "SET")
+            else if (word == "SELECT" && IsVariable(start + 1) && UpperAt(start + 2) == "=")
             {
-                if (U(s + 2) != "=") throw Err($"Incorrect syntax near '{T[s + 1].T}'.");
-                var v = Get(T[s + 1].T);
-                v.V = Coerce(v.Type, Eval(s + 3, e));
+                SelectAssign(start, end);
             }
-            else if (u == "SELECT" && IsVar(s + 1) && U(s + 2) == "=") SelectAssign(s, e);
             else
             {
-                var b = new Dictionary<string, object>();
-                var rows = Q(Render(s, e, b), b, out var names, out int ra);
-                if (names != null) { Sets.Add((names, rows)); rowCount = rows.Count; }
-                else
-                {
-                    rowCount = Math.Max(0, ra);
-                    if (u is "INSERT" or "UPDATE" or "DELETE") Affected = Math.Max(0, Affected) + rowCount;
-                }
+                var bindings = new Dictionary<string, object>();
+                var rows = Query(Render(start, end, bindings), bindings, out var names, out int affected);
+                if (names != null) ResultSets.Add((names, rows));
+                else if (word is "INSERT" or "UPDATE" or "DELETE") Affected = Math.Max(0, Affected) + Math.Max(0, affected);
             }
         }
 
-        // End of the statement at p: a ';' (consumed), or an END / ELSE closing the enclosing block.
-        int End(ref int p)
+        // End of the statement at position: a ';' (consumed), or an END / ELSE closing the enclosing block.
+        int StatementEnd(ref int position)
         {
-            int d = 0, c = 0;
-            for (; p < N; p++)
+            int depth = 0;
+            int openCases = 0;
+            for (; position < Count; position++)
             {
-                var t = T[p];
-                if (t.K != 'w' && t.K != 'p') continue;
-                if (t.T == "(" || t.T == ")") d += Depth(p);
-                else if (t.U == "CASE") c++;
-                else if (t.T == ";" && d == 0) return p++;
-                else if (t.U == "END") { if (c > 0) c--; else if (d == 0) return p; }
-                else if (t.U == "ELSE" && c == 0 && d == 0) return p;
+                var token = Tokens[position];
+                if (token.Kind != TokenKind.Word && token.Kind != TokenKind.Punctuation) continue;
+                if (token.Text == "(" || token.Text == ")")
+                {
+                    depth += Depth(position);
+                }
+                else if (token.Upper == "CASE")
+                {
+                    openCases++;
+                }
+                else if (token.Text == ";" && depth == 0)
+                {
+                    return position++;
+                }
+                else if (token.Upper == "END")
+                {
+                    if (openCases > 0) openCases--;
+                    else if (depth == 0) return position;
+                }
+                else if (token.Upper == "ELSE" && openCases == 0 && depth == 0)
+                {
+                    return position;
+                }
             }
-            return N;
+            return Count;
         }
 
         // SELECT @a = expr, @b = expr FROM ... : assigns from the rows found (the last one wins).
-        void SelectAssign(int s, int e)
+        void SelectAssign(int start, int end)
         {
-            int f = s + 1, d = 0;
-            while (f < e && !(d == 0 && T[f].U == "FROM")) d += Depth(f++);
-            var b = new Dictionary<string, object>();
-            var targets = new List<Var>();
-            var sb = new StringBuilder("SELECT ");
-            foreach (var (x, y) in Split(s + 1, f))
+            int from = start + 1;
+            int depth = 0;
+            while (from < end && !(depth == 0 && Tokens[from].Upper == "FROM")) depth += Depth(from++);
+            var bindings = new Dictionary<string, object>();
+            var targets = new List<Variable>();
+            var sql = new StringBuilder("SELECT ");
+            foreach (var (first, last) in Split(start + 1, from))
             {
-                if (!IsVar(x) || U(x + 1) != "=") throw Err("A SELECT statement that assigns a value to a variable must not be combined with data-retrieval operations.");
-                targets.Add(Get(T[x].T));
-                if (targets.Count > 1) sb.Append(", ");
-                sb.Append(Render(x + 2, y, b));
+                if (!IsVariable(first) || UpperAt(first + 1) != "=") throw Error("A SELECT statement that assigns a value to a variable must not be combined with data-retrieval operations.");
+                targets.Add(GetVariable(Tokens[first].Text));
+                if (targets.Count > 1) sql.Append(", ");
+                sql.Append(Render(first + 2, last, bindings));
             }
-            if (f < e) sb.Append(' ').Append(Render(f, e, b));
-            var rows = Q(sb.ToString(), b, out _, out _);
-            foreach (var r in rows)
-                for (int i = 0; i < targets.Count; i++) targets[i].V = Coerce(targets[i].Type, r[i]);
-            rowCount = rows.Count;
-        }
-
-        List<(int, int)> Split(int a, int b)
-        {
-            var l = new List<(int, int)>();
-            int d = 0, x = a;
-            for (int i = a; i < b; i++)
+            if (from < end) sql.Append(' ').Append(Render(from, end, bindings));
+            foreach (var row in Query(sql.ToString(), bindings, out _, out _))
             {
-                d += Depth(i);
-                if (d == 0 && T[i].T == ",") { l.Add((x, i)); x = i + 1; }
+                for (int index = 0; index < targets.Count; index++)
+                {
+                    targets[index].Value = Coerce(targets[index].Type, row[index]);
+                }
             }
-            if (x < b) l.Add((x, b));
-            return l;
         }
 
-        Var Get(string name) => V.TryGetValue(name, out var v) ? v : throw Err($"Must declare the scalar variable \"{name}\".");
-
-        bool Cond(int a, int b)
+        // The [start, end) token ranges between the top-level commas.
+        List<(int, int)> Split(int start, int end)
         {
-            var d = new Dictionary<string, object>();
-            return Convert.ToInt64(Scalar("SELECT CASE WHEN " + Render(a, b, d) + " THEN 1 ELSE 0 END", d)) == 1;
+            var ranges = new List<(int, int)>();
+            int depth = 0;
+            int first = start;
+            for (int index = start; index < end; index++)
+            {
+                depth += Depth(index);
+                if (depth == 0 && Tokens[index].Text == ",")
+                {
+                    ranges.Add((first, index));
+                    first = index + 1;
+                }
+            }
+            if (first < end) ranges.Add((first, end));
+            return ranges;
         }
 
-        object Eval(int a, int b)
+        Variable GetVariable(string name) => Variables.TryGetValue(name, out var variable) ? variable : throw Error($"Must declare the scalar variable \"{name}\".");
+
+        bool Condition(int start, int end)
         {
-            var d = new Dictionary<string, object>();
-            return Scalar("SELECT " + Render(a, b, d), d);
+            var bindings = new Dictionary<string, object>();
+            return Convert.ToInt64(Scalar("SELECT CASE WHEN " + Render(start, end, bindings) + " THEN 1 ELSE 0 END", bindings)) == 1;
         }
 
-        object Scalar(string sql, Dictionary<string, object> b)
+        object Evaluate(int start, int end)
         {
-            var rows = Q(sql, b, out _, out _);
+            var bindings = new Dictionary<string, object>();
+            return Scalar("SELECT " + Render(start, end, bindings), bindings);
+        }
+
+        object Scalar(string sql, Dictionary<string, object> bindings)
+        {
+            var rows = Query(sql, bindings, out _, out _);
             return rows.Count > 0 ? rows[0][0] : null;
         }
 
-        // The source text of tokens [a, b) for SQLite, noting the variables it names; ISNULL( becomes IFNULL(.
-        string Render(int a, int b, Dictionary<string, object> binds)
+        // The source text of tokens [start, end) for SQLite, noting the variables it names.
+        string Render(int start, int end, Dictionary<string, object> bindings)
         {
-            var sb = new StringBuilder();
-            for (int i = a; i < b; i++)
+            var sql = new StringBuilder();
+            for (int index = start; index < end; index++)
             {
-                var t = T[i];
-                if (i > a) sb.Append(Src, T[i - 1].E, t.S - T[i - 1].E);
-                if (t.U == "@@ROWCOUNT") { sb.Append(rowCount); continue; }
-                if (IsVar(i)) binds[t.T] = Get(t.T).V;
-                sb.Append(t.U == "ISNULL" && i + 1 < b && T[i + 1].T == "(" ? "IFNULL" : t.T);
+                var token = Tokens[index];
+                if (index > start) sql.Append(Source, Tokens[index - 1].End, token.Start - Tokens[index - 1].End);
+                if (IsVariable(index)) bindings[token.Text] = GetVariable(token.Text).Value;
+                sql.Append(token.Text);
             }
-            return sb.ToString();
+            return sql.ToString();
         }
 
-        string Text(int a, int b) => a < b ? Src[T[a].S..T[b - 1].E] : "";
+        string Text(int start, int end) => start < end ? Source[Tokens[start].Start..Tokens[end - 1].End] : "";
 
-        List<object[]> Q(string sql, Dictionary<string, object> binds, out string[] names, out int affected)
+        List<object[]> Query(string sql, Dictionary<string, object> bindings, out string[] names, out int affected)
         {
-            using var c = db.C.CreateCommand();
-            c.CommandText = sql;
-            foreach (var kv in binds) c.Parameters.AddWithValue(kv.Key, kv.Value ?? DBNull.Value);
-            using var r = c.ExecuteReader();
+            using var command = database.Connection.CreateCommand();
+            command.CommandText = sql;
+            foreach (var binding in bindings) command.Parameters.AddWithValue(binding.Key, binding.Value ?? DBNull.Value);
+            using var reader = command.ExecuteReader();
             var rows = new List<object[]>();
             names = null;
-            if (r.FieldCount > 0)
+            if (reader.FieldCount > 0)
             {
-                names = new string[r.FieldCount];
-                for (int i = 0; i < names.Length; i++) names[i] = r.GetName(i);
-                while (r.Read())
+                names = new string[reader.FieldCount];
+                for (int ordinal = 0; ordinal < names.Length; ordinal++) names[ordinal] = reader.GetName(ordinal);
+                while (reader.Read())
                 {
                     var row = new object[names.Length];
-                    for (int i = 0; i < row.Length; i++) row[i] = Conv(r.GetDataTypeName(i), r.GetValue(i));
+                    for (int ordinal = 0; ordinal < row.Length; ordinal++) row[ordinal] = FromDatabase(reader.GetDataTypeName(ordinal), reader.GetValue(ordinal));
                     rows.Add(row);
                 }
             }
-            affected = r.RecordsAffected;
+            affected = reader.RecordsAffected;
             return rows;
         }
 
         // ---- values ----
 
-        static string Base(string type) => (type ?? "").Split('(')[0].Trim().ToUpperInvariant();
-        static bool IsInt(string t) => t is "INT" or "BIGINT" or "SMALLINT" or "TINYINT";
+        static string BaseType(string type) => (type ?? "").Split('(')[0].Trim().ToUpperInvariant();
+        static bool IsInteger(string type) => type is "INT" or "BIGINT" or "SMALLINT" or "TINYINT";
 
         // A .NET value as SQLite stores it: Guid as lowercase text, DateTime as text, bool as 1/0.
-        internal static object ToDb(object v) => v switch
+        static object ToDatabase(object value) => value switch
         {
             null or DBNull => null,
-            Guid g => g.ToString(),
-            DateTime d => d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture),
-            bool b => b ? 1L : 0L,
-            decimal or float => Convert.ToDouble(v, CultureInfo.InvariantCulture),
-            Enum or int or short or byte or sbyte or ushort or uint => Convert.ToInt64(v, CultureInfo.InvariantCulture),
-            char c => c.ToString(),
-            _ => v
+            Guid guid => guid.ToString(),
+            DateTime date => date.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture),
+            bool flag => flag ? 1L : 0L,
+            decimal or float => Convert.ToDouble(value, CultureInfo.InvariantCulture),
+            Enum or int or short or byte or sbyte or ushort or uint => Convert.ToInt64(value, CultureInfo.InvariantCulture),
+            char character => character.ToString(),
+            _ => value
         };
 
         // A value assigned to a variable declared as type.
-        static object Coerce(string type, object v)
+        static object Coerce(string type, object value)
         {
-            v = ToDb(v);
-            string t = Base(type);
-            if (v is string s)
+            value = ToDatabase(value);
+            string baseType = BaseType(type);
+            if (value is string text)
             {
-                if (t == "UNIQUEIDENTIFIER" && Guid.TryParse(s, out var g)) return g.ToString();
-                if ((IsInt(t) || t == "BIT") && long.TryParse(s, out var l)) v = l;
-                else if (t == "BIT" && bool.TryParse(s, out var bo)) return bo ? 1L : 0L;
+                if (baseType == "UNIQUEIDENTIFIER" && Guid.TryParse(text, out var guid)) return guid.ToString();
+                if ((IsInteger(baseType) || baseType == "BIT") && long.TryParse(text, out var number)) value = number;
+                else if (baseType == "BIT" && bool.TryParse(text, out var flag)) return flag ? 1L : 0L;
             }
-            if (t == "BIT" && v is long n) return n != 0 ? 1L : 0L;
-            if (IsInt(t) && v is double dbl) return (long)dbl;
-            return v;
+            if (baseType == "BIT" && value is long bit) return bit != 0 ? 1L : 0L;
+            if (IsInteger(baseType) && value is double real) return (long)real;
+            return value;
         }
 
         // A value read back (column of declared type, or OUTPUT parameter) as SqlClient returns it.
-        static object Conv(string type, object v)
+        static object FromDatabase(string type, object value)
         {
-            if (v == null || v is DBNull) return DBNull.Value;
-            return Base(type) switch
+            if (value == null || value is DBNull) return DBNull.Value;
+            return BaseType(type) switch
             {
-                "UNIQUEIDENTIFIER" => v is string s && Guid.TryParse(s, out var g) ? g : v,
-                "INT" or "SMALLINT" or "TINYINT" => v is long or double ? Convert.ToInt32(v, CultureInfo.InvariantCulture) : v,
-                "BIT" => v is long l ? l != 0 : v,
-                _ => v
+                "UNIQUEIDENTIFIER" => value is string text && Guid.TryParse(text, out var guid) ? guid : value,
+                "INT" or "SMALLINT" or "TINYINT" => value is long or double ? Convert.ToInt32(value, CultureInfo.InvariantCulture) : value,
+                "BIT" => value is long bit ? bit != 0 : value,
+                _ => value
             };
         }
 
-        static string Unq(string n) =>
-            n.Length > 1 && n[0] == '[' ? n[1..^1].Replace("]]", "]") : n.Length > 1 && n[0] == '"' ? n[1..^1].Replace("\"\"", "\"") : n;
+        static string Unquote(string name) =>
+            name.Length > 1 && name[0] == '[' ? name[1..^1].Replace("]]", "]")
+            : name.Length > 1 && name[0] == '"' ? name[1..^1].Replace("\"\"", "\"")
+            : name;
 
-        // ---- tokens: words (incl. @vars), 's'trings, 'q'uoted names, 'n'umbers, 'p'unctuation; comments dropped ----
+        // ---- tokens ----
 
-        static List<Tok> Lex(string s)
+        static List<Token> Tokenize(string source)
         {
-            var l = new List<Tok>();
-            int i = 0, n = s.Length;
-            char At(int k) => k < n ? s[k] : '\0';
-            while (i < n)
+            var tokens = new List<Token>();
+            int position = 0;
+            int length = source.Length;
+            char At(int index) => index < length ? source[index] : '\0';
+            while (position < length)
             {
-                char c = s[i], k;
-                int b = i;
-                if (char.IsWhiteSpace(c)) { i++; continue; }
-                if (c == '-' && At(i + 1) == '-') { while (i < n && s[i] != '\n') i++; continue; }
-                if (c == '/' && At(i + 1) == '*') { int e = s.IndexOf("*/", i + 2, StringComparison.Ordinal); i = e < 0 ? n : e + 2; continue; }
-                if (c is '\'' or '[' or '"')
+                char character = source[position];
+                int start = position;
+                TokenKind kind;
+                if (char.IsWhiteSpace(character))
                 {
-                    k = c == '\'' ? 's' : 'q';
-                    char close = c == '[' ? ']' : c;
-                    for (i++; i < n; i++)
-                        if (s[i] == close) { if (At(i + 1) == close) i++; else { i++; break; } }
+                    position++;
+                    continue;
                 }
-                else if (char.IsLetter(c) || c is '_' or '@' or '#')
+                if (character == '-' && At(position + 1) == '-')
                 {
-                    k = 'w';
-                    while (i < n && (char.IsLetterOrDigit(s[i]) || s[i] is '_' or '@' or '#' or '$')) i++;
+                    while (position < length && source[position] != '\n') position++;
+                    continue;
                 }
-                else if (char.IsDigit(c) || c == '.' && char.IsDigit(At(i + 1)))
+                if (character == '/' && At(position + 1) == '*')
                 {
-                    k = 'n';
-                    while (i < n && (char.IsLetterOrDigit(s[i]) || s[i] == '.')) i++;
+                    int commentEnd = source.IndexOf("*/", position + 2, StringComparison.Ordinal);
+                    position = commentEnd < 0 ? length : commentEnd + 2;
+                    continue;
                 }
-                else { k = 'p'; i++; }
-                string t = s[b..i];
-                l.Add(new Tok(b, i, t, k, k == 'w' ? t.ToUpperInvariant() : t));
+                if (character is '\'' or '[' or '"')
+                {
+                    kind = character == '\'' ? TokenKind.String : TokenKind.QuotedName;
+                    char close = character == '[' ? ']' : character;
+                    for (position++; position < length; position++)
+                    {
+                        if (source[position] != close) continue;
+                        if (At(position + 1) == close)
+                        {
+                            position++;
+                        }
+                        else
+                        {
+                            position++;
+                            break;
+                        }
+                    }
+                }
+                else if (char.IsLetter(character) || character is '_' or '@' or '#')
+                {
+                    kind = TokenKind.Word;
+                    while (position < length && (char.IsLetterOrDigit(source[position]) || source[position] is '_' or '@' or '#' or '$')) position++;
+                }
+                else if (char.IsDigit(character) || character == '.' && char.IsDigit(At(position + 1)))
+                {
+                    kind = TokenKind.Number;
+                    while (position < length && (char.IsLetterOrDigit(source[position]) || source[position] == '.')) position++;
+                }
+                else
+                {
+                    kind = TokenKind.Punctuation;
+                    position++;
+                }
+                string text = source[start..position];
+                tokens.Add(new Token(start, position, text, kind, kind == TokenKind.Word ? text.ToUpperInvariant() : text));
             }
-            return l;
+            return tokens;
         }
     }
 }

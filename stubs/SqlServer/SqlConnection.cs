@@ -9,50 +9,60 @@ namespace System.Data.SqlClient
 {
     public sealed class SqlException : DbException
     {
-        internal SqlException(string message, Exception inner = null) : base(message, inner) { }
+        internal SqlException(string message, Exception inner = null) : base(message, inner)
+        {
+        }
     }
 
     public sealed class SqlConnection : IDisposable
     {
-        internal Db Db;
+        internal Database Database;
 
-        public SqlConnection(string connectionString) { ConnectionString = connectionString; }
+        public SqlConnection(string connectionString)
+        {
+            ConnectionString = connectionString;
+        }
 
         public string ConnectionString { get; set; }
 
-        public ConnectionState State => Db != null ? ConnectionState.Open : ConnectionState.Closed;
+        public ConnectionState State => Database != null ? ConnectionState.Open : ConnectionState.Closed;
 
         public void Open()
         {
-            if (Db != null) throw new InvalidOperationException("The connection was not closed. The connection's current state is open.");
+            if (Database != null) throw new InvalidOperationException("The connection was not closed. The connection's current state is open.");
             if (string.IsNullOrWhiteSpace(ConnectionString)) throw new InvalidOperationException("The ConnectionString property has not been initialized.");
-            var b = new DbConnectionStringBuilder { ConnectionString = ConnectionString };
+            var builder = new DbConnectionStringBuilder { ConnectionString = ConnectionString };
             string name = "master";
             foreach (var key in new[] { "Database", "Initial Catalog" })
-                if (b.TryGetValue(key, out var v) && !string.IsNullOrWhiteSpace(v?.ToString())) name = v.ToString();
-            Db = Db.Get(name) ?? throw new SqlException($"Cannot open database \"{name}\" requested by the login. The login failed.");
+            {
+                if (builder.TryGetValue(key, out var value) && !string.IsNullOrWhiteSpace(value?.ToString())) name = value.ToString();
+            }
+            Database = Database.Get(name) ?? throw new SqlException($"Cannot open database \"{name}\" requested by the login. The login failed.");
         }
 
         public void Close()
         {
-            var db = Db;
-            if (db == null) return;
-            lock (db) db.Txs.FindLast(t => t.Conn == this)?.Rollback();
-            Db = null;
+            var database = Database;
+            if (database == null) return;
+            lock (database)
+            {
+                database.Transactions.FindLast(transaction => transaction.Connection == this)?.Rollback();
+            }
+            Database = null;
         }
 
         public void Dispose() => Close();
 
         public SqlTransaction BeginTransaction()
         {
-            var db = Db ?? throw new InvalidOperationException("BeginTransaction requires an open and available Connection.");
-            lock (db)
+            var database = Database ?? throw new InvalidOperationException("BeginTransaction requires an open and available Connection.");
+            lock (database)
             {
-                if (db.Txs.Exists(t => t.Conn == this)) throw new InvalidOperationException("SqlConnection does not support parallel transactions.");
-                var tx = new SqlTransaction(this, db, "sp" + (++db.Seq));
-                db.Raw("SAVEPOINT " + tx.Name);
-                db.Txs.Add(tx);
-                return tx;
+                if (database.Transactions.Exists(transaction => transaction.Connection == this)) throw new InvalidOperationException("SqlConnection does not support parallel transactions.");
+                var newTransaction = new SqlTransaction(this, database, "savepoint" + (++database.SavepointCount));
+                database.Execute("SAVEPOINT " + newTransaction.Name);
+                database.Transactions.Add(newTransaction);
+                return newTransaction;
             }
         }
     }
@@ -62,68 +72,86 @@ namespace System.Data.SqlClient
     // lands in the open transaction instead of waiting on a lock).
     public sealed class SqlTransaction : IDisposable
     {
-        internal readonly SqlConnection Conn; internal readonly string Name;
-        readonly Db db; bool done;
+        internal readonly SqlConnection Connection;
+        internal readonly string Name;
+        readonly Database database;
+        bool completed;
 
-        internal SqlTransaction(SqlConnection conn, Db database, string name) { Conn = conn; db = database; Name = name; }
-
-        public void Commit() => End("RELEASE " + Name, true);
-
-        public void Rollback() => End($"ROLLBACK TO {Name}; RELEASE {Name}", false);
-
-        public void Dispose() { lock (db) if (db.Txs.Contains(this)) Rollback(); }
-
-        void End(string sql, bool commit)
+        internal SqlTransaction(SqlConnection connection, Database database, string name)
         {
-            lock (db)
+            Connection = connection;
+            this.database = database;
+            Name = name;
+        }
+
+        public void Commit() => Complete("RELEASE " + Name, true);
+
+        public void Rollback() => Complete($"ROLLBACK TO {Name}; RELEASE {Name}", false);
+
+        public void Dispose()
+        {
+            lock (database)
             {
-                int i = db.Txs.IndexOf(this);
-                if (i < 0)
+                if (database.Transactions.Contains(this)) Rollback();
+            }
+        }
+
+        void Complete(string sql, bool commit)
+        {
+            lock (database)
+            {
+                int index = database.Transactions.IndexOf(this);
+                if (index < 0)
                 {
-                    if (done) throw new InvalidOperationException("This SqlTransaction has completed; it is no longer usable.");
+                    if (completed) throw new InvalidOperationException("This SqlTransaction has completed; it is no longer usable.");
                     return; // already ended with an enclosing transaction
                 }
-                db.Txs.RemoveRange(i, db.Txs.Count - i);
-                done = true;
-                try { db.Raw(sql); }
-                catch (SqliteException e) { if (commit) throw new SqlException(e.Message, e); }
+                database.Transactions.RemoveRange(index, database.Transactions.Count - index);
+                completed = true;
+                try
+                {
+                    database.Execute(sql);
+                }
+                catch (SqliteException exception)
+                {
+                    if (commit) throw new SqlException(exception.Message, exception);
+                }
             }
         }
     }
 
     // One database: an in-memory SQLite connection, its stored procedures and its open transactions.
-    internal sealed class Db
+    internal sealed class Database
     {
-        static readonly Dictionary<string, Db> All = new(StringComparer.OrdinalIgnoreCase);
-        internal readonly SqliteConnection C = new("Data Source=:memory:");
-        internal readonly Dictionary<string, Proc> Procs = new(StringComparer.OrdinalIgnoreCase);
-        internal readonly List<SqlTransaction> Txs = new();
-        internal bool Dropped; internal int Seq;
+        static readonly Dictionary<string, Database> All = new(StringComparer.OrdinalIgnoreCase);
+        internal readonly SqliteConnection Connection = new("Data Source=:memory:");
+        internal readonly Dictionary<string, Procedure> Procedures = new(StringComparer.OrdinalIgnoreCase);
+        internal readonly List<SqlTransaction> Transactions = new();
+        internal bool Dropped;
+        internal int SavepointCount;
 
-        Db()
+        Database()
         {
-            C.Open();
-            Raw("PRAGMA foreign_keys = ON");
-            C.CreateFunction("NEWID", () => Guid.NewGuid().ToString());
-            C.CreateFunction("GETUTCDATE", () => Engine.ToDb(DateTime.UtcNow));
-            C.CreateFunction("GETDATE", () => Engine.ToDb(DateTime.Now));
+            Connection.Open();
+            Execute("PRAGMA foreign_keys = ON");
+            Connection.CreateFunction("NEWID", () => Guid.NewGuid().ToString());
         }
 
-        internal void Raw(string sql)
+        internal void Execute(string sql)
         {
-            using var c = C.CreateCommand();
-            c.CommandText = sql;
-            c.ExecuteNonQuery();
+            using var command = Connection.CreateCommand();
+            command.CommandText = sql;
+            command.ExecuteNonQuery();
         }
 
         static bool IsMaster(string name) => string.Equals(name, "master", StringComparison.OrdinalIgnoreCase);
 
-        internal static Db Get(string name)
+        internal static Database Get(string name)
         {
             lock (All)
             {
-                if (!All.TryGetValue(name, out var db) && IsMaster(name)) All[name] = db = new Db();
-                return db;
+                if (!All.TryGetValue(name, out var database) && IsMaster(name)) All[name] = database = new Database();
+                return database;
             }
         }
 
@@ -132,18 +160,23 @@ namespace System.Data.SqlClient
             lock (All)
             {
                 if (All.ContainsKey(name) || IsMaster(name)) throw new SqlException($"Database '{name}' already exists. Choose a different database name.");
-                All[name] = new Db();
+                All[name] = new Database();
             }
         }
 
         internal static void Drop(string name)
         {
-            Db db;
+            Database database;
             lock (All)
             {
-                if (IsMaster(name) || !All.Remove(name, out db)) return;
+                if (IsMaster(name) || !All.Remove(name, out database)) return;
             }
-            lock (db) { db.Dropped = true; db.Txs.Clear(); db.C.Dispose(); }
+            lock (database)
+            {
+                database.Dropped = true;
+                database.Transactions.Clear();
+                database.Connection.Dispose();
+            }
         }
     }
 }
