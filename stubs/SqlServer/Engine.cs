@@ -2,7 +2,7 @@
 // a small T-SQL interpreter. Control flow (BEGIN/END, IF/ELSE, SET @v = ..., SELECT @v = ...), stored
 // procedures with OUTPUT parameters and CREATE/DROP DATABASE are handled here; every expression,
 // condition and other statement is handed to SQLite as written, with the T-SQL variables bound as
-// @-parameters.
+// @-parameters; an N'...' string goes to SQLite as a plain '...' one.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -489,6 +489,13 @@ namespace System.Data.SqlClient
                     position = commentEnd < 0 ? length : commentEnd + 2;
                     continue;
                 }
+                int textStart = start;
+                if (character is 'N' or 'n' && At(position + 1) == '\'')
+                {
+                    // N'...' is a Unicode string, as every SQLite string is: the token leaves out the N.
+                    textStart = ++position;
+                    character = '\'';
+                }
                 if (character is '\'' or '[' or '"')
                 {
                     kind = character == '\'' ? TokenKind.String : TokenKind.QuotedName;
@@ -522,7 +529,7 @@ namespace System.Data.SqlClient
                     kind = TokenKind.Punctuation;
                     position++;
                 }
-                string text = source[start..position];
+                string text = source[textStart..position];
                 tokens.Add(new Token(start, position, text, kind, kind == TokenKind.Word ? text.ToUpperInvariant() : text));
             }
             return tokens;

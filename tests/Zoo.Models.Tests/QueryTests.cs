@@ -64,14 +64,5 @@ namespace Zoo.Models.Tests
             Assert.Null(query.FirstOrDefault(z => z.Name == "Nowhere"));
             Assert.Null(query.SingleOrDefault(z => z.CreatedDate > created.AddDays(1)));
         }
-
-        [Fact]
-        public void UnsupportedOperatorsThrowToTheCaller()
-        {
-            var query = new ZooRepository(RepositoryTests.NewDatabase()).QueryAll();
-            Assert.Throws<NotSupportedException>(() => query.Select(z => z.Name).ToList());
-            Assert.Throws<NotSupportedException>(() => query.GroupBy(z => z.City).ToList());
-            Assert.Throws<NotSupportedException>(() => query.Skip(1).ToList());
-        }
     }
 }

@@ -30,8 +30,8 @@ namespace Zoo.Models.Tests
                 .OrderByDescending(z => z.UpdatedDate)
                 .ThenBy(z => z.Name);
 
-            Assert.Equal("SELECT * FROM [Zoo] WHERE ([Zoo].[Name] <> 'Closed' AND [Zoo].[City] = 'Oslo')"
-                + " AND ([Zoo].[Version] >= 2 OR NOT ([Zoo].[Zip] = '0150'))"
+            Assert.Equal("SELECT * FROM [Zoo] WHERE ([Zoo].[Name] <> N'Closed' AND [Zoo].[City] = N'Oslo')"
+                + " AND ([Zoo].[Version] >= 2 OR NOT ([Zoo].[Zip] = N'0150'))"
                 + " ORDER BY [Zoo].[UpdatedDate] DESC, [Zoo].[Name] ASC", query.QueryText);
         }
 
@@ -40,7 +40,7 @@ namespace Zoo.Models.Tests
         {
             var fish = new FishRepository(ConnectionString).QueryAll();
             var query = (ZooModelsQuery<Fish>)fish.Where(f => f.Fins > 2 && f.ModelType == "Fish");
-            Assert.Equal(FishFrom + " WHERE ([Fish].[Fins] > 2 AND [Animal].[ModelType] = 'Fish')", query.QueryText);
+            Assert.Equal(FishFrom + " WHERE ([Fish].[Fins] > 2 AND [Animal].[ModelType] = N'Fish')", query.QueryText);
 
             // FirstOrDefault executes at once, so build its call and only translate it.
             Expression<Func<Fish, bool>> predicate = f => f.Legs == 0;
@@ -69,10 +69,10 @@ namespace Zoo.Models.Tests
                 .Where(z => z.Name.StartsWith("O'B") && z.City.Contains("50%"));
 
             Assert.Equal("SELECT * FROM [Zoo]"
-                + " WHERE (([Zoo].[CreatedBy] = 'O''Brien' AND [Zoo].[OnSiteAquariumId] = '8f2c1a3b-4d5e-4f60-8a7b-9c0d1e2f3a4b')"
+                + " WHERE (([Zoo].[CreatedBy] = N'O''Brien' AND [Zoo].[OnSiteAquariumId] = '8f2c1a3b-4d5e-4f60-8a7b-9c0d1e2f3a4b')"
                 + " AND [Zoo].[CreatedDate] < '2024-01-02 03:04:05.678')"
                 + " AND ([Zoo].[AddressLine2] IS NULL AND [Zoo].[State] IS NOT NULL)"
-                + " AND ([Zoo].[Name] LIKE 'O''B%' AND [Zoo].[City] LIKE '%50\\%%' ESCAPE '\\')", query.QueryText);
+                + " AND ([Zoo].[Name] LIKE N'O''B%' AND [Zoo].[City] LIKE N'%50\\%%' ESCAPE '\\')", query.QueryText);
         }
 
         [Fact]

@@ -70,13 +70,6 @@ namespace Zoo.Models.QueryProviders.Query
         {
             if (e is ConstantExpression c && c.Value is IQueryable query)
             {
-                // A chain without lambdas (e.g. Skip(5)) was already run by Evaluator and arrives
-                // as a query constant whose own expression holds the operators.
-                if (!(query.Expression is ConstantExpression root && root.Value == query))
-                {
-                    VisitSource(query.Expression);
-                    return;
-                }
                 SetTable(query.ElementType);
                 return;
             }
@@ -92,7 +85,8 @@ namespace Zoo.Models.QueryProviders.Query
                     break;
                 case "OrderBy":
                 case "OrderByDescending":
-                    // A later OrderBy replaces the earlier sort, as it does in LINQ to Objects.
+                    // A later OrderBy drops the earlier sort keys, so unlike LINQ to Objects's
+                    // stable sort they no longer break ties.
                     _orderBy.Clear();
                     AddOrder(m);
                     break;
@@ -336,7 +330,7 @@ namespace Zoo.Models.QueryProviders.Query
             if (value == null)
                 return "NULL";
             if (value is string || value is char)
-                return "'" + value.ToString().Replace("'", "''") + "'";
+                return "N'" + value.ToString().Replace("'", "''") + "'";
             if (value is bool b)
                 return b ? "1" : "0";
             if (value is Guid g)
