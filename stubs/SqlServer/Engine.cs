@@ -109,7 +109,7 @@ namespace System.Data.SqlClient
             }
             foreach (var definition in procedure.Parameters)
             {
-                var parameter = parameters.Find(candidate => FindDefinition(procedure, candidate) == definition);
+                var parameter = parameters.Find(candidate => Key(candidate.ParameterName).Equals(definition.Name, StringComparison.OrdinalIgnoreCase));
                 object value;
                 if (parameter != null && (parameter.Value != null || parameter.Direction != ParameterDirection.Input)) value = parameter.Value;
                 else if (definition.DefaultStart >= 0) value = Evaluate(definition.DefaultStart, definition.DefaultEnd);
