@@ -108,7 +108,7 @@ namespace ZenmeRel
             if (!MRepository.Save(mammal))
                 Console.WriteLine(MRepository.LastError);
             Console.WriteLine("Mammal Saved successfully");
-            Console.WriteLine(string.Format("New Mammal Version \r\nId : {0} \r\nVersion : {1} \r\nVersionId : {2}\\n", mammal.Id, mammal.Version, mammal.VersionId));
+            Console.WriteLine(string.Format("New Mammal Version \r\nId : {0} \r\nVersion : {1} \r\nVersionId : {2}\r\n", mammal.Id, mammal.Version, mammal.VersionId));
             Console.WriteLine("The version that was used for the collection in the Zoo is still retained and still exists.");
 
             Console.WriteLine("Getting Zoo from DB\n");

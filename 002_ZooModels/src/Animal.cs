@@ -120,7 +120,7 @@ namespace Zoo.Models
 		public override void Copy(ZooBase originalBase, bool CopyChildren = true)
         {
             var original = originalBase as Animal;
-            if (this == original)
+            if (original == null || this == original)
                 return;
 
 			base.Copy(original, CopyChildren);

@@ -237,7 +237,7 @@ namespace Zoo.Models
         public override void Copy(ZooBase originalBase, bool CopyChildren = true)
         {
 			Aquarium original = originalBase as Aquarium;
-			if (this == original) return;
+			if (original == null || this == original) return;
 			base.Copy(original, CopyChildren);
 			ObservableCollection<Change> Changes = new ObservableCollection<Change>(original.Changes.ToList());
 			AddressLine1 = original.AddressLine1;
@@ -266,6 +266,7 @@ namespace Zoo.Models
 
 		public void CopyToInstance(Aquarium source)
 		{
+			this.Fish.Clear();
 			foreach (Fish item in source.Fish)
 			{
 				this.Fish.Add(item.Clone() as Fish);
@@ -299,6 +300,11 @@ namespace Zoo.Models
 			if (!base.IsEqual(original)) 
 			{ 
 				return false; 
+			}
+			if (AddressLine1 != original.AddressLine1 || AddressLine2 != original.AddressLine2 || City != original.City
+				|| State != original.State || Zip != original.Zip || PhoneNumber != original.PhoneNumber)
+			{
+				return false;
 			}
 			if (Fish?.Count() != original.Fish?.Count()) 
 			{ 

@@ -85,8 +85,8 @@ namespace Zoo.Models
         {
             var original = originalBase as Fish;
 
-            // Copying an instance onto itself returns at once.
-            if (this == original)
+            // Copying an instance onto itself, or from a model that is not a Fish, returns at once.
+            if (original == null || this == original)
                 return;
 
             base.Copy(original, CopyChildren);

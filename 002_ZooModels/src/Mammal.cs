@@ -80,8 +80,8 @@ namespace Zoo.Models
         {
             var original = originalBase as Mammal;
 
-            // Returns immediately when asked to copy from itself.
-            if (this == original)
+            // Returns immediately when asked to copy from itself or from a model that is not a Mammal.
+            if (original == null || this == original)
                 return;
 
 

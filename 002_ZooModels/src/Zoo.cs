@@ -95,9 +95,9 @@ namespace Zoo.Models
                     // with the same Id raises the notification but logs nothing. A null value is
                     // logged as an empty Guid, and the next read through the getter replaces the
                     // null with a new Aquarium.
-                    if (_onSiteAquarium.Id != value?.Id)
+                    if (_onSiteAquarium?.Id != value?.Id)
                     {
-                        AddChange(nameof(OnSiteAquarium), value?.Id.ToString() ?? System.Guid.Empty.ToString(), _onSiteAquarium.Id.ToString());
+                        AddChange(nameof(OnSiteAquarium), value?.Id.ToString() ?? System.Guid.Empty.ToString(), _onSiteAquarium?.Id.ToString() ?? System.Guid.Empty.ToString());
                     }
                     _onSiteAquarium = value;
                     RaisePropertyChanged(nameof(OnSiteAquarium));
@@ -292,8 +292,8 @@ namespace Zoo.Models
             // instance. The snapshot is taken from original's change list and is written back to
             // original at the end.
             Zoo original = originalBase as Zoo;
-            // Copying an instance onto itself does nothing.
-            if (this == original) return;
+            // Copying an instance onto itself, or from a model that is not a Zoo, does nothing.
+            if (original == null || this == original) return;
 
             // each level needs to call the base objects methods
             base.Copy(original, CopyChildren);
@@ -337,13 +337,14 @@ namespace Zoo.Models
             original.Changes = changes;
         }
         /// <summary>
-        /// The animals are appended to the existing collection rather than replacing it. A target
-        /// holding two animals and a source holding three therefore ends with five. Each addition
-        /// is logged through AnimalsChanged, and each differing scalar through its setter.
+        /// The animals replace the existing ones. A target holding two animals and a source
+        /// holding three therefore ends with three. Each addition is logged through AnimalsChanged,
+        /// and each differing scalar through its setter.
         /// </summary>
         public void CopyToInstance(Zoo source)
         {
             this.OnSiteAquarium = source.OnSiteAquarium.Clone() as Aquarium;
+            this.Animals.Clear();
             foreach (Animal item in source.Animals) { this.Animals.Add(item.Clone() as Animal); }
             this.AddressLine1 = source.AddressLine1;
             this.AddressLine2 = source.AddressLine2;
@@ -362,6 +363,8 @@ namespace Zoo.Models
 
             // equality check from base object
             if (!base.IsEqual(test)) { return false; }
+            if (this.AddressLine1 != test.AddressLine1 || this.AddressLine2 != test.AddressLine2 || this.City != test.City
+                || this.State != test.State || this.Zip != test.Zip || this.PhoneNumber != test.PhoneNumber) { return false; }
 
             // equality from child objects
             if (!this.OnSiteAquarium.IsEqual(test.OnSiteAquarium)) { return false; }
@@ -475,7 +478,7 @@ namespace Zoo.Models
             ObservableCollection<Change> changes = new ObservableCollection<Change>(ret.Changes.ToList());
 
             // copy the child data here
-            ret._onSiteAquarium = this._onSiteAquarium.Clone() as Aquarium;
+            ret._onSiteAquarium = this._onSiteAquarium?.Clone() as Aquarium;
             // Clones are appended, so any animals the target already holds stay alongside them.
             foreach (Animal item in this.Animals) { ret.Animals.Add(item.Clone() as Animal); }
 

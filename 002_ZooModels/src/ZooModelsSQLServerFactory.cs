@@ -48,11 +48,9 @@ namespace Zoo.Models
         {
             string QuotedDatabaseName = "[" + DatabaseName?.Replace("]", "]]") + "]";
 
-            if (DropExistingDatabase)
+            // The database is made on MASTER unless it exists; an existing one is dropped first only when DropExistingDatabase is set.
             {
-                string UseMaster =  string.Empty;
-                if(!ConnectionString.Contains($"Initial Catalog:{DatabaseName};"))
-                    UseMaster = ConnectionString.Replace(DatabaseName, "MASTER");
+                string UseMaster = new SqlConnectionStringBuilder(ConnectionString) { InitialCatalog = "MASTER" }.ConnectionString;
 
                 using (SqlConnection conn = new SqlConnection(UseMaster))
                 {
@@ -109,7 +107,7 @@ namespace Zoo.Models
                             try
                             {
                                 conn.Open();
-                                harder.ExecuteNonQuery();
+                                if (DropExistingDatabase) harder.ExecuteNonQuery();
                             }
                             catch (System.Exception ex)
                             {
@@ -122,9 +120,10 @@ namespace Zoo.Models
 
                             }
 
-                            using (SqlCommand cmd = new SqlCommand($"CREATE DATABASE {QuotedDatabaseName};"
+                            using (SqlCommand cmd = new SqlCommand($"IF DB_ID(@DatabaseName) IS NULL CREATE DATABASE {QuotedDatabaseName};"
                                 + System.Environment.NewLine + $"ALTER DATABASE {QuotedDatabaseName} SET MULTI_USER", conn))
                             {
+                                cmd.Parameters.AddWithValue("@DatabaseName", (object)DatabaseName ?? System.DBNull.Value);
 
                                 cmd.ExecuteNonQuery();
                             }

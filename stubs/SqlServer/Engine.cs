@@ -83,10 +83,11 @@ namespace System.Data.SqlClient
                 if (databaseName.Value is string name) Database.Drop(name);
                 return;
             }
-            var create = Regex.Match(sql, @"^\s*CREATE\s+DATABASE\s+(\[(?:[^\]]|\]\])+\]|\w+)", RegexOptions.IgnoreCase);
+            var create = Regex.Match(sql, @"^\s*IF\s+DB_ID\(@DatabaseName\)\s+IS\s+NULL\s+CREATE\s+DATABASE\s+(\[(?:[^\]]|\]\])+\]|\w+)", RegexOptions.IgnoreCase);
             if (create.Success)
             {
-                Database.Create(Unquote(create.Groups[1].Value));
+                string name = Unquote(create.Groups[1].Value);
+                if (Database.Get(name) == null) Database.Create(name);
                 return;
             }
             Load(sql, Tokenize(sql));
@@ -451,6 +452,7 @@ namespace System.Data.SqlClient
                 "UNIQUEIDENTIFIER" => value is string text && Guid.TryParse(text, out var guid) ? guid : value,
                 "INT" or "SMALLINT" or "TINYINT" => value is long or double ? Convert.ToInt32(value, CultureInfo.InvariantCulture) : value,
                 "BIT" => value is long bit ? bit != 0 : value,
+                "DATETIME2" => value is string date ? DateTime.Parse(date, CultureInfo.InvariantCulture) : value,
                 _ => value
             };
         }

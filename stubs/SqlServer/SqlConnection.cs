@@ -14,6 +14,25 @@ namespace System.Data.SqlClient
         }
     }
 
+    // Database is another keyword for Initial Catalog, so it is kept under that one name.
+    public sealed class SqlConnectionStringBuilder : DbConnectionStringBuilder
+    {
+        public SqlConnectionStringBuilder(string connectionString)
+        {
+            ConnectionString = connectionString;
+            if (TryGetValue("Database", out object database))
+            {
+                Remove("Database");
+                InitialCatalog = database.ToString();
+            }
+        }
+
+        public string InitialCatalog
+        {
+            set { this["Initial Catalog"] = value; }
+        }
+    }
+
     public sealed class SqlConnection : IDisposable
     {
         internal Database Database;

@@ -3,6 +3,7 @@ using System.Linq;
 using Xunit;
 using Zoo.Models.Exports;
 using Zoo.Models.Imports;
+using Zoo.Models.Logging;
 using Zoo.Models.Repositories;
 
 namespace Zoo.Models.Tests
@@ -73,6 +74,22 @@ namespace Zoo.Models.Tests
             Assert.False(clone.IsEqual(zoo));
             var fish = (Fish)zoo.Animals[1];
             Assert.False(new Fish(fish) { Fins = 1 }.IsEqual(fish));
+
+            var aquarium = (Aquarium)zoo.OnSiteAquarium.Clone();
+            aquarium.City = "Boston";
+            Assert.False(aquarium.IsEqual(zoo.OnSiteAquarium));
+            aquarium.CopyToInstance(zoo.OnSiteAquarium);
+            Assert.Single(aquarium.Fish);
+            compared.City = "Boston";
+            Assert.False(compared.IsEqual(zoo));
+            compared.CopyToInstance(zoo);
+            Assert.Equal(2, compared.Animals.Count);
+
+            clone.OnSiteAquarium = null;
+            clone.OnSiteAquarium = zoo.OnSiteAquarium;
+            Assert.Same(zoo.OnSiteAquarium, clone.OnSiteAquarium);
+            clone.OnSiteAquarium = null;
+            Assert.Equal("Zoo", clone.Clone().Name);
         }
 
         [Theory]
@@ -86,6 +103,23 @@ namespace Zoo.Models.Tests
             Assert.IsType(exporter, ZooModelsFactory.GetExporter(name));
             Assert.IsType(importer, ZooModelsFactory.GetImporter(name));
             Assert.IsType(repository, ZooModelsSQLServerFactory.GetRepository(name, "Database=x"));
+        }
+
+        [Fact]
+        public void CreateNewDatabaseWithoutDropMakesTheDatabase()
+        {
+            string name = "ZooTest" + Guid.NewGuid().ToString("N");
+            string db = $"Server=localhost;Database={name};Integrated Security=true;";
+            Assert.True(ZooModelsSQLServerFactory.CreateNewDatabase(name, db));
+            var repository = new ZooRepository(db);
+            Assert.True(repository.Save(new Zoo { Name = "Zoo1" }), repository.LastError);
+        }
+
+        [Fact]
+        public void ExceptionToStringWritesEachWrappedException()
+        {
+            string text = ZooModelsLogger.ExceptionToString(new AggregateException(new InvalidOperationException("Tank is empty")));
+            Assert.Contains("InnerException: ExceptionType: System.InvalidOperationException ExceptionMessage: Tank is empty", text);
         }
 
         [Fact]

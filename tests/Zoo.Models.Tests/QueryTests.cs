@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.Linq;
 using Xunit;
 using Zoo.Models.Repositories;
@@ -63,6 +64,21 @@ namespace Zoo.Models.Tests
             Assert.Equal("Zoo2", query.Single(z => z.Name.StartsWith("Zoo")).Name);
             Assert.Null(query.FirstOrDefault(z => z.Name == "Nowhere"));
             Assert.Null(query.SingleOrDefault(z => z.CreatedDate > created.AddDays(1)));
+        }
+
+        [Fact]
+        public void AQueryThatFailsOnTheDatabaseThrows()
+        {
+            string db = NewDatabaseWithZoos("Zoo1");
+            using (var connection = new SqlConnection(db))
+            {
+                connection.Open();
+                using (var drop = new SqlCommand("DROP TABLE Zoo", connection))
+                    drop.ExecuteNonQuery();
+            }
+            var query = new ZooRepository(db).QueryAll();
+            Assert.ThrowsAny<Exception>(() => query.ToList());
+            Assert.ThrowsAny<Exception>(() => query.FirstOrDefault(z => z.Name == "Zoo1"));
         }
     }
 }

@@ -73,6 +73,8 @@ namespace Zoo.Models.Tests
                 + " AND [Zoo].[CreatedDate] < '2024-01-02 03:04:05.678')"
                 + " AND ([Zoo].[AddressLine2] IS NULL AND [Zoo].[State] IS NOT NULL)"
                 + " AND ([Zoo].[Name] LIKE N'O''B%' AND [Zoo].[City] LIKE N'%50\\%%' ESCAPE '\\')", query.QueryText);
+            Assert.EndsWith("WHERE [Zoo].[CreatedDate] < '2024-01-02 03:04:05.678'", Text(new ZooRepository(ConnectionString).QueryAll()
+                .Where(z => z.CreatedDate < new DateTime(2024, 1, 2, 3, 4, 5, 678, DateTimeKind.Utc))));
         }
 
         [Fact]

@@ -99,6 +99,9 @@ namespace Zoo.Models.Tests
             Assert.Equal(2, all[0].Version);
             Assert.All(all, z => Assert.False(z.IsFullyLoaded));
             Assert.All(all, z => Assert.Empty(z.Animals));
+            var da = new DataAccessBase(db) { Connection = DataAccessBase.OpenConnection(db) };
+            try { Assert.Equal(all.Select(z => (z.Id, z.Name)), da.GetAll("ZooGetAll").Select(z => (z.Id, z.Name)).OrderBy(z => z.Name)); }
+            finally { DataAccessBase.CloseConnection(da.Connection); }
 
             foreach (var item in all)
                 Assert.True(repository.GetChildren(item), repository.LastError);

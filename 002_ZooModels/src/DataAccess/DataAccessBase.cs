@@ -83,7 +83,7 @@ namespace Zoo.Models.DataAccess
             {
                 while (!reader.IsClosed && reader.Read())
                 {
-                    ZooBase zoo = new ZooBase();
+                    ZooBase zoo = FillBase(reader);
                     zoo.IsFullyLoaded = false;
                     ret.Add(zoo);
                 }
@@ -103,6 +103,23 @@ namespace Zoo.Models.DataAccess
             }
 
             return ret;
+        }
+
+        /// <summary>
+        /// The base fields of the reader's current row; a stored date is taken as UTC and shifted to local time.
+        /// </summary>
+        private static ZooBase FillBase(IDataReader reader)
+        {
+            Dictionary<string, object> fields = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; i < reader.FieldCount; i++)
+            {
+                object value = reader.GetValue(i);
+                if (value is DateTime date && date.Kind != DateTimeKind.Local) value = TimeZoneInfo.ConvertTimeFromUtc(date, TimeZoneInfo.Local);
+                if (!(value is DBNull)) fields[reader.GetName(i)] = value;
+            }
+            ZooBase zoo = new ZooBase();
+            zoo.PrivateFill(fields);
+            return zoo;
         }
 
         public List<ZooBase> GetAll(string Procedure, string modelType)
@@ -146,7 +163,7 @@ namespace Zoo.Models.DataAccess
             {
                 while (!reader.IsClosed && reader.Read())
                 {
-                    ZooBase zoo = new ZooBase();
+                    ZooBase zoo = FillBase(reader);
                     zoo.IsFullyLoaded = false;
                     ret.Add(zoo);
                 }

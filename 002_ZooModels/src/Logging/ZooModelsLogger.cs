@@ -85,7 +85,7 @@ namespace Zoo.Models.Logging
         {
             try
             {
-                StringBuilder sb = new StringBuilder(BuildLogString(TraceLevel.Error, Message));
+                StringBuilder sb = new StringBuilder(Message);
                 if (exception == null)
                 {
                     LogError(LogTraceSwitch, sb.ToString());
@@ -140,6 +140,11 @@ namespace Zoo.Models.Logging
 
                 Trace.WriteLineIf(LogTraceSwitch.TraceVerbose, BuildLogStringWithDateTime(TraceLevel.Verbose, Message, StartTime));
 
+                if (Indent)
+                {
+                    Trace.Unindent();
+                }
+
                 ExtendedLogger?.LogVerbose(LogTraceSwitch, Message, StartTime, Indent);
             }
             catch { }
@@ -160,7 +165,7 @@ namespace Zoo.Models.Logging
         {
             try
             {
-                StringBuilder sb = new StringBuilder(BuildLogString(TraceLevel.Warning, Message));
+                StringBuilder sb = new StringBuilder(Message);
                 sb.Append(ExceptionToString(exception));
 
                 LogWarning(LogTraceSwitch, sb.ToString());
@@ -210,7 +215,7 @@ namespace Zoo.Models.Logging
         {
             try
             {
-                StringBuilder sb = new StringBuilder(BuildLogString(TraceLevel.Error, Message));
+                StringBuilder sb = new StringBuilder(Message);
                 if (exception == null)
                 {
                     LogError(LogTraceSource, sb.ToString());
@@ -257,10 +262,15 @@ namespace Zoo.Models.Logging
             {
                 if (Indent)
                 {
-                    Trace.Indent();
+                    foreach (TraceListener tlListener in LogTraceSource.Listeners) tlListener.IndentLevel++;
                 }
 
                 ListenerWrite(LogTraceSource, SourceLevels.Verbose, BuildLogStringWithDateTime(TraceLevel.Verbose, Message, StartTime));
+
+                if (Indent)
+                {
+                    foreach (TraceListener tlListener in LogTraceSource.Listeners) tlListener.IndentLevel--;
+                }
             }
             catch { }
         }
@@ -278,7 +288,7 @@ namespace Zoo.Models.Logging
         {
             try
             {
-                StringBuilder sb = new StringBuilder(BuildLogString(TraceLevel.Warning, Message));
+                StringBuilder sb = new StringBuilder(Message);
                 sb.Append(ExceptionToString(exception));
 
                 LogWarning(LogTraceSource, sb.ToString());
@@ -339,8 +349,8 @@ namespace Zoo.Models.Logging
             {
                 foreach (Exception iex in innerExceptions.Flatten().InnerExceptions)
                 {
-                    if (iex?.InnerException == null) continue;
-                    messageDetails.AppendLine(string.Format("InnerException: ExceptionType: {0} ExceptionMessage: {1} StackTrace: {2}", iex.InnerException.GetType(), iex.InnerException.Message, iex.InnerException.StackTrace));
+                    if (iex == null) continue;
+                    messageDetails.AppendLine(string.Format("InnerException: ExceptionType: {0} ExceptionMessage: {1} StackTrace: {2}", iex.GetType(), iex.Message, iex.StackTrace));
                 }
             }
             else

@@ -50,21 +50,17 @@ namespace Zoo.Models.QueryProviders
             try
             {
                 al = _animalDA.QueryAll(sql);
+                if (!string.IsNullOrEmpty(_animalDA.LastError)) throw new Exception(_animalDA.LastError);
             }
             catch (Exception ex)
             {
-                // The assignment in the try never completed, so al is still the empty list and the
-                // list branch below returns no rows.
+                // The failure reaches the caller, so it is not mistaken for an empty result.
                 ZooModelsLogger.LogError(_ts, "Error during .QueryAll(). " + sql, ex);
-                
-                if (translator.IsSingleResult)
-                    return null; //Assume that exception was because object didn't could be found. So return null.
-                else
-                    return al;
+                throw;
             }
             finally
             {
-                // This runs on every exit from the try, including the returns in the catch block.
+                // This runs on every exit from the try, including the rethrow in the catch block.
                 AnimalDA.CloseConnection(_animalDA.Connection);
             }
 

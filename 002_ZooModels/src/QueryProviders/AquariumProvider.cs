@@ -44,21 +44,18 @@ namespace Zoo.Models.QueryProviders
             try
             {
                 al = _aquariumDA.QueryAll(sql);
+                if (!string.IsNullOrEmpty(_aquariumDA.LastError)) throw new Exception(_aquariumDA.LastError);
             }
             catch (Exception ex)
             {
-                // The failed QueryAll never replaced al, so a list query returns it empty.
+                // The failure reaches the caller, so it is not mistaken for an empty result.
                 ZooModelsLogger.LogError(_ts, "Error during .QueryAll(). " + sql, ex);
-                
-                if (translator.IsSingleResult)
-                    return null; //Assume that exception was because object didn't could be found. So return null.
-                else
-                    return al;
+                throw;
             }
             finally
             {
-                // This closes the connection on both the normal path and the early returns from
-                // the catch.
+                // This closes the connection on both the normal path and the rethrow from the
+                // catch.
                 AquariumDA.CloseConnection(_aquariumDA.Connection);
             }
 

@@ -1,7 +1,7 @@
 /*
  * Runs LINQ queries over Fish records. Evaluator.PartialEval turns captured values into constants,
  * QueryTranslator builds SQL from the result, and FishDA executes it on a connection opened for
- * this call. The translator's IsSingleResult flag makes every path return either one Fish or null,
+ * this call. The translator's IsSingleResult flag makes every return either one Fish or null,
  * or a List<Fish>.
  */
 using System;
@@ -50,20 +50,17 @@ namespace Zoo.Models.QueryProviders
             try
             {
                 al = _fishDA.QueryAll(sql);
+                if (!string.IsNullOrEmpty(_fishDA.LastError)) throw new Exception(_fishDA.LastError);
             }
             catch (Exception ex)
             {
-                // al keeps its empty initial value because QueryAll threw before assignment.
+                // The failure reaches the caller, so it is not mistaken for an empty result.
                 ZooModelsLogger.LogError(_ts, "Error during .QueryAll(). " + sql, ex);
-                
-                if (translator.IsSingleResult)
-                    return null; //Assume that exception was because object didn't could be found. So return null.
-                else
-                    return al;
+                throw;
             }
             finally
             {
-                // This runs even when the catch block returns early, so the connection is always
+                // This runs even when the catch block rethrows, so the connection is always
                 // closed after QueryAll is attempted.
                 FishDA.CloseConnection(_fishDA.Connection);
             }

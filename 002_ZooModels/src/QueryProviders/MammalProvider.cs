@@ -1,7 +1,7 @@
 /*
  * Runs LINQ queries over Mammal records. The expression is first partially evaluated by
  * Evaluator.PartialEval, then translated into SQL by QueryTranslator, and MammalDA runs that SQL
- * on a connection opened for this call. IsSingleResult decides whether each path returns one
+ * on a connection opened for this call. IsSingleResult decides whether each return gives one
  * Mammal or null, or a List<Mammal>.
  */
 using System;
@@ -50,22 +50,18 @@ namespace Zoo.Models.QueryProviders
             try
             {
                 al = _mammalDA.QueryAll(sql);
+                if (!string.IsNullOrEmpty(_mammalDA.LastError)) throw new Exception(_mammalDA.LastError);
             }
             catch (Exception ex)
             {
-                // Because QueryAll threw, al was never reassigned and a list query returns it
-                // empty.
+                // The failure reaches the caller, so it is not mistaken for an empty result.
                 ZooModelsLogger.LogError(_ts, "Error during .QueryAll(). " + sql, ex);
-                
-                if (translator.IsSingleResult)
-                    return null; //Assume that exception was because object didn't could be found. So return null.
-                else
-                    return al;
+                throw;
             }
             finally
             {
                 // This closes the connection after both successful and failed queries, including
-                // the catch block's returns.
+                // the catch block's rethrow.
                 MammalDA.CloseConnection(_mammalDA.Connection);
             }
 

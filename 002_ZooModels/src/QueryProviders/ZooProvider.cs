@@ -50,21 +50,18 @@ namespace Zoo.Models.QueryProviders
             try
             {
                 al = _zooDA.QueryAll(sql);
+                if (!string.IsNullOrEmpty(_zooDA.LastError)) throw new Exception(_zooDA.LastError);
             }
             catch (Exception ex)
             {
-                // al is still empty here since QueryAll threw before returning a list.
+                // The failure reaches the caller, so it is not mistaken for an empty result.
                 ZooModelsLogger.LogError(_ts, "Error during .QueryAll(). " + sql, ex);
-                
-                if (translator.IsSingleResult)
-                    return null; //Assume that exception was because object didn't could be found. So return null.
-                else
-                    return al;
+                throw;
             }
             finally
             {
                 // This runs on every exit from the try, so the connection is closed even after the
-                // catch block returns.
+                // catch block rethrows.
                 ZooDA.CloseConnection(_zooDA.Connection);
             }
 

@@ -73,12 +73,12 @@ namespace Zoo.Models.QueryProviders.Query
                 {
                     return null;
                 }
-                else if (exp is NewExpression)
+                else if (exp is NewExpression newExpression && newExpression.Arguments.Count == 0)
                 {
-                    // Every NewExpression is rebuilt with no arguments before the candidate check,
-                    // so its subtree is never compiled or visited. Expression.New(Type) needs a
-                    // parameterless constructor on exp.Type.
-                    return Expression.New(exp.Type); //Neither Dictionary<String,Object>() nor new String('c', 10) are supported by compiler.
+                    // A NewExpression without arguments is rebuilt as it is before the candidate
+                    // check, so it is never compiled. One with arguments, such as new DateTime(2024, 1, 2),
+                    // takes the candidate check like any other node.
+                    return Expression.New(exp.Type); //Dictionary<String,Object>() is not supported by compiler.
                 }
                 else if (candidates.Contains(exp))
                 {
