@@ -185,6 +185,48 @@ namespace Zoo.Models.Tests
         }
 
         [Fact]
+        public void GetChildrenOfAModelClosesTheConnectionItOpened()
+        {
+            string db = NewDatabase();
+            var zoo = NewZoo("Zoo1");
+            Assert.True(new ZooRepository(db).Save(zoo));
+
+            var zoos = new ZooRepository(db);
+            Assert.True(zoos.GetChildren(zoo), zoos.LastError);
+            Assert.Null(zoos.Connection);
+            var aquariums = new AquariumRepository(db);
+            Assert.True(aquariums.GetChildren(zoo.OnSiteAquarium), aquariums.LastError);
+            Assert.Null(aquariums.Connection);
+        }
+
+        [Fact]
+        public void SavesThatStopEarlyCloseTheConnectionTheyOpened()
+        {
+            string db = NewDatabase();
+            var zoo = NewZoo("Zoo1");
+            var zoos = new ZooRepository(db);
+            Assert.True(zoos.Save(zoo), zoos.LastError);
+            var aquariums = new AquariumRepository(db);
+
+            Assert.True(aquariums.Save(new Aquarium()));
+            Assert.Null(aquariums.Connection);
+            Assert.False(aquariums.SaveChild(Guid.Empty, new Fish(), "Fish"));
+            Assert.Null(aquariums.Connection);
+            Assert.False(aquariums.SaveChildren(zoo.OnSiteAquarium.Id, new[] { new Fish() }, "Fish"));
+            Assert.Null(aquariums.Connection);
+            Assert.False(zoos.SaveChild(Guid.Empty, new Animal(), "Animals"));
+            Assert.Null(zoos.Connection);
+            Assert.False(zoos.SaveChildren(zoo.Id, new[] { new Animal() }, "Animals"));
+            Assert.Null(zoos.Connection);
+
+            zoo.OnSiteAquarium.Fish.Add(new Fish());
+            Assert.False(aquariums.Save(zoo.OnSiteAquarium));
+            Assert.Null(aquariums.Connection);
+            Assert.False(zoos.Save(zoo));
+            Assert.Null(zoos.Connection);
+        }
+
+        [Fact]
         public void DerivedMethodsFollowTheModelType()
         {
             string db = NewDatabase();

@@ -351,6 +351,7 @@ namespace Zoo.Models.Repositories
             {
                 LastError = dataaccess.LastError;
                 ZooModelsLogger.LogError(_ts, LastError);
+                FinishConnection(b);
                 return false;
             }
 
@@ -433,12 +434,14 @@ namespace Zoo.Models.Repositories
             {
                 LastError = dataaccess.LastError;
                 ZooModelsLogger.LogError(_ts, LastError);
+                FinishConnection(b);
                 return false;
             }
             if (!DeleteChildren(Id))
             {
                 LastError = $"Could not delete dependent children from Animal {Id}";
                 ZooModelsLogger.LogError(_ts, $"Could not delete dependent children from Animal {Id}");
+                FinishConnection(b);
                 return false;
             }
             FinishConnection(b);
@@ -598,18 +601,21 @@ namespace Zoo.Models.Repositories
                     if (!dataaccess.Save(animalModel))
                     {
                         LastError = dataaccess.LastError;
+                        FinishConnection(b);
                         return false;
                     }
                 }
                 if (animalModel.Id == Guid.Empty)
                 {
                     ZooModelsLogger.LogInfo(_ts, "Exit Save");
+                    FinishConnection(b);
                     return true;
                 }
             }
             catch (Exception ex)
             {
                 LastError = ex.ToString();
+                FinishConnection(b);
                 return false;
             }
             ZooModelsLogger.LogInfo(_ts, "Exit Save");

@@ -166,6 +166,7 @@ namespace Zoo.Models.Repositories {
         }
 
         public override bool GetChildren(ZooBase model, bool GetChildren = true) {
+            this.LastError = String.Empty;
 			bool fNewConnection = StartConnection(this.Connection);
             if (this.Connection == null) return false;
             
@@ -176,7 +177,7 @@ namespace Zoo.Models.Repositories {
            Model.Fish = new ObservableCollection<Fish>(this.Get_Fish(Model.Id, GetChildren).Cast<Fish>().ToList());
             
 
-            if(!String.IsNullOrEmpty(LastError)){return false;}
+            if(!String.IsNullOrEmpty(LastError)){FinishConnection(fNewConnection); return false;}
 
             //Clear the changes for the children again
              Model.Changes.Where(i => i.Key == "Fish").ToList().ForEach(c => Model.Changes.Remove(c));
@@ -184,7 +185,7 @@ namespace Zoo.Models.Repositories {
             
             Model.IsFullyLoaded = true;
 
-
+            FinishConnection(fNewConnection);
             return true;
         }
 
@@ -300,17 +301,19 @@ namespace Zoo.Models.Repositories {
                 if (Model.IsDirty || SaveOptions != SaveOptions.Dirty) {
                     if (!da.Save(Model)) {
                         this.LastError = da.LastError;
+                        FinishConnection(fNewConnection);
                         return false;
                     }
                 }
             } catch (Exception ex) {
                 this.LastError = ex.ToString();
+                FinishConnection(fNewConnection);
                 return false;
             }
 
             if (Model.Id == Guid.Empty) {
                 ZooModelsLogger.LogInfo(_ts, "Exit Save");
-                
+                FinishConnection(fNewConnection);
                 return true;
             }
 
@@ -321,7 +324,7 @@ namespace Zoo.Models.Repositories {
 						ZooModelsLogger.LogVerbose(_ts, "Save Fish data.");
 						
 						//Always save derived types because lists can have mix of data in them.
-						if(!this.Save_Fish(Model.Id, Model.Fish, SaveOptions)) return false;
+						if(!this.Save_Fish(Model.Id, Model.Fish, SaveOptions)) { FinishConnection(fNewConnection); return false; }
 						
 				}
 
@@ -453,11 +456,13 @@ namespace Zoo.Models.Repositories {
             
             if (!Fish.SaveDerived(Child, SaveOptions)) {
                 this.LastError = Fish.LastError;
+                FinishConnection(fNewConnection);
                 return false;
             }
             
             if (!da.UpdateXref("Aquarium_Fish_Fish", ParentId, Child.Id, Index)) {
                 this.LastError = da.LastError;
+                FinishConnection(fNewConnection);
                 return false;
             }
 
@@ -487,6 +492,7 @@ namespace Zoo.Models.Repositories {
             foreach (ZooBase model in Children) {
                 if (!Fish.SaveDerived(model, SaveOptions)) {
                     this.LastError = Fish.LastError;
+                    FinishConnection(fNewConnection);
                     return false;
                 }
 
@@ -496,6 +502,7 @@ namespace Zoo.Models.Repositories {
 			{
 				this.LastError = "Couldnt remove children from lookup table Aquarium_Fish_Fish";
                 ZooModelsLogger.LogError(_ts, "Couldnt remove children from lookup table Aquarium_Fish_Fish");
+                FinishConnection(fNewConnection);
 				return false;
 			}
 
@@ -506,6 +513,7 @@ namespace Zoo.Models.Repositories {
             {
                 if (!da.UpdateXref("Aquarium_Fish_Fish", ParentId, Children.ElementAtOrDefault(i).Id, i)) {
                     this.LastError = da.LastError;
+                    FinishConnection(fNewConnection);
                     return false;
                 }
             }

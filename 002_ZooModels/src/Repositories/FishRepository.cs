@@ -232,7 +232,11 @@ namespace Zoo.Models.Repositories
             var _fda = new FishDA(ConnectionString) { Connection = Connection };
 
             // Make sure the incoming ID is valid.
-            if ( id == Guid.Empty ) return _models;
+            if ( id == Guid.Empty )
+            {
+                FinishConnection( _local );
+                return _models;
+            }
 
             try
             {
@@ -450,6 +454,7 @@ namespace Zoo.Models.Repositories
             {
                 LastError = _fda.LastError;
                 ZooModelsLogger.LogError( _ts, LastError );
+                FinishConnection( _local );
                 return false;
             }
 
@@ -630,6 +635,7 @@ namespace Zoo.Models.Repositories
                     if ( !base.Save( _model, SaveOptions ) )
                     {
                         LastError = LastError;
+                        FinishConnection( _local );
                         return false;
                     }
 
@@ -643,6 +649,7 @@ namespace Zoo.Models.Repositories
                     if ( !_fda.Save( _model ) )
                     {
                         LastError = _fda.LastError;
+                        FinishConnection( _local );
                         return false;
                     }
                 }
@@ -651,6 +658,7 @@ namespace Zoo.Models.Repositories
             {
                 ZooModelsLogger.LogError( _ts, string.Format( "Error saving Fish {0}", _model.Name ), ex );
                 LastError = ex.ToString();
+                FinishConnection( _local );
                 return false;
             }
 
@@ -658,6 +666,7 @@ namespace Zoo.Models.Repositories
             if ( _model.Id == Guid.Empty )
             {
                 ZooModelsLogger.LogInfo( _ts, "Exit Save" );
+                FinishConnection( _local );
                 return true;
             }
 

@@ -180,7 +180,11 @@ namespace Zoo.Models.Repositories
                 Connection = Connection,
             };
 
-            if (id == Guid.Empty) return MammalCollection;
+            if (id == Guid.Empty)
+            {
+                FinishConnection(wasAlreadyOpen);
+                return MammalCollection;
+            }
 
             try
             {
@@ -346,6 +350,7 @@ namespace Zoo.Models.Repositories
             {
                 LastError = mammalDataAccess.LastError;
                 ZooModelsLogger.LogError(_ts, LastError);
+                FinishConnection(wasAlreadyOpen);
                 return false;
             }
 
@@ -479,6 +484,7 @@ namespace Zoo.Models.Repositories
                     if (!base.Save(mammal, SaveOptions))
                     {
                         LastError = LastError;
+                        FinishConnection(wasAlreadyOpen);
                         return false;
                     }
 
@@ -490,6 +496,7 @@ namespace Zoo.Models.Repositories
                     if (!mammalDataAccess.Save(mammal))
                     {
                         LastError = mammalDataAccess.LastError;
+                        FinishConnection(wasAlreadyOpen);
                         return false;
                     }
                 }
@@ -498,12 +505,14 @@ namespace Zoo.Models.Repositories
             {
                 ZooModelsLogger.LogError(_ts, string.Format("Error saving Mammal {0}", mammal.Name), ex);
                 LastError = ex.ToString();
+                FinishConnection(wasAlreadyOpen);
                 return false;
             }
 
             if (mammal.Id == System.Guid.Empty)
             {
                 ZooModelsLogger.LogInfo(_ts, "Exit Save");
+                FinishConnection(wasAlreadyOpen);
                 return true;
             }
 

@@ -287,6 +287,7 @@ namespace Zoo.Models.Repositories
         /// </summary>
         public override bool GetChildren(ZooBase model, bool GetChildren = true)
         {
+            LastError = string.Empty;
             var hasToEndConnection = StartConnection(Connection);
 
             if (Connection == null)
@@ -309,6 +310,7 @@ namespace Zoo.Models.Repositories
             {
                 LastError = "Error getting child object OnSiteAquarium: " + OnSiteAquariumRepository.LastError;
                 ZooModelsLogger.LogError(_ts, LastError);
+                FinishConnection(hasToEndConnection);
                 return false;
             }
 
@@ -324,6 +326,7 @@ namespace Zoo.Models.Repositories
             // returns false.
             if (!String.IsNullOrEmpty(LastError))
             {
+                FinishConnection(hasToEndConnection);
                 return false;
             }
             Model.Changes.Where(i => i.Key == "Animals").ToList().ForEach(c => Model.Changes.Remove(c));
@@ -331,6 +334,7 @@ namespace Zoo.Models.Repositories
             // Both child loads succeeded by this point, so the model is marked as fully loaded and
             // Save may write its children.
             Model.IsFullyLoaded = isAllLoaded;
+            FinishConnection(hasToEndConnection);
             return isAllLoaded;
         }
         #endregion Read_Children_By_Parent_Id
@@ -529,6 +533,7 @@ namespace Zoo.Models.Repositories
                 if (!childRepository.Save(Model.OnSiteAquarium, SaveOptions))
                 {
                     LastError = "Error occured saving child property OnSiteAquarium : " + childRepository.LastError;
+                    FinishConnection(hasToEndConnection);
                     return false;
                 }
             }
@@ -543,6 +548,7 @@ namespace Zoo.Models.Repositories
                     if (!da.Save(Model))
                     {
                         LastError = da.LastError;
+                        FinishConnection(hasToEndConnection);
                         return false;
                     }
                 }
@@ -550,6 +556,7 @@ namespace Zoo.Models.Repositories
             catch (Exception ex)
             {
                 LastError = ex.ToString();
+                FinishConnection(hasToEndConnection);
                 return false;
             }
 
@@ -559,6 +566,7 @@ namespace Zoo.Models.Repositories
             if (Model.Id == Guid.Empty)
             {
                 ZooModelsLogger.LogInfo(_ts, "Exit Save");
+                FinishConnection(hasToEndConnection);
                 return true;
             }
 
@@ -571,7 +579,7 @@ namespace Zoo.Models.Repositories
                 // Model.Animals is passed as IEnumerable<ZooBase> through interface covariance.
                 // That selects the list overload, which rewrites all links for this zoo in
                 // collection order.
-                if (!Save_Animals(Model.Id, Model.Animals, SaveOptions)) { return false; }
+                if (!Save_Animals(Model.Id, Model.Animals, SaveOptions)) { FinishConnection(hasToEndConnection); return false; }
             }
 
             ZooModelsLogger.LogInfo(_ts, "Exit Save");
@@ -852,6 +860,7 @@ namespace Zoo.Models.Repositories
             if (!childRepository.SaveDerived(Child, SaveOptions))
             {
                 LastError = childRepository.LastError;
+                FinishConnection(hasToEndConnection);
                 return false;
             }
 
@@ -860,6 +869,7 @@ namespace Zoo.Models.Repositories
                             ParentId, Child.Id, Index))
             {
                 LastError = da.LastError;
+                FinishConnection(hasToEndConnection);
                 return false;
             }
 
@@ -905,7 +915,7 @@ namespace Zoo.Models.Repositories
             {
                 // All children are saved before any link is touched. A failure stops here, with
                 // the earlier children already saved and the old links unchanged.
-                if (!repository.SaveDerived(item, SaveOptions)) { LastError = repository.LastError; return false; }
+                if (!repository.SaveDerived(item, SaveOptions)) { LastError = repository.LastError; FinishConnection(hasToEndConnection); return false; }
             }
 
             // Remove the link to the child table.
@@ -914,6 +924,7 @@ namespace Zoo.Models.Repositories
             {
                 LastError = "Couldnt remove children from lookup table Zoo_Animals_Animal";
                 ZooModelsLogger.LogError(_ts, "Couldnt remove children from lookup table Zoo_Animals_Animal");
+                FinishConnection(hasToEndConnection);
                 return false;
             }
 
@@ -929,6 +940,7 @@ namespace Zoo.Models.Repositories
                                 ParentId, Children.ElementAtOrDefault(i).Id, i))
                 {
                     LastError = daZoo.LastError;
+                    FinishConnection(hasToEndConnection);
                     return false;
                 }
             }
