@@ -128,5 +128,47 @@ namespace Zoo.Models.Tests
                 Assert.Empty(empty.Animals);
             }
         }
+
+        [Fact]
+        public void JsonRoundTripKeepsBackslashQuotesEntitiesAndNewline()
+        {
+            const string odd = "a\\b \"c\" & <d> &amp;\n";
+            var zoo = NewZoo(odd); // the name's change carries it too
+            zoo.City = odd;
+            zoo.OnSiteAquarium.AddressLine1 = odd;
+            var exporter = ZooModelsFactory.GetExporter("zoo");
+            var importer = ZooModelsFactory.GetImporter("zoo");
+
+            var back = importer.FromJson(exporter.ToJson(zoo));
+            Assert.Equal("", exporter.LastError + importer.LastError);
+            AssertSame(zoo, back);
+        }
+
+        [Fact]
+        public void XmlWithDeclarationReadsTheRootElement()
+        {
+            var zoo = NewZoo("City Zoo");
+            foreach (var model in new ZooBase[] { zoo, zoo.OnSiteAquarium }.Concat(zoo.Animals))
+            {
+                string type = model.GetType().Name;
+                var importer = ZooModelsFactory.GetImporter(type);
+                var back = importer.FromXml("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" + ZooModelsFactory.GetExporter(type).ToXml(model));
+                Assert.Equal("", importer.LastError);
+                AssertSame(model, back);
+            }
+        }
+
+        [Fact]
+        public void IsoUtcDateWithZoneIsRead()
+        {
+            var expected = new DateTime(2024, 3, 5, 14, 7, 8, 123, DateTimeKind.Utc).ToLocalTime();
+            var importer = ZooModelsFactory.GetImporter("zoo");
+            var fromXml = importer.FromXml("<Zoo><CreatedDate>2024-03-05T14:07:08.123Z</CreatedDate></Zoo>");
+            Assert.Equal("", importer.LastError);
+            Assert.Equal(expected, fromXml.CreatedDate);
+            var fromJson = importer.FromJson("{\"updatedDate\":\"2024-03-05T14:07:08.123Z\"}");
+            Assert.Equal("", importer.LastError);
+            Assert.Equal(expected, fromJson.UpdatedDate);
+        }
     }
 }

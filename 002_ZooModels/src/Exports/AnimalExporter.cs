@@ -1,6 +1,8 @@
 using System;
 using System.Web;
 using System.Text;
+using System.Text.Json;
+using System.Text.Encodings.Web;
 using Zoo.Models.Interfaces;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -222,6 +224,7 @@ namespace Zoo.Models.Exports
                 {
                     // Parse the model
                     modelJson.Add(ToJson(model, indents + 1));
+                    if (!string.IsNullOrEmpty(LastError)) return string.Empty;
                 }
 
                 // Append each model to the json text
@@ -273,7 +276,7 @@ namespace Zoo.Models.Exports
                 // Legs
                 if (modelObj.Legs != 0) properties.Add(new string('\t', indents + 1) + "\"legs\":" + modelObj.Legs.ToString());
                 // ModelType
-                if (!string.IsNullOrEmpty(modelObj.ModelType)) properties.Add(new string('\t', indents + 1) + "\"modelType\":\"" + HttpUtility.HtmlEncode(modelObj.ModelType) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.ModelType)) properties.Add(new string('\t', indents + 1) + "\"modelType\":\"" + JsonEncodedText.Encode(modelObj.ModelType, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
                 // Version
                 if (modelObj.Version != 0) properties.Add(new string('\t', indents + 1) + "\"version\":" + modelObj.Version.ToString());
                 // VersionId
@@ -318,8 +321,8 @@ namespace Zoo.Models.Exports
                 {
                     json.AppendLine(new string('\t', indents + 2) + "{");
                     json.AppendLine(new string('\t', indents + 3) + "\"Key\":\"" + model.Changes[i].Key + "\",");
-                    json.AppendLine(new string('\t', indents + 3) + "\"OriginalValue\":\"" + HttpUtility.HtmlEncode(model.Changes[i].OriginalValue) + "\",");
-                    json.AppendLine(new string('\t', indents + 3) + "\"CurrentValue\":\"" + HttpUtility.HtmlEncode(model.Changes[i].CurrentValue) + "\"");
+                    json.AppendLine(new string('\t', indents + 3) + "\"OriginalValue\":\"" + JsonEncodedText.Encode(model.Changes[i].OriginalValue ?? "", JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\",");
+                    json.AppendLine(new string('\t', indents + 3) + "\"CurrentValue\":\"" + JsonEncodedText.Encode(model.Changes[i].CurrentValue ?? "", JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
                     json.AppendLine(new string('\t', indents + 2) + "}" + (i < model.Changes.Count - 1 ? "," : ""));
                 }
 
@@ -433,6 +436,7 @@ namespace Zoo.Models.Exports
             {
                 var exporter = ZooModelsFactory.GetExporter((model as Animal).ModelType);
                 json.Append(exporter.ToJson(model, indents + 1));
+                LastError = exporter.LastError;
             }
             catch (Exception ex)
             {
@@ -472,6 +476,7 @@ namespace Zoo.Models.Exports
                 {
                     // Parse the model
                     modelJson.Add(this.ToDerivedJson(model, indents + 1));
+                    if (!string.IsNullOrEmpty(LastError)) return string.Empty;
                 }
 
                 // Append each model to the json text

@@ -200,6 +200,7 @@ namespace Zoo.Models.Exports
                 foreach (ZooBase model in models)
                 {
                     jsonModels.Add(ToJson(model, indents + 1));
+                    if (!string.IsNullOrEmpty(LastError)) return string.Empty;
                 }
 
                 for (int i = 0; i < jsonModels.Count; i++)
@@ -356,6 +357,7 @@ namespace Zoo.Models.Exports
                 var derivedModel = model as Mammal;
                 var exporter = ZooModelsFactory.GetExporter(derivedModel.ModelType) as Interfaces.IExporter;
                 builder.Append(exporter.ToJson(model, indents + 1));
+                LastError = exporter.LastError;
             }
             catch (Exception ex)
             {
@@ -394,6 +396,7 @@ namespace Zoo.Models.Exports
                 foreach (ZooBase model in models)
                 {
                     jsonModels.Add(ToDerivedJson(model, indents + 1));
+                    if (!string.IsNullOrEmpty(LastError)) return string.Empty;
                 }
 
                 for (int i = 0; i < jsonModels.Count; i++)

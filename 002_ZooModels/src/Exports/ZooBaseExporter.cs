@@ -3,6 +3,8 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Collections;
 using System.Text;
+using System.Text.Json;
+using System.Text.Encodings.Web;
 using System.Data.SqlClient;
 
 namespace Zoo.Models.Exports
@@ -282,6 +284,7 @@ namespace Zoo.Models.Exports
                 foreach (ZooBase model in models)
                 {
                     jsonModels.Add(ToJson(model, indents + 1));
+                    if (!string.IsNullOrEmpty(LastError)) return string.Empty;
                 }
 
                 for (int i = 0; i < jsonModels.Count; i++)
@@ -320,11 +323,11 @@ namespace Zoo.Models.Exports
             {
                 // add properties 
                 if (currentModel.Id != Guid.Empty) properties.Add(new string('\t', indents + 1) + "\"id\":\"" + currentModel.Id.ToString() + "\"");
-                if (!string.IsNullOrEmpty(currentModel.Name)) properties.Add(new string('\t', indents + 1) + "\"name\":\"" + System.Web.HttpUtility.HtmlEncode(currentModel.Name) + "\"");
+                if (!string.IsNullOrEmpty(currentModel.Name)) properties.Add(new string('\t', indents + 1) + "\"name\":\"" + JsonEncodedText.Encode(currentModel.Name, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
                 properties.Add(new string('\t', indents + 1) + "\"createdDate\":" + "\"" + TimeZoneInfo.ConvertTimeToUtc(currentModel.CreatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "\"");
-                if (!string.IsNullOrEmpty(currentModel.CreatedBy)) properties.Add(new string('\t', indents + 1) + "\"createdBy\":\"" + System.Web.HttpUtility.HtmlEncode(currentModel.CreatedBy) + "\"");
+                if (!string.IsNullOrEmpty(currentModel.CreatedBy)) properties.Add(new string('\t', indents + 1) + "\"createdBy\":\"" + JsonEncodedText.Encode(currentModel.CreatedBy, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
                 properties.Add(new string('\t', indents + 1) + "\"updatedDate\":" + "\"" + TimeZoneInfo.ConvertTimeToUtc(currentModel.UpdatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "\"");
-                if (!string.IsNullOrEmpty(currentModel.UpdatedBy)) properties.Add(new string('\t', indents + 1) + "\"updatedBy\":\"" + System.Web.HttpUtility.HtmlEncode(currentModel.UpdatedBy) + "\"");
+                if (!string.IsNullOrEmpty(currentModel.UpdatedBy)) properties.Add(new string('\t', indents + 1) + "\"updatedBy\":\"" + JsonEncodedText.Encode(currentModel.UpdatedBy, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
                 if (currentModel.Changes.Count > 0 && !Change.TrackingOff) properties.Add(ToJsonChanges(model, indents));
             }
             catch (Exception ex)
@@ -359,8 +362,8 @@ namespace Zoo.Models.Exports
                 {
                     builder.AppendLine(new string('\t', indents + 2) + "{");
                     builder.AppendLine(new string('\t', indents + 3) + "\"Key\":\"" + model.Changes[i].Key + "\",");
-                    builder.AppendLine(new string('\t', indents + 3) + "\"OriginalValue\":\"" + System.Web.HttpUtility.HtmlEncode(model.Changes[i].OriginalValue) + "\",");
-                    builder.AppendLine(new string('\t', indents + 3) + "\"CurrentValue\":\"" + System.Web.HttpUtility.HtmlEncode(model.Changes[i].CurrentValue) + "\"");
+                    builder.AppendLine(new string('\t', indents + 3) + "\"OriginalValue\":\"" + JsonEncodedText.Encode(model.Changes[i].OriginalValue ?? "", JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\",");
+                    builder.AppendLine(new string('\t', indents + 3) + "\"CurrentValue\":\"" + JsonEncodedText.Encode(model.Changes[i].CurrentValue ?? "", JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
                     builder.AppendLine(new string('\t', indents + 2) + "}" + (i < model.Changes.Count - 1 ? "," : ""));
                 }
                 builder.Append('\t', indents + 1);

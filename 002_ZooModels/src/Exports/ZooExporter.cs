@@ -1,6 +1,8 @@
 using System;
 using System.Web;
 using System.Text;
+using System.Text.Json;
+using System.Text.Encodings.Web;
 using Zoo.Models.Interfaces;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -233,6 +235,7 @@ namespace Zoo.Models.Exports
                 {
                     // Parse the model
                     modelJson.Add(ToJson(model, indents + 1));
+                    if (!string.IsNullOrEmpty(LastError)) return string.Empty;
                 }
 
                 // Append each model to the json text
@@ -286,17 +289,17 @@ namespace Zoo.Models.Exports
                 // Animals
                 if (modelObj.Animals.Count > 0) properties.Add(new AnimalExporter().ToDerivedCollectionJson(new ObservableCollection<ZooBase>(modelObj.Animals), "animals", indents, true));
                 // AddressLine1
-                if (!string.IsNullOrEmpty(modelObj.AddressLine1)) properties.Add(new string('\t', indents + 1) + "\"addressLine1\":\"" + HttpUtility.HtmlEncode(modelObj.AddressLine1) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.AddressLine1)) properties.Add(new string('\t', indents + 1) + "\"addressLine1\":\"" + JsonEncodedText.Encode(modelObj.AddressLine1, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
                 // AddressLine2
-                if (!string.IsNullOrEmpty(modelObj.AddressLine2)) properties.Add(new string('\t', indents + 1) + "\"addressLine2\":\"" + HttpUtility.HtmlEncode(modelObj.AddressLine2) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.AddressLine2)) properties.Add(new string('\t', indents + 1) + "\"addressLine2\":\"" + JsonEncodedText.Encode(modelObj.AddressLine2, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
                 // City
-                if (!string.IsNullOrEmpty(modelObj.City)) properties.Add(new string('\t', indents + 1) + "\"city\":\"" + HttpUtility.HtmlEncode(modelObj.City) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.City)) properties.Add(new string('\t', indents + 1) + "\"city\":\"" + JsonEncodedText.Encode(modelObj.City, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
                 // State
-                if (!string.IsNullOrEmpty(modelObj.State)) properties.Add(new string('\t', indents + 1) + "\"state\":\"" + HttpUtility.HtmlEncode(modelObj.State) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.State)) properties.Add(new string('\t', indents + 1) + "\"state\":\"" + JsonEncodedText.Encode(modelObj.State, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
                 // Zip
-                if (!string.IsNullOrEmpty(modelObj.Zip)) properties.Add(new string('\t', indents + 1) + "\"zip\":\"" + HttpUtility.HtmlEncode(modelObj.Zip) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.Zip)) properties.Add(new string('\t', indents + 1) + "\"zip\":\"" + JsonEncodedText.Encode(modelObj.Zip, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
                 // PhoneNumber
-                if (!string.IsNullOrEmpty(modelObj.PhoneNumber)) properties.Add(new string('\t', indents + 1) + "\"phoneNumber\":\"" + HttpUtility.HtmlEncode(modelObj.PhoneNumber) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.PhoneNumber)) properties.Add(new string('\t', indents + 1) + "\"phoneNumber\":\"" + JsonEncodedText.Encode(modelObj.PhoneNumber, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
                 // Version
                 if (modelObj.Version != 0) properties.Add(new string('\t', indents + 1) + "\"version\":" + modelObj.Version.ToString());
                 // VersionId

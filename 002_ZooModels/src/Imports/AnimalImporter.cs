@@ -30,7 +30,7 @@ namespace Zoo.Models.Imports
                 doc.LoadXml(xml);
                 if (doc.HasChildNodes)
                 {
-                    test = FromXml(doc.ChildNodes[0]) as Animal;
+                    test = FromXml(doc.DocumentElement) as Animal;
                 }
             }
             catch (Exception ex)
@@ -158,7 +158,7 @@ namespace Zoo.Models.Imports
             {
                 Animal obj = new Animal(base.FromJson(json));
                 var CollectionList = new ObservableCollection<Change>(obj.Changes.ToList());
-                JsonDocument jsonDoc = JsonDocument.Parse(json);
+                using JsonDocument jsonDoc = JsonDocument.Parse(json);
                 var rootElement = jsonDoc.RootElement;
 
                 if (rootElement.TryGetProperty("legs", out JsonElement legsProperty))
@@ -166,7 +166,7 @@ namespace Zoo.Models.Imports
                     if (legsProperty.TryGetInt32(out int legsVal))
                         obj.Legs = legsVal;
                 }
-                if (rootElement.TryGetProperty("modelType", out JsonElement modelTypeProperty)) obj.ModelType = HttpUtility.HtmlDecode(modelTypeProperty.GetString());
+                if (rootElement.TryGetProperty("modelType", out JsonElement modelTypeProperty)) obj.ModelType = modelTypeProperty.GetString();
                 if (rootElement.TryGetProperty("version", out JsonElement versionProperty))
                 {
                     if (versionProperty.TryGetInt32(out int versionVal))
@@ -198,7 +198,7 @@ namespace Zoo.Models.Imports
             try
             {
                 var retList = new List<Animal>();
-                JsonDocument jsonDoc = JsonDocument.Parse(json);
+                using JsonDocument jsonDoc = JsonDocument.Parse(json);
                 var rootElement = jsonDoc.RootElement;
 
                 if (rootElement.TryGetProperty(rootName, out JsonElement objects))
@@ -359,7 +359,7 @@ namespace Zoo.Models.Imports
                 return new Animal();
             }
             this.LastError = string.Empty;
-            JsonDocument jsonDoc = JsonDocument.Parse(json);
+            using JsonDocument jsonDoc = JsonDocument.Parse(json);
             var rootElement = jsonDoc.RootElement;
             string importExportType = string.Empty;
             if (rootElement.TryGetProperty("modelType", out JsonElement exportProp))
@@ -392,7 +392,7 @@ namespace Zoo.Models.Imports
 
             try
             {
-                JsonDocument jsonDoc = JsonDocument.Parse(json);
+                using JsonDocument jsonDoc = JsonDocument.Parse(json);
                 var rootElement = jsonDoc.RootElement;
 
                 if (rootElement.TryGetProperty(rootName, out JsonElement objects))

@@ -28,7 +28,7 @@ namespace Zoo.Models.Imports
                 doc.LoadXml(xml);
                 if (doc.HasChildNodes)
                 {
-                    test = FromXml(doc.ChildNodes[0]) as Fish;
+                    test = FromXml(doc.DocumentElement) as Fish;
                 }
             }
             catch (Exception ex)
@@ -130,7 +130,7 @@ namespace Zoo.Models.Imports
                 Animal baseObj = base.FromJson(json) as Animal;
                 Fish obj = new Fish(baseObj);
                 var CollectionList = new ObservableCollection<Change>(baseObj.Changes.ToList());
-                JsonDocument jsonDoc = JsonDocument.Parse(json); 
+                using JsonDocument jsonDoc = JsonDocument.Parse(json); 
                 var rootElement = jsonDoc.RootElement;
 
                 if (rootElement.TryGetProperty("fins", out JsonElement finsProperty))
@@ -159,7 +159,7 @@ namespace Zoo.Models.Imports
             try
             {
                 var retList = new List<Fish>();
-                JsonDocument jsonDoc = JsonDocument.Parse(json);
+                using JsonDocument jsonDoc = JsonDocument.Parse(json);
                 var rootElement = jsonDoc.RootElement;
 
                 if (rootElement.TryGetProperty(rootName, out JsonElement objects))

@@ -29,7 +29,7 @@ namespace Zoo.Models.Imports
 
                 if (doc.HasChildNodes)
                 {
-                    mammal = FromXml(doc.ChildNodes[0]) as Mammal;
+                    mammal = FromXml(doc.DocumentElement) as Mammal;
                 }
 
             }
@@ -149,7 +149,7 @@ namespace Zoo.Models.Imports
                 Mammal mammal = new Mammal(baseObj);
                 var cachedChanges = new ObservableCollection<Change>(baseObj.Changes.ToList()); // save off the changes, so that setting props doesn't cause more changes.
 
-                var doc = JsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
 
                 if (root.TryGetProperty("arms", out JsonElement arms)) { int armsTemp; if (arms.TryGetInt32(out armsTemp)) mammal.Arms = armsTemp; }
@@ -179,7 +179,7 @@ namespace Zoo.Models.Imports
             {
                 List<Mammal> mammals = new List<Mammal>();
 
-                var doc = JsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
 
                 if (root.TryGetProperty(rootName, out JsonElement returnArray))

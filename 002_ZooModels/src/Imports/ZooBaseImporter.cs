@@ -134,7 +134,7 @@ namespace Zoo.Models.Imports
                     {
                         if (!string.IsNullOrEmpty(childNode.InnerText))
                         {
-                            zooBase.CreatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(childNode.InnerText, System.Globalization.CultureInfo.InvariantCulture),TimeZoneInfo.Local); // times should be saved as Utc and let's us localize the time.
+                            zooBase.CreatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(childNode.InnerText, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal),TimeZoneInfo.Local); // times should be saved as Utc and let's us localize the time.
                         }
                         break;
                     }
@@ -150,7 +150,7 @@ namespace Zoo.Models.Imports
                     {
                         if (!string.IsNullOrEmpty(childNode.InnerText))
                         {
-                            zooBase.UpdatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(childNode.InnerText, System.Globalization.CultureInfo.InvariantCulture),TimeZoneInfo.Local); // times should be saved as Utc and let's us localize the time.
+                            zooBase.UpdatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(childNode.InnerText, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal),TimeZoneInfo.Local); // times should be saved as Utc and let's us localize the time.
                         }
                         break;
                     }
@@ -294,15 +294,15 @@ namespace Zoo.Models.Imports
                 ZooBase zooBase = new ZooBase();
                 ObservableCollection<Change> changes = new ObservableCollection<Change>();
 
-                var doc = JsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
 
                 if (root.TryGetProperty("id", out JsonElement id)) { Guid idTemp; if (id.TryGetGuid(out idTemp)) zooBase.Id = idTemp; }
-                if (root.TryGetProperty("name", out JsonElement name)) zooBase.Name = HttpUtility.HtmlDecode(name.GetString());
-                if (root.TryGetProperty("createdDate", out JsonElement createdDate)) zooBase.CreatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(createdDate.GetString(), System.Globalization.CultureInfo.InvariantCulture),TimeZoneInfo.Local); 
-                if (root.TryGetProperty("createdBy", out JsonElement createdBy)) zooBase.CreatedBy = HttpUtility.HtmlDecode(createdBy.GetString());
-                if (root.TryGetProperty("updatedDate", out JsonElement updatedDate)) zooBase.UpdatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(updatedDate.GetString(), System.Globalization.CultureInfo.InvariantCulture),TimeZoneInfo.Local); 
-                if (root.TryGetProperty("updatedBy", out JsonElement updatedBy)) zooBase.UpdatedBy = HttpUtility.HtmlDecode(updatedBy.GetString());
+                if (root.TryGetProperty("name", out JsonElement name)) zooBase.Name = name.GetString();
+                if (root.TryGetProperty("createdDate", out JsonElement createdDate)) zooBase.CreatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(createdDate.GetString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal),TimeZoneInfo.Local); 
+                if (root.TryGetProperty("createdBy", out JsonElement createdBy)) zooBase.CreatedBy = createdBy.GetString();
+                if (root.TryGetProperty("updatedDate", out JsonElement updatedDate)) zooBase.UpdatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(updatedDate.GetString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal),TimeZoneInfo.Local); 
+                if (root.TryGetProperty("updatedBy", out JsonElement updatedBy)) zooBase.UpdatedBy = updatedBy.GetString();
                 if (root.TryGetProperty("Changes", out JsonElement changesArray))
                 {
                     if(!Change.TrackingOff) 
@@ -312,8 +312,8 @@ namespace Zoo.Models.Imports
                         {
                             Change cachedChange = new Change();
                             if(changesArray[i].TryGetProperty("Key", out JsonElement key)) cachedChange.Key = key.GetString();
-                            if(changesArray[i].TryGetProperty("OriginalValue", out JsonElement originalValue)) cachedChange.OriginalValue = HttpUtility.HtmlDecode(originalValue.GetString());
-                            if(changesArray[i].TryGetProperty("CurrentValue", out JsonElement currentValue)) cachedChange.CurrentValue = HttpUtility.HtmlDecode(currentValue.GetString());
+                            if(changesArray[i].TryGetProperty("OriginalValue", out JsonElement originalValue)) cachedChange.OriginalValue = originalValue.GetString();
+                            if(changesArray[i].TryGetProperty("CurrentValue", out JsonElement currentValue)) cachedChange.CurrentValue = currentValue.GetString();
 
                             changes.Add(cachedChange);
                         }
@@ -345,7 +345,7 @@ namespace Zoo.Models.Imports
             {
                 List<ZooBase> zooBases = new List<ZooBase>();
 
-                var doc = JsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
 
                 if (root.TryGetProperty(rootName, out JsonElement returnArray))

@@ -30,7 +30,7 @@ namespace Zoo.Models.Imports
 
                 if (doc.HasChildNodes)
                 {
-                    zoo = FromXml(doc.ChildNodes[0]) as Zoo;
+                    zoo = FromXml(doc.DocumentElement) as Zoo;
                 }
 
             }
@@ -217,7 +217,7 @@ namespace Zoo.Models.Imports
                 Zoo zoo = new Zoo(base.FromJson(json));
                 var cachedChanges = new ObservableCollection<Change>(zoo.Changes.ToList()); // save off the changes, so that setting props doesn't cause more changes.
 
-                var doc = JsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
 
                 if (root.TryGetProperty("onSiteAquarium", out JsonElement onSiteAquarium)) 
@@ -246,12 +246,12 @@ namespace Zoo.Models.Imports
                     }
                     zoo.Animals = objectList;
                 }
-                if (root.TryGetProperty("addressLine1", out JsonElement addressLine1)) zoo.AddressLine1 = HttpUtility.HtmlDecode(addressLine1.GetString());
-                if (root.TryGetProperty("addressLine2", out JsonElement addressLine2)) zoo.AddressLine2 = HttpUtility.HtmlDecode(addressLine2.GetString());
-                if (root.TryGetProperty("city", out JsonElement city)) zoo.City = HttpUtility.HtmlDecode(city.GetString());
-                if (root.TryGetProperty("state", out JsonElement state)) zoo.State = HttpUtility.HtmlDecode(state.GetString());
-                if (root.TryGetProperty("zip", out JsonElement zip)) zoo.Zip = HttpUtility.HtmlDecode(zip.GetString());
-                if (root.TryGetProperty("phoneNumber", out JsonElement phoneNumber)) zoo.PhoneNumber = HttpUtility.HtmlDecode(phoneNumber.GetString());
+                if (root.TryGetProperty("addressLine1", out JsonElement addressLine1)) zoo.AddressLine1 = addressLine1.GetString();
+                if (root.TryGetProperty("addressLine2", out JsonElement addressLine2)) zoo.AddressLine2 = addressLine2.GetString();
+                if (root.TryGetProperty("city", out JsonElement city)) zoo.City = city.GetString();
+                if (root.TryGetProperty("state", out JsonElement state)) zoo.State = state.GetString();
+                if (root.TryGetProperty("zip", out JsonElement zip)) zoo.Zip = zip.GetString();
+                if (root.TryGetProperty("phoneNumber", out JsonElement phoneNumber)) zoo.PhoneNumber = phoneNumber.GetString();
                 if (root.TryGetProperty("version", out JsonElement version)) { int versionTemp; if (version.TryGetInt32(out versionTemp)) zoo.Version = versionTemp; }
                 if (root.TryGetProperty("versionId", out JsonElement versionId)) { Guid versionIdTemp; if (versionId.TryGetGuid(out versionIdTemp)) zoo.VersionId = versionIdTemp; }
                 zoo.Changes = cachedChanges; // replace the changes.
@@ -280,7 +280,7 @@ namespace Zoo.Models.Imports
             {
                 List<Zoo> zoos = new List<Zoo>();
 
-                var doc = JsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
 
                 if (root.TryGetProperty(rootName, out JsonElement returnArray))
