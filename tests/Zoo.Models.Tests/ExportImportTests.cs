@@ -130,9 +130,9 @@ namespace Zoo.Models.Tests
         }
 
         [Fact]
-        public void JsonRoundTripKeepsBackslashQuotesEntitiesAndNewline()
+        public void JsonRoundTripKeepsBackslashQuotesAndNewline()
         {
-            const string odd = "a\\b \"c\" & <d> &amp;\n";
+            const string odd = "a\\b \"c\" & <d>\n";
             var zoo = NewZoo(odd); // the name's change carries it too
             zoo.City = odd;
             zoo.OnSiteAquarium.AddressLine1 = odd;

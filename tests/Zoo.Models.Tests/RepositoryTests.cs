@@ -221,6 +221,10 @@ namespace Zoo.Models.Tests
             Assert.Null(zoos.Connection);
             Assert.False(zoos.SaveChildren(zoo.Id, new[] { new Animal() }, "Animals"));
             Assert.Null(zoos.Connection);
+            Assert.ThrowsAny<Exception>(() => aquariums.SaveChild(Guid.NewGuid(), zoo.OnSiteAquarium.Fish[0], "Fish"));
+            Assert.Null(aquariums.Connection);
+            Assert.ThrowsAny<Exception>(() => zoos.SaveChild(Guid.NewGuid(), zoo.Animals[0], "Animals"));
+            Assert.Null(zoos.Connection);
 
             zoo.OnSiteAquarium.Fish.Add(new Fish());
             Assert.False(aquariums.Save(zoo.OnSiteAquarium));

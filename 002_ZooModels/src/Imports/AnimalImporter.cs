@@ -166,7 +166,7 @@ namespace Zoo.Models.Imports
                     if (legsProperty.TryGetInt32(out int legsVal))
                         obj.Legs = legsVal;
                 }
-                if (rootElement.TryGetProperty("modelType", out JsonElement modelTypeProperty)) obj.ModelType = modelTypeProperty.GetString();
+                if (rootElement.TryGetProperty("modelType", out JsonElement modelTypeProperty)) obj.ModelType = HttpUtility.HtmlDecode(modelTypeProperty.GetString());
                 if (rootElement.TryGetProperty("version", out JsonElement versionProperty))
                 {
                     if (versionProperty.TryGetInt32(out int versionVal))

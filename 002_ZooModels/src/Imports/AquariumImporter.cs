@@ -214,12 +214,12 @@ namespace Zoo.Models.Imports
                     }
                     obj.Fish = innerList;
                 }
-                if (rootElement.TryGetProperty("addressLine1", out JsonElement addressLine1Property)) obj.AddressLine1 = addressLine1Property.GetString();
-                if (rootElement.TryGetProperty("addressLine2", out JsonElement addressLine2Property)) obj.AddressLine2 = addressLine2Property.GetString();
-                if (rootElement.TryGetProperty("city", out JsonElement cityProperty)) obj.City = cityProperty.GetString();
-                if (rootElement.TryGetProperty("state", out JsonElement stateProperty)) obj.State = stateProperty.GetString();
-                if (rootElement.TryGetProperty("zip", out JsonElement zipProperty)) obj.Zip = zipProperty.GetString();
-                if (rootElement.TryGetProperty("phoneNumber", out JsonElement phoneNumberProperty)) obj.PhoneNumber = phoneNumberProperty.GetString();
+                if (rootElement.TryGetProperty("addressLine1", out JsonElement addressLine1Property)) obj.AddressLine1 = HttpUtility.HtmlDecode(addressLine1Property.GetString());
+                if (rootElement.TryGetProperty("addressLine2", out JsonElement addressLine2Property)) obj.AddressLine2 = HttpUtility.HtmlDecode(addressLine2Property.GetString());
+                if (rootElement.TryGetProperty("city", out JsonElement cityProperty)) obj.City = HttpUtility.HtmlDecode(cityProperty.GetString());
+                if (rootElement.TryGetProperty("state", out JsonElement stateProperty)) obj.State = HttpUtility.HtmlDecode(stateProperty.GetString());
+                if (rootElement.TryGetProperty("zip", out JsonElement zipProperty)) obj.Zip = HttpUtility.HtmlDecode(zipProperty.GetString());
+                if (rootElement.TryGetProperty("phoneNumber", out JsonElement phoneNumberProperty)) obj.PhoneNumber = HttpUtility.HtmlDecode(phoneNumberProperty.GetString());
                 if (rootElement.TryGetProperty("version", out JsonElement versionProperty))
                 {
                     if (versionProperty.TryGetInt32(out int versionVal))

@@ -298,11 +298,11 @@ namespace Zoo.Models.Imports
                 var root = doc.RootElement;
 
                 if (root.TryGetProperty("id", out JsonElement id)) { Guid idTemp; if (id.TryGetGuid(out idTemp)) zooBase.Id = idTemp; }
-                if (root.TryGetProperty("name", out JsonElement name)) zooBase.Name = name.GetString();
+                if (root.TryGetProperty("name", out JsonElement name)) zooBase.Name = HttpUtility.HtmlDecode(name.GetString());
                 if (root.TryGetProperty("createdDate", out JsonElement createdDate)) zooBase.CreatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(createdDate.GetString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal),TimeZoneInfo.Local); 
-                if (root.TryGetProperty("createdBy", out JsonElement createdBy)) zooBase.CreatedBy = createdBy.GetString();
+                if (root.TryGetProperty("createdBy", out JsonElement createdBy)) zooBase.CreatedBy = HttpUtility.HtmlDecode(createdBy.GetString());
                 if (root.TryGetProperty("updatedDate", out JsonElement updatedDate)) zooBase.UpdatedDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(updatedDate.GetString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal),TimeZoneInfo.Local); 
-                if (root.TryGetProperty("updatedBy", out JsonElement updatedBy)) zooBase.UpdatedBy = updatedBy.GetString();
+                if (root.TryGetProperty("updatedBy", out JsonElement updatedBy)) zooBase.UpdatedBy = HttpUtility.HtmlDecode(updatedBy.GetString());
                 if (root.TryGetProperty("Changes", out JsonElement changesArray))
                 {
                     if(!Change.TrackingOff) 
@@ -312,8 +312,8 @@ namespace Zoo.Models.Imports
                         {
                             Change cachedChange = new Change();
                             if(changesArray[i].TryGetProperty("Key", out JsonElement key)) cachedChange.Key = key.GetString();
-                            if(changesArray[i].TryGetProperty("OriginalValue", out JsonElement originalValue)) cachedChange.OriginalValue = originalValue.GetString();
-                            if(changesArray[i].TryGetProperty("CurrentValue", out JsonElement currentValue)) cachedChange.CurrentValue = currentValue.GetString();
+                            if(changesArray[i].TryGetProperty("OriginalValue", out JsonElement originalValue)) cachedChange.OriginalValue = HttpUtility.HtmlDecode(originalValue.GetString());
+                            if(changesArray[i].TryGetProperty("CurrentValue", out JsonElement currentValue)) cachedChange.CurrentValue = HttpUtility.HtmlDecode(currentValue.GetString());
 
                             changes.Add(cachedChange);
                         }

@@ -246,12 +246,12 @@ namespace Zoo.Models.Imports
                     }
                     zoo.Animals = objectList;
                 }
-                if (root.TryGetProperty("addressLine1", out JsonElement addressLine1)) zoo.AddressLine1 = addressLine1.GetString();
-                if (root.TryGetProperty("addressLine2", out JsonElement addressLine2)) zoo.AddressLine2 = addressLine2.GetString();
-                if (root.TryGetProperty("city", out JsonElement city)) zoo.City = city.GetString();
-                if (root.TryGetProperty("state", out JsonElement state)) zoo.State = state.GetString();
-                if (root.TryGetProperty("zip", out JsonElement zip)) zoo.Zip = zip.GetString();
-                if (root.TryGetProperty("phoneNumber", out JsonElement phoneNumber)) zoo.PhoneNumber = phoneNumber.GetString();
+                if (root.TryGetProperty("addressLine1", out JsonElement addressLine1)) zoo.AddressLine1 = HttpUtility.HtmlDecode(addressLine1.GetString());
+                if (root.TryGetProperty("addressLine2", out JsonElement addressLine2)) zoo.AddressLine2 = HttpUtility.HtmlDecode(addressLine2.GetString());
+                if (root.TryGetProperty("city", out JsonElement city)) zoo.City = HttpUtility.HtmlDecode(city.GetString());
+                if (root.TryGetProperty("state", out JsonElement state)) zoo.State = HttpUtility.HtmlDecode(state.GetString());
+                if (root.TryGetProperty("zip", out JsonElement zip)) zoo.Zip = HttpUtility.HtmlDecode(zip.GetString());
+                if (root.TryGetProperty("phoneNumber", out JsonElement phoneNumber)) zoo.PhoneNumber = HttpUtility.HtmlDecode(phoneNumber.GetString());
                 if (root.TryGetProperty("version", out JsonElement version)) { int versionTemp; if (version.TryGetInt32(out versionTemp)) zoo.Version = versionTemp; }
                 if (root.TryGetProperty("versionId", out JsonElement versionId)) { Guid versionIdTemp; if (versionId.TryGetGuid(out versionIdTemp)) zoo.VersionId = versionIdTemp; }
                 zoo.Changes = cachedChanges; // replace the changes.

@@ -342,21 +342,24 @@ namespace Zoo.Models.Repositories
                 return false;
             }
 
-            var dataaccess = new AnimalDA(ConnectionString)
+            try
             {
-                Connection = Connection
-            };
+                var dataaccess = new AnimalDA(ConnectionString)
+                {
+                    Connection = Connection
+                };
 
-            if (!dataaccess.Delete(Id))
-            {
-                LastError = dataaccess.LastError;
-                ZooModelsLogger.LogError(_ts, LastError);
-                FinishConnection(b);
-                return false;
+                if (!dataaccess.Delete(Id))
+                {
+                    LastError = dataaccess.LastError;
+                    ZooModelsLogger.LogError(_ts, LastError);
+                    return false;
+                }
             }
-
-
-            FinishConnection(b);
+            finally
+            {
+                FinishConnection(b);
+            }
 
             return true;
         }
@@ -425,26 +428,30 @@ namespace Zoo.Models.Repositories
                 return false;
             }
 
-            var dataaccess = new AnimalDA(ConnectionString)
+            try
             {
-                Connection = Connection
-            };
+                var dataaccess = new AnimalDA(ConnectionString)
+                {
+                    Connection = Connection
+                };
 
-            if (!dataaccess.Delete(Id))
-            {
-                LastError = dataaccess.LastError;
-                ZooModelsLogger.LogError(_ts, LastError);
-                FinishConnection(b);
-                return false;
+                if (!dataaccess.Delete(Id))
+                {
+                    LastError = dataaccess.LastError;
+                    ZooModelsLogger.LogError(_ts, LastError);
+                    return false;
+                }
+                if (!DeleteChildren(Id))
+                {
+                    LastError = $"Could not delete dependent children from Animal {Id}";
+                    ZooModelsLogger.LogError(_ts, $"Could not delete dependent children from Animal {Id}");
+                    return false;
+                }
             }
-            if (!DeleteChildren(Id))
+            finally
             {
-                LastError = $"Could not delete dependent children from Animal {Id}";
-                ZooModelsLogger.LogError(_ts, $"Could not delete dependent children from Animal {Id}");
                 FinishConnection(b);
-                return false;
             }
-            FinishConnection(b);
 
             return true;
         }

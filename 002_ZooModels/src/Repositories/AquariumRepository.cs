@@ -294,47 +294,47 @@ namespace Zoo.Models.Repositories {
             bool fNewConnection = StartConnection(this.Connection);
             if (this.Connection == null) return false;
 
-            AquariumDA da = new AquariumDA(this.ConnectionString);
-            da.Connection = this.Connection;
-
             try {
-                if (Model.IsDirty || SaveOptions != SaveOptions.Dirty) {
-                    if (!da.Save(Model)) {
-                        this.LastError = da.LastError;
-                        FinishConnection(fNewConnection);
-                        return false;
+                AquariumDA da = new AquariumDA(this.ConnectionString);
+                da.Connection = this.Connection;
+
+                try {
+                    if (Model.IsDirty || SaveOptions != SaveOptions.Dirty) {
+                        if (!da.Save(Model)) {
+                            this.LastError = da.LastError;
+                            return false;
+                        }
                     }
+                } catch (Exception ex) {
+                    this.LastError = ex.ToString();
+                    return false;
                 }
-            } catch (Exception ex) {
-                this.LastError = ex.ToString();
-                FinishConnection(fNewConnection);
-                return false;
-            }
 
-            if (Model.Id == Guid.Empty) {
+                if (Model.Id == Guid.Empty) {
+                    ZooModelsLogger.LogInfo(_ts, "Exit Save");
+                    return true;
+                }
+
+                #region Child Saves
+
+               if (Model.IsFullyLoaded && (SaveOptions == SaveOptions.All || SaveOptions == SaveOptions.Dirty))
+						{
+							ZooModelsLogger.LogVerbose(_ts, "Save Fish data.");
+						
+							//Always save derived types because lists can have mix of data in them.
+							if(!this.Save_Fish(Model.Id, Model.Fish, SaveOptions)) return false;
+						
+					}
+
+               #endregion
+
+
                 ZooModelsLogger.LogInfo(_ts, "Exit Save");
-                FinishConnection(fNewConnection);
-                return true;
-            }
-
-            #region Child Saves
-
-           if (Model.IsFullyLoaded && (SaveOptions == SaveOptions.All || SaveOptions == SaveOptions.Dirty))
-					{
-						ZooModelsLogger.LogVerbose(_ts, "Save Fish data.");
-						
-						//Always save derived types because lists can have mix of data in them.
-						if(!this.Save_Fish(Model.Id, Model.Fish, SaveOptions)) { FinishConnection(fNewConnection); return false; }
-						
-				}
-
-           #endregion
-
-
-            ZooModelsLogger.LogInfo(_ts, "Exit Save");
             
-            Model.Changes.Clear();
-            FinishConnection(fNewConnection);
+                Model.Changes.Clear();
+            } finally {
+                FinishConnection(fNewConnection);
+            }
             
             return true;
 
@@ -448,25 +448,25 @@ namespace Zoo.Models.Repositories {
             bool fNewConnection = StartConnection(this.Connection);
             if (this.Connection == null) return false;
             
-            AquariumDA da = new AquariumDA(this.ConnectionString);
-            da.Connection = this.Connection;
+            try {
+                AquariumDA da = new AquariumDA(this.ConnectionString);
+                da.Connection = this.Connection;
 
-            FishRepository Fish = new FishRepository(this.ConnectionString);
-            Fish.Connection = this.Connection;
+                FishRepository Fish = new FishRepository(this.ConnectionString);
+                Fish.Connection = this.Connection;
             
-            if (!Fish.SaveDerived(Child, SaveOptions)) {
-                this.LastError = Fish.LastError;
-                FinishConnection(fNewConnection);
-                return false;
-            }
+                if (!Fish.SaveDerived(Child, SaveOptions)) {
+                    this.LastError = Fish.LastError;
+                    return false;
+                }
             
-            if (!da.UpdateXref("Aquarium_Fish_Fish", ParentId, Child.Id, Index)) {
-                this.LastError = da.LastError;
+                if (!da.UpdateXref("Aquarium_Fish_Fish", ParentId, Child.Id, Index)) {
+                    this.LastError = da.LastError;
+                    return false;
+                }
+            } finally {
                 FinishConnection(fNewConnection);
-                return false;
             }
-
-            FinishConnection(fNewConnection);
 
             ZooModelsLogger.LogInfo(_ts, $"Finished saving all children for Aquarium Id {ParentId}");
             ZooModelsLogger.LogInfo(_ts, "Exit Save_Aquarium_Fish");
@@ -483,42 +483,41 @@ namespace Zoo.Models.Repositories {
             bool fNewConnection = StartConnection(this.Connection);
             if (this.Connection == null) return false;
             
-            FishDA dar = new FishDA(this.ConnectionString);
-            dar.Connection = this.Connection;
+            try {
+                FishDA dar = new FishDA(this.ConnectionString);
+                dar.Connection = this.Connection;
 
-            FishRepository Fish = new FishRepository(this.ConnectionString);
-            Fish.Connection = this.Connection;
+                FishRepository Fish = new FishRepository(this.ConnectionString);
+                Fish.Connection = this.Connection;
 
-            foreach (ZooBase model in Children) {
-                if (!Fish.SaveDerived(model, SaveOptions)) {
-                    this.LastError = Fish.LastError;
-                    FinishConnection(fNewConnection);
-                    return false;
+                foreach (ZooBase model in Children) {
+                    if (!Fish.SaveDerived(model, SaveOptions)) {
+                        this.LastError = Fish.LastError;
+                        return false;
+                    }
+
                 }
 
-            }
+                if (!dar.ManageParentChild("Aquarium_Fish_FishDeleteChildrenFromParent", ParentId, Guid.Empty))
+				{
+					this.LastError = "Couldnt remove children from lookup table Aquarium_Fish_Fish";
+                    ZooModelsLogger.LogError(_ts, "Couldnt remove children from lookup table Aquarium_Fish_Fish");
+					return false;
+				}
 
-            if (!dar.ManageParentChild("Aquarium_Fish_FishDeleteChildrenFromParent", ParentId, Guid.Empty))
-			{
-				this.LastError = "Couldnt remove children from lookup table Aquarium_Fish_Fish";
-                ZooModelsLogger.LogError(_ts, "Couldnt remove children from lookup table Aquarium_Fish_Fish");
+				AquariumDA da = new AquariumDA(this.ConnectionString);
+                da.Connection = this.Connection;
+            
+                for(int i = 0; i < Children.Count(); i++)
+                {
+                    if (!da.UpdateXref("Aquarium_Fish_Fish", ParentId, Children.ElementAtOrDefault(i).Id, i)) {
+                        this.LastError = da.LastError;
+                        return false;
+                    }
+                }
+            } finally {
                 FinishConnection(fNewConnection);
-				return false;
-			}
-
-			AquariumDA da = new AquariumDA(this.ConnectionString);
-            da.Connection = this.Connection;
-            
-            for(int i = 0; i < Children.Count(); i++)
-            {
-                if (!da.UpdateXref("Aquarium_Fish_Fish", ParentId, Children.ElementAtOrDefault(i).Id, i)) {
-                    this.LastError = da.LastError;
-                    FinishConnection(fNewConnection);
-                    return false;
-                }
             }
-            
-            FinishConnection(fNewConnection);
             
             ZooModelsLogger.LogInfo(_ts, $"Finished saving all children for Aquarium Id {ParentId}");
             

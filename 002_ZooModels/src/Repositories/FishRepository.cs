@@ -447,19 +447,23 @@ namespace Zoo.Models.Repositories
 
             if ( Connection == null ) return false;
 
-            // Create the data access...
-            var _fda = new FishDA(ConnectionString) { Connection = Connection };
-            // Delete the Fish.
-            if ( !_fda.Delete( Id ) )
+            try
             {
-                LastError = _fda.LastError;
-                ZooModelsLogger.LogError( _ts, LastError );
-                FinishConnection( _local );
-                return false;
+                // Create the data access...
+                var _fda = new FishDA(ConnectionString) { Connection = Connection };
+                // Delete the Fish.
+                if ( !_fda.Delete( Id ) )
+                {
+                    LastError = _fda.LastError;
+                    ZooModelsLogger.LogError( _ts, LastError );
+                    return false;
+                }
             }
-
-            // Close the connection if we are local.
-            FinishConnection( _local );
+            finally
+            {
+                // Close the connection if we are local.
+                FinishConnection( _local );
+            }
 
             // If we made it here, the delete was successfull.
             return true;

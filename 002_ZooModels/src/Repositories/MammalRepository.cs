@@ -341,20 +341,24 @@ namespace Zoo.Models.Repositories
                 return false;
             }
 
-            var mammalDataAccess = new MammalDA(ConnectionString)
+            try
             {
-                Connection = Connection,
-            };
+                var mammalDataAccess = new MammalDA(ConnectionString)
+                {
+                    Connection = Connection,
+                };
 
-            if (!mammalDataAccess.Delete(Id))
-            {
-                LastError = mammalDataAccess.LastError;
-                ZooModelsLogger.LogError(_ts, LastError);
-                FinishConnection(wasAlreadyOpen);
-                return false;
+                if (!mammalDataAccess.Delete(Id))
+                {
+                    LastError = mammalDataAccess.LastError;
+                    ZooModelsLogger.LogError(_ts, LastError);
+                    return false;
+                }
             }
-
-            FinishConnection(wasAlreadyOpen);
+            finally
+            {
+                FinishConnection(wasAlreadyOpen);
+            }
 
             return true;
         }

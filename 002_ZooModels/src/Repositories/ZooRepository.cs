@@ -513,80 +513,82 @@ namespace Zoo.Models.Repositories
             if (Connection == null)
                 return false;
 
-            // create the da
-            ZooDA da = new ZooDA(ConnectionString);
-            da.Connection = (SqlClient.SqlConnection)Connection;
-
-            // create a child repository for OnSiteAquarium
-            AquariumRepository childRepository = new AquariumRepository(ConnectionString);
-            // The aquarium repository shares this connection, so the aquarium and zoo saves run on
-            // the same connection.
-            childRepository.Connection = Connection;
-
-            // First save the child objects only if they are loaded; and only if the save options are suitable.
-            if (Model.IsFullyLoaded && (SaveOptions == Models.SaveOptions.Dirty || SaveOptions == Models.SaveOptions.All))
-            {
-
-                // The aquarium is saved before the zoo row, with the same SaveOptions. If it
-                // fails, the zoo row is not written and the aquarium's LastError is included in
-                // the message.
-                if (!childRepository.Save(Model.OnSiteAquarium, SaveOptions))
-                {
-                    LastError = "Error occured saving child property OnSiteAquarium : " + childRepository.LastError;
-                    FinishConnection(hasToEndConnection);
-                    return false;
-                }
-            }
-
             try
             {
-                // Save the zoo only if it's dirty, or the save options are set to save clean objects as well.
-                if (Model.IsDirty || SaveOptions != Models.SaveOptions.Dirty)
+                // create the da
+                ZooDA da = new ZooDA(ConnectionString);
+                da.Connection = (SqlClient.SqlConnection)Connection;
+
+                // create a child repository for OnSiteAquarium
+                AquariumRepository childRepository = new AquariumRepository(ConnectionString);
+                // The aquarium repository shares this connection, so the aquarium and zoo saves run on
+                // the same connection.
+                childRepository.Connection = Connection;
+
+                // First save the child objects only if they are loaded; and only if the save options are suitable.
+                if (Model.IsFullyLoaded && (SaveOptions == Models.SaveOptions.Dirty || SaveOptions == Models.SaveOptions.All))
                 {
-                    // The data layer reports a failed save through a false result and its
-                    // LastError, which is copied here; exceptions are caught separately below.
-                    if (!da.Save(Model))
+
+                    // The aquarium is saved before the zoo row, with the same SaveOptions. If it
+                    // fails, the zoo row is not written and the aquarium's LastError is included in
+                    // the message.
+                    if (!childRepository.Save(Model.OnSiteAquarium, SaveOptions))
                     {
-                        LastError = da.LastError;
-                        FinishConnection(hasToEndConnection);
+                        LastError = "Error occured saving child property OnSiteAquarium : " + childRepository.LastError;
                         return false;
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                LastError = ex.ToString();
-                FinishConnection(hasToEndConnection);
-                return false;
-            }
 
-            //
-            // If the id of the object is empty, then return.
-            //
-            if (Model.Id == Guid.Empty)
-            {
+                try
+                {
+                    // Save the zoo only if it's dirty, or the save options are set to save clean objects as well.
+                    if (Model.IsDirty || SaveOptions != Models.SaveOptions.Dirty)
+                    {
+                        // The data layer reports a failed save through a false result and its
+                        // LastError, which is copied here; exceptions are caught separately below.
+                        if (!da.Save(Model))
+                        {
+                            LastError = da.LastError;
+                            return false;
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    LastError = ex.ToString();
+                    return false;
+                }
+
+                //
+                // If the id of the object is empty, then return.
+                //
+                if (Model.Id == Guid.Empty)
+                {
+                    ZooModelsLogger.LogInfo(_ts, "Exit Save");
+                    return true;
+                }
+
+                //
+                // Save all children.
+                //
+                if (Model.IsFullyLoaded && (SaveOptions == Models.SaveOptions.Dirty || SaveOptions == Models.SaveOptions.All))
+                {
+                    ZooModelsLogger.LogVerbose(_ts, "Save Animals data.");
+                    // Model.Animals is passed as IEnumerable<ZooBase> through interface covariance.
+                    // That selects the list overload, which rewrites all links for this zoo in
+                    // collection order.
+                    if (!Save_Animals(Model.Id, Model.Animals, SaveOptions)) { return false; }
+                }
+
                 ZooModelsLogger.LogInfo(_ts, "Exit Save");
-                FinishConnection(hasToEndConnection);
-                return true;
+                // Changes are cleared only after the zoo and its children succeeded, so a failed save
+                // keeps the tracked changes for another attempt.
+                Model.Changes.Clear();
             }
-
-            //
-            // Save all children.
-            //
-            if (Model.IsFullyLoaded && (SaveOptions == Models.SaveOptions.Dirty || SaveOptions == Models.SaveOptions.All))
+            finally
             {
-                ZooModelsLogger.LogVerbose(_ts, "Save Animals data.");
-                // Model.Animals is passed as IEnumerable<ZooBase> through interface covariance.
-                // That selects the list overload, which rewrites all links for this zoo in
-                // collection order.
-                if (!Save_Animals(Model.Id, Model.Animals, SaveOptions)) { FinishConnection(hasToEndConnection); return false; }
+                FinishConnection(hasToEndConnection);
             }
-
-            ZooModelsLogger.LogInfo(_ts, "Exit Save");
-            // Changes are cleared only after the zoo and its children succeeded, so a failed save
-            // keeps the tracked changes for another attempt.
-            Model.Changes.Clear();
-            FinishConnection(hasToEndConnection);
 
             return true;
         }
@@ -849,31 +851,34 @@ namespace Zoo.Models.Repositories
             if (Connection == null)
                 return false;
 
-            ZooDA da = new ZooDA(ConnectionString);
-            da.Connection = (SqlClient.SqlConnection)Connection;
-
-            //Create a new child repository.
-            AnimalRepository childRepository = new AnimalRepository(ConnectionString);
-            childRepository.Connection = Connection;
-
-            // save the child item.
-            if (!childRepository.SaveDerived(Child, SaveOptions))
+            try
             {
-                LastError = childRepository.LastError;
-                FinishConnection(hasToEndConnection);
-                return false;
-            }
+                ZooDA da = new ZooDA(ConnectionString);
+                da.Connection = (SqlClient.SqlConnection)Connection;
 
-            // update the child to parent Xref table with the child id.
-            if (!da.UpdateXref("Zoo_Animals_Animal",
-                            ParentId, Child.Id, Index))
+                //Create a new child repository.
+                AnimalRepository childRepository = new AnimalRepository(ConnectionString);
+                childRepository.Connection = Connection;
+
+                // save the child item.
+                if (!childRepository.SaveDerived(Child, SaveOptions))
+                {
+                    LastError = childRepository.LastError;
+                    return false;
+                }
+
+                // update the child to parent Xref table with the child id.
+                if (!da.UpdateXref("Zoo_Animals_Animal",
+                                ParentId, Child.Id, Index))
+                {
+                    LastError = da.LastError;
+                    return false;
+                }
+            }
+            finally
             {
-                LastError = da.LastError;
                 FinishConnection(hasToEndConnection);
-                return false;
             }
-
-            FinishConnection(hasToEndConnection);
             ZooModelsLogger.LogInfo(_ts, string.Format("Finished saving all children for Zoo Id {0}", ParentId));
             ZooModelsLogger.LogInfo(_ts, "Exit Save_Zoo_Animals");
             return true;
@@ -906,46 +911,49 @@ namespace Zoo.Models.Repositories
             if (Connection == null)
                 return false;
 
-            var da = new AnimalDA(ConnectionString);
-            da.Connection = (SqlClient.SqlConnection)Connection;
-            var repository = new AnimalRepository(ConnectionString);
-            repository.Connection = Connection;
-
-            foreach (ZooBase item in Children)
+            try
             {
-                // All children are saved before any link is touched. A failure stops here, with
-                // the earlier children already saved and the old links unchanged.
-                if (!repository.SaveDerived(item, SaveOptions)) { LastError = repository.LastError; FinishConnection(hasToEndConnection); return false; }
-            }
+                var da = new AnimalDA(ConnectionString);
+                da.Connection = (SqlClient.SqlConnection)Connection;
+                var repository = new AnimalRepository(ConnectionString);
+                repository.Connection = Connection;
 
-            // Remove the link to the child table.
-            if (!da.ManageParentChild("Zoo_Animals_AnimalDeleteChildrenFromParent",
-                                         ParentId, Guid.Empty))
-            {
-                LastError = "Couldnt remove children from lookup table Zoo_Animals_Animal";
-                ZooModelsLogger.LogError(_ts, "Couldnt remove children from lookup table Zoo_Animals_Animal");
-                FinishConnection(hasToEndConnection);
-                return false;
-            }
-
-            var daZoo = new ZooDA(ConnectionString);
-            daZoo.Connection = (SqlClient.SqlConnection)Connection;
-            
-            // The position i written to each link is the item's place in the enumeration, so the
-            // stored order matches the collection. If a write fails midway, the parent keeps only
-            // links 0 to i-1, because the old links were already removed.
-            for (int i = 0; i < Children.Count(); i++)
-            {
-                if (!daZoo.UpdateXref("Zoo_Animals_Animal",
-                                ParentId, Children.ElementAtOrDefault(i).Id, i))
+                foreach (ZooBase item in Children)
                 {
-                    LastError = daZoo.LastError;
-                    FinishConnection(hasToEndConnection);
+                    // All children are saved before any link is touched. A failure stops here, with
+                    // the earlier children already saved and the old links unchanged.
+                    if (!repository.SaveDerived(item, SaveOptions)) { LastError = repository.LastError; return false; }
+                }
+
+                // Remove the link to the child table.
+                if (!da.ManageParentChild("Zoo_Animals_AnimalDeleteChildrenFromParent",
+                                             ParentId, Guid.Empty))
+                {
+                    LastError = "Couldnt remove children from lookup table Zoo_Animals_Animal";
+                    ZooModelsLogger.LogError(_ts, "Couldnt remove children from lookup table Zoo_Animals_Animal");
                     return false;
                 }
-            }
 
-            FinishConnection(hasToEndConnection);
+                var daZoo = new ZooDA(ConnectionString);
+                daZoo.Connection = (SqlClient.SqlConnection)Connection;
+            
+                // The position i written to each link is the item's place in the enumeration, so the
+                // stored order matches the collection. If a write fails midway, the parent keeps only
+                // links 0 to i-1, because the old links were already removed.
+                for (int i = 0; i < Children.Count(); i++)
+                {
+                    if (!daZoo.UpdateXref("Zoo_Animals_Animal",
+                                    ParentId, Children.ElementAtOrDefault(i).Id, i))
+                    {
+                        LastError = daZoo.LastError;
+                        return false;
+                    }
+                }
+            }
+            finally
+            {
+                FinishConnection(hasToEndConnection);
+            }
             ZooModelsLogger.LogInfo(_ts, string.Format("Finished saving all children for Zoo Id {0}", ParentId));
             return true;
         }
