@@ -1,8 +1,6 @@
 using System;
 using System.Web;
 using System.Text;
-using System.Text.Json;
-using System.Text.Encodings.Web;
 using Zoo.Models.Interfaces;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -276,7 +274,7 @@ namespace Zoo.Models.Exports
                 // Legs
                 if (modelObj.Legs != 0) properties.Add(new string('\t', indents + 1) + "\"legs\":" + modelObj.Legs.ToString());
                 // ModelType
-                if (!string.IsNullOrEmpty(modelObj.ModelType)) properties.Add(new string('\t', indents + 1) + "\"modelType\":\"" + JsonEncodedText.Encode(modelObj.ModelType, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.ModelType)) properties.Add(new string('\t', indents + 1) + "\"modelType\":\"" + JsonEscape(modelObj.ModelType) + "\"");
                 // Version
                 if (modelObj.Version != 0) properties.Add(new string('\t', indents + 1) + "\"version\":" + modelObj.Version.ToString());
                 // VersionId
@@ -321,8 +319,8 @@ namespace Zoo.Models.Exports
                 {
                     json.AppendLine(new string('\t', indents + 2) + "{");
                     json.AppendLine(new string('\t', indents + 3) + "\"Key\":\"" + model.Changes[i].Key + "\",");
-                    json.AppendLine(new string('\t', indents + 3) + "\"OriginalValue\":\"" + JsonEncodedText.Encode(model.Changes[i].OriginalValue ?? "", JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\",");
-                    json.AppendLine(new string('\t', indents + 3) + "\"CurrentValue\":\"" + JsonEncodedText.Encode(model.Changes[i].CurrentValue ?? "", JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
+                    json.AppendLine(new string('\t', indents + 3) + "\"OriginalValue\":\"" + JsonEscape(model.Changes[i].OriginalValue) + "\",");
+                    json.AppendLine(new string('\t', indents + 3) + "\"CurrentValue\":\"" + JsonEscape(model.Changes[i].CurrentValue) + "\"");
                     json.AppendLine(new string('\t', indents + 2) + "}" + (i < model.Changes.Count - 1 ? "," : ""));
                 }
 

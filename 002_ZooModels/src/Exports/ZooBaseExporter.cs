@@ -323,11 +323,11 @@ namespace Zoo.Models.Exports
             {
                 // add properties 
                 if (currentModel.Id != Guid.Empty) properties.Add(new string('\t', indents + 1) + "\"id\":\"" + currentModel.Id.ToString() + "\"");
-                if (!string.IsNullOrEmpty(currentModel.Name)) properties.Add(new string('\t', indents + 1) + "\"name\":\"" + JsonEncodedText.Encode(currentModel.Name, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
+                if (!string.IsNullOrEmpty(currentModel.Name)) properties.Add(new string('\t', indents + 1) + "\"name\":\"" + JsonEscape(currentModel.Name) + "\"");
                 properties.Add(new string('\t', indents + 1) + "\"createdDate\":" + "\"" + TimeZoneInfo.ConvertTimeToUtc(currentModel.CreatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "\"");
-                if (!string.IsNullOrEmpty(currentModel.CreatedBy)) properties.Add(new string('\t', indents + 1) + "\"createdBy\":\"" + JsonEncodedText.Encode(currentModel.CreatedBy, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
+                if (!string.IsNullOrEmpty(currentModel.CreatedBy)) properties.Add(new string('\t', indents + 1) + "\"createdBy\":\"" + JsonEscape(currentModel.CreatedBy) + "\"");
                 properties.Add(new string('\t', indents + 1) + "\"updatedDate\":" + "\"" + TimeZoneInfo.ConvertTimeToUtc(currentModel.UpdatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "\"");
-                if (!string.IsNullOrEmpty(currentModel.UpdatedBy)) properties.Add(new string('\t', indents + 1) + "\"updatedBy\":\"" + JsonEncodedText.Encode(currentModel.UpdatedBy, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
+                if (!string.IsNullOrEmpty(currentModel.UpdatedBy)) properties.Add(new string('\t', indents + 1) + "\"updatedBy\":\"" + JsonEscape(currentModel.UpdatedBy) + "\"");
                 if (currentModel.Changes.Count > 0 && !Change.TrackingOff) properties.Add(ToJsonChanges(model, indents));
             }
             catch (Exception ex)
@@ -339,6 +339,14 @@ namespace Zoo.Models.Exports
             }
 
             return properties;
+        }
+
+        /// <summary>
+        /// A value escaped for a JSON string (quotes, backslashes and control characters); null is written as empty.
+        /// </summary>
+        protected static string JsonEscape(string value)
+        {
+            return JsonEncodedText.Encode(value ?? "", JavaScriptEncoder.UnsafeRelaxedJsonEscaping).ToString();
         }
 
         private string ToJsonChanges(ZooBase model, int indents = 0)
@@ -362,8 +370,8 @@ namespace Zoo.Models.Exports
                 {
                     builder.AppendLine(new string('\t', indents + 2) + "{");
                     builder.AppendLine(new string('\t', indents + 3) + "\"Key\":\"" + model.Changes[i].Key + "\",");
-                    builder.AppendLine(new string('\t', indents + 3) + "\"OriginalValue\":\"" + JsonEncodedText.Encode(model.Changes[i].OriginalValue ?? "", JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\",");
-                    builder.AppendLine(new string('\t', indents + 3) + "\"CurrentValue\":\"" + JsonEncodedText.Encode(model.Changes[i].CurrentValue ?? "", JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
+                    builder.AppendLine(new string('\t', indents + 3) + "\"OriginalValue\":\"" + JsonEscape(model.Changes[i].OriginalValue) + "\",");
+                    builder.AppendLine(new string('\t', indents + 3) + "\"CurrentValue\":\"" + JsonEscape(model.Changes[i].CurrentValue) + "\"");
                     builder.AppendLine(new string('\t', indents + 2) + "}" + (i < model.Changes.Count - 1 ? "," : ""));
                 }
                 builder.Append('\t', indents + 1);

@@ -1,8 +1,6 @@
 using System;
 using System.Web;
 using System.Text;
-using System.Text.Json;
-using System.Text.Encodings.Web;
 using Zoo.Models.Interfaces;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -289,17 +287,17 @@ namespace Zoo.Models.Exports
                 // Animals
                 if (modelObj.Animals.Count > 0) properties.Add(new AnimalExporter().ToDerivedCollectionJson(new ObservableCollection<ZooBase>(modelObj.Animals), "animals", indents, true));
                 // AddressLine1
-                if (!string.IsNullOrEmpty(modelObj.AddressLine1)) properties.Add(new string('\t', indents + 1) + "\"addressLine1\":\"" + JsonEncodedText.Encode(modelObj.AddressLine1, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.AddressLine1)) properties.Add(new string('\t', indents + 1) + "\"addressLine1\":\"" + JsonEscape(modelObj.AddressLine1) + "\"");
                 // AddressLine2
-                if (!string.IsNullOrEmpty(modelObj.AddressLine2)) properties.Add(new string('\t', indents + 1) + "\"addressLine2\":\"" + JsonEncodedText.Encode(modelObj.AddressLine2, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.AddressLine2)) properties.Add(new string('\t', indents + 1) + "\"addressLine2\":\"" + JsonEscape(modelObj.AddressLine2) + "\"");
                 // City
-                if (!string.IsNullOrEmpty(modelObj.City)) properties.Add(new string('\t', indents + 1) + "\"city\":\"" + JsonEncodedText.Encode(modelObj.City, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.City)) properties.Add(new string('\t', indents + 1) + "\"city\":\"" + JsonEscape(modelObj.City) + "\"");
                 // State
-                if (!string.IsNullOrEmpty(modelObj.State)) properties.Add(new string('\t', indents + 1) + "\"state\":\"" + JsonEncodedText.Encode(modelObj.State, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.State)) properties.Add(new string('\t', indents + 1) + "\"state\":\"" + JsonEscape(modelObj.State) + "\"");
                 // Zip
-                if (!string.IsNullOrEmpty(modelObj.Zip)) properties.Add(new string('\t', indents + 1) + "\"zip\":\"" + JsonEncodedText.Encode(modelObj.Zip, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.Zip)) properties.Add(new string('\t', indents + 1) + "\"zip\":\"" + JsonEscape(modelObj.Zip) + "\"");
                 // PhoneNumber
-                if (!string.IsNullOrEmpty(modelObj.PhoneNumber)) properties.Add(new string('\t', indents + 1) + "\"phoneNumber\":\"" + JsonEncodedText.Encode(modelObj.PhoneNumber, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
+                if (!string.IsNullOrEmpty(modelObj.PhoneNumber)) properties.Add(new string('\t', indents + 1) + "\"phoneNumber\":\"" + JsonEscape(modelObj.PhoneNumber) + "\"");
                 // Version
                 if (modelObj.Version != 0) properties.Add(new string('\t', indents + 1) + "\"version\":" + modelObj.Version.ToString());
                 // VersionId
