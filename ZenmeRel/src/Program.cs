@@ -175,22 +175,22 @@ namespace ZenmeRel
 
                 Console.WriteLine(string.Format("\r\nYou can also get data using Get(Id)\r\nThis method also includes a bool called GetChildren which is defaulted to true.\r\nYou can toggle that to LightLoad the object you're trying to get\r\n\r\nRunning Zoo Get({0}, false)", zoo.Id));
 
-                var tmutZoo = (MM.Zoo)ZRepository.Get(zoo.Id, false);
+                var lightLoadedZoo = (MM.Zoo)ZRepository.Get(zoo.Id, false);
 
-                Console.WriteLine(string.Format("Found Zoo {0} IsFullyLoaded : {1}", tmutZoo.Id, tmutZoo.IsFullyLoaded));
+                Console.WriteLine(string.Format("Found Zoo {0} IsFullyLoaded : {1}", lightLoadedZoo.Id, lightLoadedZoo.IsFullyLoaded));
 
                 Console.WriteLine("Running Zoo GetChildren");
-                if (!ZRepository.GetChildren(tmutZoo))
+                if (!ZRepository.GetChildren(lightLoadedZoo))
                 {
                     Console.WriteLine("Error occurred Getting Children :: " + ZRepository.LastError);
                 }
 
-                Console.WriteLine(string.Format("Zoo {0} IsFullyLoaded : {1}", tmutZoo.Id, tmutZoo.IsFullyLoaded));
+                Console.WriteLine(string.Format("Zoo {0} IsFullyLoaded : {1}", lightLoadedZoo.Id, lightLoadedZoo.IsFullyLoaded));
 
                 Console.WriteLine(string.Format("\r\nIf you want find all objects in a database that have a specific value in a specific field you can use Get(PropertyName, PropertyValue)\r\n\r\nRunning Zoo Get(State, NY), Should return {0}", Zoos.Count()));
 
-                var mutZoos = ZRepository.Get("State", "NY").Cast<MM.Zoo>().ToList();
-                Console.WriteLine(string.Format("Found {0} Zoos\r\nIn this particular case, all the generated data that has been used so far has the same value in that field\r\n", mutZoos.Count()));
+                var nyZoos = ZRepository.Get("State", "NY").Cast<MM.Zoo>().ToList();
+                Console.WriteLine(string.Format("Found {0} Zoos\r\nIn this particular case, all the generated data that has been used so far has the same value in that field\r\n", nyZoos.Count()));
                 Console.WriteLine(string.Format("If you want to quickly check whether a value already exists in the database you can use Exists(PropertyName, PropertyValue\r\n\r\nRunning Zoo Exist(Name, Zoo1)\r\n\r\nExists : {0}\r\n", ZRepository.Exists("Name", "Zoo1")));
 
                 Console.WriteLine("\r\nWhen you have an object with multiple versions you can easily get all the versions that exist by using the GetAllVersion(Id) function.\r\nThis function operates off of the Id of an object, NOT the VersionId\r\n");
@@ -231,7 +231,7 @@ namespace ZenmeRel
                 Console.WriteLine("\r\nIf the object your are deleting has children, those objects will still exist, unless they are dependent children\r\nWhen child property is set to managed, they will automatically be deleted when the parent is deleted");
                 Console.WriteLine("\r\nWhen working with Derived models, the save, get and delete process is basically identical.\r\n\r\nAt the top level of the model there is a generated property called ModelType, which correlates to the actual type of the object.\r\n\r\nThe Model Type is whats used when saving and getting to appropriately join the various tables where each layer of data is located.\r\nWhen deleting the data, using the foreign keys the data will automatically be cleaned up from all the tales.\r\n\r\nThere are a few extra methods such as SaveDerived, GetDerived, and DeleteDerived. \r\nThese methods use the ModelType to make sure you are calling the correct methods for that type.\r\nThe methods are called internally within a normal save process, so you dont explicitly need to call them yourself\r\n");
 
-                zoo.Compare(tmutZoo);
+                zoo.Compare(lightLoadedZoo);
                 Console.WriteLine("To find out specific difference between two objects of the same type, run the compare method on the object");
                 Console.WriteLine("Any difference will be added to the change collection of the object that ran the method\n");
                 Console.WriteLine(string.Format("Differences between in memory object and saved object {0}\n", zoo.Changes.Count()));

@@ -69,7 +69,7 @@ namespace Zoo.Models
         }
         #endregion
 
-        #region ILite
+        #region Methods
         /// <summary>
         /// Copies from source
         /// To instance.

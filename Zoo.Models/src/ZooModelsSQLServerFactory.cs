@@ -54,7 +54,7 @@ namespace Zoo.Models
 
                 using (SqlConnection conn = new SqlConnection(UseMaster))
                 {
-                    string ScriptHarder = $@"
+                    string DropDatabaseScript = $@"
 				DECLARE @dbId int
 				DECLARE @isStatAsyncOn bit
 				DECLARE @jobId int
@@ -98,16 +98,16 @@ namespace Zoo.Models
 				END
 				";
 
-                    using (SqlCommand harder = new SqlCommand(ScriptHarder, conn))
+                    using (SqlCommand dropCommand = new SqlCommand(DropDatabaseScript, conn))
                     {
-                        harder.Parameters.AddWithValue("@DatabaseName", (object)DatabaseName ?? System.DBNull.Value);
+                        dropCommand.Parameters.AddWithValue("@DatabaseName", (object)DatabaseName ?? System.DBNull.Value);
 
                         try
                         {
                             try
                             {
                                 conn.Open();
-                                if (DropExistingDatabase) harder.ExecuteNonQuery();
+                                if (DropExistingDatabase) dropCommand.ExecuteNonQuery();
                             }
                             catch (System.Exception ex)
                             {

@@ -303,9 +303,9 @@ namespace Zoo.Models.DataAccess
 
                         // The procedure fills these three output parameters, and they are read
                         // back only after ExecuteNonQuery returns.
-                        SqlParameter _Identity = new SqlParameter("@Identity", SqlDbType.UniqueIdentifier);
-                        _Identity.Direction = ParameterDirection.Output;
-                        command.Parameters.Add(_Identity);
+                        SqlParameter identity = new SqlParameter("@Identity", SqlDbType.UniqueIdentifier);
+                        identity.Direction = ParameterDirection.Output;
+                        command.Parameters.Add(identity);
 
                        SqlParameter newVersion = new SqlParameter("@NewVersion", SqlDbType.Int);
                         newVersion.Direction = ParameterDirection.Output;

@@ -468,11 +468,11 @@ namespace Zoo.Models.DataAccess
                     for (int i = 0; i < dr.FieldCount; i++)
                     {
                         fieldName = dr.GetName(i).ToLower();
-                        int xOrdinal = dr.GetOrdinal(fieldName);
+                        int fieldIndex = dr.GetOrdinal(fieldName);
                         switch (fieldName)
                         {
                             case "id":
-                                resultSet.Add("Id", (!dr.IsDBNull(xOrdinal) ? dr.GetGuid(xOrdinal) : Guid.Empty));
+                                resultSet.Add("Id", (!dr.IsDBNull(fieldIndex) ? dr.GetGuid(fieldIndex) : Guid.Empty));
                                 break;
                             case "name":
                                 resultSet.Add("Name", dr["Name"].ToString());
@@ -509,7 +509,7 @@ namespace Zoo.Models.DataAccess
                                 resultSet.Add("Version", Convert.ToInt32(dr["Version"]));
                                 break;
                             case "versionid":
-                                resultSet.Add("VersionId", (!dr.IsDBNull(xOrdinal) ? dr.GetGuid(xOrdinal) : Guid.Empty));
+                                resultSet.Add("VersionId", (!dr.IsDBNull(fieldIndex) ? dr.GetGuid(fieldIndex) : Guid.Empty));
                                 break;
                             case "fins":
                                 resultSet.Add("Fins", Convert.ToInt32(dr["Fins"]));

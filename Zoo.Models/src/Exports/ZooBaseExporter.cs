@@ -11,7 +11,7 @@ namespace Zoo.Models.Exports
 {
     public class ZooBaseExporter : Interfaces.IExporter
     {
-        #region probs
+        #region properties
 
         private bool _canExportXML = true;
         /// <summary>

@@ -22,7 +22,7 @@ namespace Zoo.Models.Imports
         #region FromXml methods
         public override ZooBase FromXml(string xml)
         {
-            Animal test = new Animal();
+            Animal animal = new Animal();
             this.LastError = string.Empty;
             try
             {
@@ -30,14 +30,14 @@ namespace Zoo.Models.Imports
                 doc.LoadXml(xml);
                 if (doc.HasChildNodes)
                 {
-                    test = FromXml(doc.DocumentElement) as Animal;
+                    animal = FromXml(doc.DocumentElement) as Animal;
                 }
             }
             catch (Exception ex)
             {
                 this.LastError = string.Format("Error importing xml for " + typeof(Animal).Name + " - {0}", ex.ToString());
             }
-            return test;
+            return animal;
         }
         public override ZooBase FromXml(XmlNode node)
         {
@@ -48,40 +48,40 @@ namespace Zoo.Models.Imports
             }
             this.LastError = string.Empty;
             Animal obj = new Animal(base.FromXml(node)); ;
-            var CollectionList = new ObservableCollection<Change>(obj.Changes.ToList());
+            var cachedChanges = new ObservableCollection<Change>(obj.Changes.ToList());
             // old reference, so we have to update
-            foreach (XmlNode graph_loopVariable in node)
+            foreach (XmlNode childNode in node)
             {
-                if ((graph_loopVariable.NodeType == XmlNodeType.Comment))
+                if ((childNode.NodeType == XmlNodeType.Comment))
                 {
                 }
                 else
                 {
-                    switch (graph_loopVariable.Name.ToLower())
+                    switch (childNode.Name.ToLower())
                     {
                         case "legs":
-                            if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                            if (!string.IsNullOrEmpty(childNode.InnerText))
                             {
-                                obj.Legs = Convert.ToInt32(graph_loopVariable.InnerText);
+                                obj.Legs = Convert.ToInt32(childNode.InnerText);
                             }
                             break;
                         case "modeltype":
-                            if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                            if (!string.IsNullOrEmpty(childNode.InnerText))
                             {
-                                obj.ModelType = HttpUtility.HtmlDecode(graph_loopVariable.InnerText);
+                                obj.ModelType = HttpUtility.HtmlDecode(childNode.InnerText);
                             }
                             break;
                         case "version":
-                            if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                            if (!string.IsNullOrEmpty(childNode.InnerText))
                             {
-                                obj.Version = Convert.ToInt32(graph_loopVariable.InnerText);
+                                obj.Version = Convert.ToInt32(childNode.InnerText);
                             }
                             break;
                         case "versionid":
-                            if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                            if (!string.IsNullOrEmpty(childNode.InnerText))
                             {
                                 Guid gVal = System.Guid.Empty;
-                                if (System.Guid.TryParse(graph_loopVariable.InnerText, out gVal))
+                                if (System.Guid.TryParse(childNode.InnerText, out gVal))
                                 {
                                     obj.VersionId = gVal;
                                 }
@@ -90,7 +90,7 @@ namespace Zoo.Models.Imports
                     }
                 }
             }
-            obj.Changes = CollectionList;
+            obj.Changes = cachedChanges;
             return obj;
         }
         public override List<ZooBase> FromCollectionXml(string xml)
@@ -157,7 +157,7 @@ namespace Zoo.Models.Imports
             try
             {
                 Animal obj = new Animal(base.FromJson(json));
-                var CollectionList = new ObservableCollection<Change>(obj.Changes.ToList());
+                var cachedChanges = new ObservableCollection<Change>(obj.Changes.ToList());
                 using JsonDocument jsonDoc = JsonDocument.Parse(json);
                 var rootElement = jsonDoc.RootElement;
 
@@ -177,7 +177,7 @@ namespace Zoo.Models.Imports
                     if (versionIdProperty.TryGetGuid(out Guid gotGuid))
                         obj.VersionId = gotGuid;
                 }
-                obj.Changes = CollectionList;
+                obj.Changes = cachedChanges;
                 return obj;
             }
             catch (Exception ex)

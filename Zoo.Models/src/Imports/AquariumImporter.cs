@@ -20,7 +20,7 @@ namespace Zoo.Models.Imports
         #region FromXml methods
         public override ZooBase FromXml(string xml)
         {
-            Aquarium test = new Aquarium();
+            Aquarium aquarium = new Aquarium();
             this.LastError = string.Empty;
             try
             {
@@ -28,14 +28,14 @@ namespace Zoo.Models.Imports
                 doc.LoadXml(xml);
                 if (doc.HasChildNodes)
                 {
-                    test = FromXml(doc.DocumentElement) as Aquarium;
+                    aquarium = FromXml(doc.DocumentElement) as Aquarium;
                 }
             }
             catch (Exception ex)
             {
                 this.LastError = string.Format("Error importing xml for " + typeof(Aquarium).Name + " - {0}", ex.ToString());
             }
-            return test;
+            return aquarium;
         }
         public override ZooBase FromXml(XmlNode node)
         {
@@ -46,79 +46,79 @@ namespace Zoo.Models.Imports
             }
             this.LastError = string.Empty;
             Aquarium obj = new Aquarium(base.FromXml(node)); ;
-            var CollectionList = new ObservableCollection<Change>(obj.Changes.ToList());
+            var cachedChanges = new ObservableCollection<Change>(obj.Changes.ToList());
             // old reference, so we have to update
-            foreach (XmlNode graph_loopVariable in node)
+            foreach (XmlNode childNode in node)
             {
-                if ((graph_loopVariable.NodeType == XmlNodeType.Comment))
+                if ((childNode.NodeType == XmlNodeType.Comment))
                 {
                     continue;
                 }
 
-                switch (graph_loopVariable.Name.ToLower())
+                switch (childNode.Name.ToLower())
                 {
                     case "fish":
                         int count = 1;
-                        foreach (XmlNode refNode in graph_loopVariable)
+                        foreach (XmlNode refNode in childNode)
                         {
                             FishImporter importer = new FishImporter();
-                            var gotObj = importer.DerivedFromXml(refNode) as Fish;
+                            var fish = importer.DerivedFromXml(refNode) as Fish;
                             if (!string.IsNullOrWhiteSpace(importer.LastError))
                             {
                                 this.LastError = importer.LastError;
                                 return new Aquarium();
                             }
-                            obj.Fish.Add(gotObj);
+                            obj.Fish.Add(fish);
                             count++;
                         }
                         break;
                     case "addressline1":
-                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        if (!string.IsNullOrEmpty(childNode.InnerText))
                         {
-                            obj.AddressLine1 = HttpUtility.HtmlDecode(graph_loopVariable.InnerText);
+                            obj.AddressLine1 = HttpUtility.HtmlDecode(childNode.InnerText);
                         }
                         break;
                     case "addressline2":
-                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        if (!string.IsNullOrEmpty(childNode.InnerText))
                         {
-                            obj.AddressLine2 = HttpUtility.HtmlDecode(graph_loopVariable.InnerText);
+                            obj.AddressLine2 = HttpUtility.HtmlDecode(childNode.InnerText);
                         }
                         break;
                     case "city":
-                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        if (!string.IsNullOrEmpty(childNode.InnerText))
                         {
-                            obj.City = HttpUtility.HtmlDecode(graph_loopVariable.InnerText);
+                            obj.City = HttpUtility.HtmlDecode(childNode.InnerText);
                         }
                         break;
                     case "state":
-                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        if (!string.IsNullOrEmpty(childNode.InnerText))
                         {
-                            obj.State = HttpUtility.HtmlDecode(graph_loopVariable.InnerText);
+                            obj.State = HttpUtility.HtmlDecode(childNode.InnerText);
                         }
                         break;
                     case "zip":
-                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        if (!string.IsNullOrEmpty(childNode.InnerText))
                         {
-                            obj.Zip = HttpUtility.HtmlDecode(graph_loopVariable.InnerText);
+                            obj.Zip = HttpUtility.HtmlDecode(childNode.InnerText);
                         }
                         break;
                     case "phonenumber":
-                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        if (!string.IsNullOrEmpty(childNode.InnerText))
                         {
-                            obj.PhoneNumber = HttpUtility.HtmlDecode(graph_loopVariable.InnerText);
+                            obj.PhoneNumber = HttpUtility.HtmlDecode(childNode.InnerText);
                         }
                         break;
                     case "version":
-                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        if (!string.IsNullOrEmpty(childNode.InnerText))
                         {
-                            obj.Version = Convert.ToInt32(graph_loopVariable.InnerText);
+                            obj.Version = Convert.ToInt32(childNode.InnerText);
                         }
                         break;
                     case "versionid":
-                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        if (!string.IsNullOrEmpty(childNode.InnerText))
                         {
                             Guid gVal = System.Guid.Empty;
-                            if (System.Guid.TryParse(graph_loopVariable.InnerText, out gVal))
+                            if (System.Guid.TryParse(childNode.InnerText, out gVal))
                             {
                                 obj.VersionId = gVal;
                             }
@@ -126,7 +126,7 @@ namespace Zoo.Models.Imports
                         break;
                 }
             }
-            obj.Changes = CollectionList;
+            obj.Changes = cachedChanges;
             return obj;
         }
         public override List<ZooBase> FromCollectionXml(string xml)
@@ -193,7 +193,7 @@ namespace Zoo.Models.Imports
             try
             {
                 Aquarium obj = new Aquarium(base.FromJson(json));
-                var CollectionList = new ObservableCollection<Change>(obj.Changes.ToList());
+                var cachedChanges = new ObservableCollection<Change>(obj.Changes.ToList());
                 using JsonDocument jsonDoc = JsonDocument.Parse(json);
                 var rootElement = jsonDoc.RootElement;
 
@@ -230,7 +230,7 @@ namespace Zoo.Models.Imports
                     if (versionIdProperty.TryGetGuid(out Guid gotGuid))
                         obj.VersionId = gotGuid;
                 }
-                obj.Changes = CollectionList;
+                obj.Changes = cachedChanges;
                 return obj;
             }
             catch (Exception ex)

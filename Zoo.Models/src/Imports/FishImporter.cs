@@ -20,7 +20,7 @@ namespace Zoo.Models.Imports
         #region FromXml methods
         public override ZooBase FromXml(string xml)
         {
-            Fish test = new Fish();
+            Fish fish = new Fish();
             this.LastError = string.Empty;
             try
             {
@@ -28,14 +28,14 @@ namespace Zoo.Models.Imports
                 doc.LoadXml(xml);
                 if (doc.HasChildNodes)
                 {
-                    test = FromXml(doc.DocumentElement) as Fish;
+                    fish = FromXml(doc.DocumentElement) as Fish;
                 }
             }
             catch (Exception ex)
             {
                 this.LastError = string.Format("Error importing xml for " + typeof(Fish).Name + " - {0}", ex.ToString());
             }
-            return test;
+            return fish;
         }
         public override ZooBase FromXml(XmlNode node)
         {
@@ -47,21 +47,21 @@ namespace Zoo.Models.Imports
             this.LastError = string.Empty;
             Animal baseObj = base.FromXml(node) as Animal;
             Fish obj = new Fish(baseObj);
-            var CollectionList = new ObservableCollection<Change>(baseObj.Changes.ToList());
+            var cachedChanges = new ObservableCollection<Change>(baseObj.Changes.ToList());
             // old reference, so we have to update
-            foreach (XmlNode graph_loopVariable in node)
+            foreach (XmlNode childNode in node)
             {
-                switch (graph_loopVariable.Name.ToLower())
+                switch (childNode.Name.ToLower())
                 {
                     case "fins":
-                        if (!string.IsNullOrEmpty(graph_loopVariable.InnerText))
+                        if (!string.IsNullOrEmpty(childNode.InnerText))
                         {
-                            obj.Fins = Convert.ToInt32(graph_loopVariable.InnerText);
+                            obj.Fins = Convert.ToInt32(childNode.InnerText);
                         }
                         break;
                 }
             }
-            obj.Changes = CollectionList;
+            obj.Changes = cachedChanges;
             return obj;
         }
         public override List<ZooBase> FromCollectionXml(string xml)
@@ -129,7 +129,7 @@ namespace Zoo.Models.Imports
             {
                 Animal baseObj = base.FromJson(json) as Animal;
                 Fish obj = new Fish(baseObj);
-                var CollectionList = new ObservableCollection<Change>(baseObj.Changes.ToList());
+                var cachedChanges = new ObservableCollection<Change>(baseObj.Changes.ToList());
                 using JsonDocument jsonDoc = JsonDocument.Parse(json); 
                 var rootElement = jsonDoc.RootElement;
 
@@ -138,7 +138,7 @@ namespace Zoo.Models.Imports
                     if (finsProperty.TryGetInt32(out int finsVal))
                         obj.Fins = finsVal;
                 }
-                obj.Changes = CollectionList;
+                obj.Changes = cachedChanges;
                 return obj;
             }
             catch (Exception ex)

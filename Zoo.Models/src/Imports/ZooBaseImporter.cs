@@ -224,7 +224,7 @@ namespace Zoo.Models.Imports
 
         public virtual List<ZooBase> FromCollectionXml(string xml)
         {
-            List<ZooBase> zooBasees = new List<ZooBase>();
+            List<ZooBase> zooBases = new List<ZooBase>();
 
             LastError = string.Empty;
             try
@@ -253,7 +253,7 @@ namespace Zoo.Models.Imports
  
         public virtual List<ZooBase> FromCollectionXml(XmlNode rootNode)
         {
-            List<ZooBase> zooBasees = new List<ZooBase>();
+            List<ZooBase> zooBases = new List<ZooBase>();
 
             LastError = string.Empty;
             try
@@ -267,7 +267,7 @@ namespace Zoo.Models.Imports
                         {
                             return new List<ZooBase>();
                         }
-                        zooBasees.Add(zooBase);
+                        zooBases.Add(zooBase);
                     }
                 }
             }
@@ -276,7 +276,7 @@ namespace Zoo.Models.Imports
                 LastError = $"Error importing xml for ZooBase - {ex}";
             }
 
-            return zooBasees;
+            return zooBases;
         }
         public virtual ZooBase FromJson(string json)
         {

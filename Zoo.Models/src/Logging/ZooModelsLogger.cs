@@ -175,7 +175,7 @@ namespace Zoo.Models.Logging
 
         #endregion
 
-        #region TraceSrouce
+        #region TraceSource
 
         private static void ListenerWrite(TraceSource LogTraceSource, SourceLevels LogLevel, string Message)
         {
@@ -345,9 +345,9 @@ namespace Zoo.Models.Logging
             if (exception == null) return string.Empty;
             StringBuilder messageDetails = new StringBuilder();
             messageDetails.Append(string.Format("ExceptionType: {0} ExceptionMessage: {1}", exception.GetType(), exception.Message));
-            if (exception is AggregateException innerExceptions)
+            if (exception is AggregateException aggregateException)
             {
-                foreach (Exception iex in innerExceptions.Flatten().InnerExceptions)
+                foreach (Exception iex in aggregateException.Flatten().InnerExceptions)
                 {
                     if (iex == null) continue;
                     messageDetails.AppendLine(string.Format("InnerException: ExceptionType: {0} ExceptionMessage: {1} StackTrace: {2}", iex.GetType(), iex.Message, iex.StackTrace));

@@ -49,7 +49,7 @@ namespace Zoo.Models.Repositories
             LastError = string.Empty;
             var retval = new Animal();
 
-            bool b = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection is null)
             {
@@ -77,7 +77,7 @@ namespace Zoo.Models.Repositories
             {
                 ZooModelsLogger.LogInfo(_ts, "Exit Get( Guid Id )");
                 retval.Changes.Clear();
-                FinishConnection(b);
+                FinishConnection(hasToEndConnection);
             }
             return retval;
         }
@@ -99,7 +99,7 @@ namespace Zoo.Models.Repositories
             LastError = string.Empty;
             var retval = new List<ZooBase>();
 
-            bool b = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection is null)
             {
@@ -137,7 +137,7 @@ namespace Zoo.Models.Repositories
             }
             finally
             {
-                FinishConnection(b);
+                FinishConnection(hasToEndConnection);
 
                 ZooModelsLogger.LogInfo(_ts, "Exit Get( string FieldName, string FieldValue )");
             }
@@ -153,7 +153,7 @@ namespace Zoo.Models.Repositories
             LastError = string.Empty;
             var retval = new List<ZooBase>();
 
-            bool b = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection is null)
             {
@@ -182,7 +182,7 @@ namespace Zoo.Models.Repositories
             }
             finally
             {
-                FinishConnection(b);
+                FinishConnection(hasToEndConnection);
             }
             return retval;
         }
@@ -210,7 +210,7 @@ namespace Zoo.Models.Repositories
             if (id == Guid.Empty)
                 return retval;
 
-            bool b = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection is null)
             {
@@ -237,7 +237,7 @@ namespace Zoo.Models.Repositories
             }
             finally
             {
-                FinishConnection(b);
+                FinishConnection(hasToEndConnection);
             }
             return retval;
         }
@@ -256,7 +256,7 @@ namespace Zoo.Models.Repositories
             LastError = string.Empty;
             var retval = false;
 
-            bool b = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
             if (Connection is null)
             {
                     return false;
@@ -293,7 +293,7 @@ namespace Zoo.Models.Repositories
             }
             finally
             {
-                FinishConnection(b);
+                FinishConnection(hasToEndConnection);
             }
             return retval;
         }
@@ -335,7 +335,7 @@ namespace Zoo.Models.Repositories
                 }
             }
 
-            bool b = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection is null)
             {
@@ -358,7 +358,7 @@ namespace Zoo.Models.Repositories
             }
             finally
             {
-                FinishConnection(b);
+                FinishConnection(hasToEndConnection);
             }
 
             return true;
@@ -421,7 +421,7 @@ namespace Zoo.Models.Repositories
                 }
             }
 
-            bool b = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection is null)
             {
@@ -450,7 +450,7 @@ namespace Zoo.Models.Repositories
             }
             finally
             {
-                FinishConnection(b);
+                FinishConnection(hasToEndConnection);
             }
 
             return true;
@@ -590,7 +590,7 @@ namespace Zoo.Models.Repositories
                 return false;
             }
 
-            bool b = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection is null)
             {
@@ -608,28 +608,28 @@ namespace Zoo.Models.Repositories
                     if (!dataaccess.Save(animalModel))
                     {
                         LastError = dataaccess.LastError;
-                        FinishConnection(b);
+                        FinishConnection(hasToEndConnection);
                         return false;
                     }
                 }
                 if (animalModel.Id == Guid.Empty)
                 {
                     ZooModelsLogger.LogInfo(_ts, "Exit Save");
-                    FinishConnection(b);
+                    FinishConnection(hasToEndConnection);
                     return true;
                 }
             }
             catch (Exception ex)
             {
                 LastError = ex.ToString();
-                FinishConnection(b);
+                FinishConnection(hasToEndConnection);
                 return false;
             }
             ZooModelsLogger.LogInfo(_ts, "Exit Save");
 
             animalModel.Changes.Clear();
 
-            FinishConnection(b);
+            FinishConnection(hasToEndConnection);
 
             return true;
         }

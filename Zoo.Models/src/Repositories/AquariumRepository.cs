@@ -452,11 +452,11 @@ namespace Zoo.Models.Repositories {
                 AquariumDA da = new AquariumDA(this.ConnectionString);
                 da.Connection = this.Connection;
 
-                FishRepository Fish = new FishRepository(this.ConnectionString);
-                Fish.Connection = this.Connection;
+                FishRepository FishRepo = new FishRepository(this.ConnectionString);
+                FishRepo.Connection = this.Connection;
             
-                if (!Fish.SaveDerived(Child, SaveOptions)) {
-                    this.LastError = Fish.LastError;
+                if (!FishRepo.SaveDerived(Child, SaveOptions)) {
+                    this.LastError = FishRepo.LastError;
                     return false;
                 }
             
@@ -487,12 +487,12 @@ namespace Zoo.Models.Repositories {
                 FishDA dar = new FishDA(this.ConnectionString);
                 dar.Connection = this.Connection;
 
-                FishRepository Fish = new FishRepository(this.ConnectionString);
-                Fish.Connection = this.Connection;
+                FishRepository FishRepo = new FishRepository(this.ConnectionString);
+                FishRepo.Connection = this.Connection;
 
                 foreach (ZooBase model in Children) {
-                    if (!Fish.SaveDerived(model, SaveOptions)) {
-                        this.LastError = Fish.LastError;
+                    if (!FishRepo.SaveDerived(model, SaveOptions)) {
+                        this.LastError = FishRepo.LastError;
                         return false;
                     }
 

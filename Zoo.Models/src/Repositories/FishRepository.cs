@@ -53,7 +53,7 @@ namespace Zoo.Models.Repositories
             var _fish = new Fish();
 
             // Log into the resource.
-            bool _local = StartConnection( Connection );
+            bool hasToEndConnection = StartConnection( Connection );
 
             if ( Connection == null ) return _fish;
 
@@ -79,7 +79,7 @@ namespace Zoo.Models.Repositories
                 _fish.Changes.Clear();
 
                 // Close the connection if we are local.
-                FinishConnection( _local );
+                FinishConnection( hasToEndConnection );
 
             }
 
@@ -105,7 +105,7 @@ namespace Zoo.Models.Repositories
             var _list = new List<ZooBase>();
 
             // Log into the resource.
-            bool _local = StartConnection( Connection );
+            bool hasToEndConnection = StartConnection( Connection );
 
             if ( Connection == null ) return _list;
 
@@ -141,7 +141,7 @@ namespace Zoo.Models.Repositories
             finally
             {
                 // Close the connection if we are local.
-                FinishConnection( _local );
+                FinishConnection( hasToEndConnection );
 
                 ZooModelsLogger.LogInfo( _ts, "Exit Get( string FieldName, string FieldValue )" );
             }
@@ -162,7 +162,7 @@ namespace Zoo.Models.Repositories
             var _list = new List<ZooBase>();
 
             // Log into the resource.
-            bool _local = StartConnection( Connection );
+            bool hasToEndConnection = StartConnection( Connection );
 
             if ( Connection == null ) return _list;
 
@@ -188,7 +188,7 @@ namespace Zoo.Models.Repositories
             finally
             {
                 // Close the connection if we are local.
-                FinishConnection( _local );
+                FinishConnection( hasToEndConnection );
             }
 
             // Pass the list back.
@@ -224,7 +224,7 @@ namespace Zoo.Models.Repositories
             var _models = new List<ZooBase>();
 
             // Log into the resource.
-            bool _local = StartConnection( Connection );
+            bool hasToEndConnection = StartConnection( Connection );
 
             if ( Connection == null ) return _models;
 
@@ -234,7 +234,7 @@ namespace Zoo.Models.Repositories
             // Make sure the incoming ID is valid.
             if ( id == Guid.Empty )
             {
-                FinishConnection( _local );
+                FinishConnection( hasToEndConnection );
                 return _models;
             }
 
@@ -254,7 +254,7 @@ namespace Zoo.Models.Repositories
             finally
             {
                 // Close the connection if we are local.
-                FinishConnection( _local );
+                FinishConnection( hasToEndConnection );
             }
 
             // Pass the list back.
@@ -282,7 +282,7 @@ namespace Zoo.Models.Repositories
             bool _exists = false;
 
             // Log into the resource.
-            bool _local = StartConnection( Connection );
+            bool hasToEndConnection = StartConnection( Connection );
 
             if ( Connection == null ) return false;
 
@@ -320,7 +320,7 @@ namespace Zoo.Models.Repositories
             finally
             {
                 // Close the connection if we are local.
-                FinishConnection( _local );
+                FinishConnection( hasToEndConnection );
             }
 
             // Return the result.
@@ -443,7 +443,7 @@ namespace Zoo.Models.Repositories
             }
 
             // Start the connection.
-            bool _local = StartConnection( Connection );
+            bool hasToEndConnection = StartConnection( Connection );
 
             if ( Connection == null ) return false;
 
@@ -462,7 +462,7 @@ namespace Zoo.Models.Repositories
             finally
             {
                 // Close the connection if we are local.
-                FinishConnection( _local );
+                FinishConnection( hasToEndConnection );
             }
 
             // If we made it here, the delete was successfull.
@@ -627,7 +627,7 @@ namespace Zoo.Models.Repositories
             }
 
             // Log into the resource.
-            bool _local = StartConnection( Connection );
+            bool hasToEndConnection = StartConnection( Connection );
 
             if ( Connection == null ) return false;
 
@@ -639,7 +639,7 @@ namespace Zoo.Models.Repositories
                     if ( !base.Save( _model, SaveOptions ) )
                     {
                         LastError = LastError;
-                        FinishConnection( _local );
+                        FinishConnection( hasToEndConnection );
                         return false;
                     }
 
@@ -653,7 +653,7 @@ namespace Zoo.Models.Repositories
                     if ( !_fda.Save( _model ) )
                     {
                         LastError = _fda.LastError;
-                        FinishConnection( _local );
+                        FinishConnection( hasToEndConnection );
                         return false;
                     }
                 }
@@ -662,7 +662,7 @@ namespace Zoo.Models.Repositories
             {
                 ZooModelsLogger.LogError( _ts, string.Format( "Error saving Fish {0}", _model.Name ), ex );
                 LastError = ex.ToString();
-                FinishConnection( _local );
+                FinishConnection( hasToEndConnection );
                 return false;
             }
 
@@ -670,7 +670,7 @@ namespace Zoo.Models.Repositories
             if ( _model.Id == Guid.Empty )
             {
                 ZooModelsLogger.LogInfo( _ts, "Exit Save" );
-                FinishConnection( _local );
+                FinishConnection( hasToEndConnection );
                 return true;
             }
 
@@ -680,7 +680,7 @@ namespace Zoo.Models.Repositories
             _model.Changes.Clear();
 
             // Close the connection if we are local.
-            FinishConnection( _local );
+            FinishConnection( hasToEndConnection );
 
             // Pass back success.
             return true;

@@ -30,7 +30,7 @@ namespace Zoo.Models.Repositories
 
             var mammal = new Mammal();
 
-            bool wasAlreadyOpen = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection == null)
             {
@@ -56,7 +56,7 @@ namespace Zoo.Models.Repositories
             finally
             {
                 mammal.Changes.Clear();
-                FinishConnection(wasAlreadyOpen);
+                FinishConnection(hasToEndConnection);
             }
 
             ZooModelsLogger.LogInfo(_ts, "Exit Get( Guid Id )");
@@ -69,7 +69,7 @@ namespace Zoo.Models.Repositories
             LastError = string.Empty;
             var MammalCollection = new List<ZooBase>();
 
-            bool wasAlreadyOpen = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection == null)
             {
@@ -107,7 +107,7 @@ namespace Zoo.Models.Repositories
             }
             finally
             {
-                FinishConnection(wasAlreadyOpen);
+                FinishConnection(hasToEndConnection);
                 ZooModelsLogger.LogInfo(_ts, "Exit Get( string FieldName, string FieldValue )");
             }
 
@@ -119,7 +119,7 @@ namespace Zoo.Models.Repositories
             LastError = string.Empty;
             var MammalCollection = new List<ZooBase>();
 
-            bool wasAlreadyOpen = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection == null)
             {
@@ -147,7 +147,7 @@ namespace Zoo.Models.Repositories
             }
             finally
             {
-                FinishConnection(wasAlreadyOpen);
+                FinishConnection(hasToEndConnection);
             }
 
             return MammalCollection;
@@ -168,7 +168,7 @@ namespace Zoo.Models.Repositories
         {
             var MammalCollection = new List<ZooBase>();
 
-            bool wasAlreadyOpen = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection == null)
             {
@@ -182,7 +182,7 @@ namespace Zoo.Models.Repositories
 
             if (id == Guid.Empty)
             {
-                FinishConnection(wasAlreadyOpen);
+                FinishConnection(hasToEndConnection);
                 return MammalCollection;
             }
 
@@ -200,7 +200,7 @@ namespace Zoo.Models.Repositories
             }
             finally
             {
-                FinishConnection(wasAlreadyOpen);
+                FinishConnection(hasToEndConnection);
             }
 
             return MammalCollection;
@@ -212,7 +212,7 @@ namespace Zoo.Models.Repositories
             LastError = string.Empty;
             var exists = false;
 
-            bool wasAlreadyOpen = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection == null)
             {
@@ -249,7 +249,7 @@ namespace Zoo.Models.Repositories
             }
             finally
             {
-                FinishConnection(wasAlreadyOpen);
+                FinishConnection(hasToEndConnection);
             }
 
             return exists;
@@ -334,7 +334,7 @@ namespace Zoo.Models.Repositories
             //--- If the inheriting aggregate exists, delete it's base aggregate.  
 
 
-            bool wasAlreadyOpen = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection == null)
             {
@@ -357,7 +357,7 @@ namespace Zoo.Models.Repositories
             }
             finally
             {
-                FinishConnection(wasAlreadyOpen);
+                FinishConnection(hasToEndConnection);
             }
 
             return true;
@@ -473,7 +473,7 @@ namespace Zoo.Models.Repositories
                 return false;
             }
 
-            bool wasAlreadyOpen = StartConnection(Connection);
+            bool hasToEndConnection = StartConnection(Connection);
 
             if (Connection == null)
             {
@@ -488,7 +488,7 @@ namespace Zoo.Models.Repositories
                     if (!base.Save(mammal, SaveOptions))
                     {
                         LastError = LastError;
-                        FinishConnection(wasAlreadyOpen);
+                        FinishConnection(hasToEndConnection);
                         return false;
                     }
 
@@ -500,7 +500,7 @@ namespace Zoo.Models.Repositories
                     if (!mammalDataAccess.Save(mammal))
                     {
                         LastError = mammalDataAccess.LastError;
-                        FinishConnection(wasAlreadyOpen);
+                        FinishConnection(hasToEndConnection);
                         return false;
                     }
                 }
@@ -509,20 +509,20 @@ namespace Zoo.Models.Repositories
             {
                 ZooModelsLogger.LogError(_ts, string.Format("Error saving Mammal {0}", mammal.Name), ex);
                 LastError = ex.ToString();
-                FinishConnection(wasAlreadyOpen);
+                FinishConnection(hasToEndConnection);
                 return false;
             }
 
             if (mammal.Id == System.Guid.Empty)
             {
                 ZooModelsLogger.LogInfo(_ts, "Exit Save");
-                FinishConnection(wasAlreadyOpen);
+                FinishConnection(hasToEndConnection);
                 return true;
             }
 
             ZooModelsLogger.LogInfo(_ts, "Exit Save");
             mammal.Changes.Clear();
-            FinishConnection(wasAlreadyOpen);
+            FinishConnection(hasToEndConnection);
             return true;
 
         }

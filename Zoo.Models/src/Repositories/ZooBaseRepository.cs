@@ -93,7 +93,7 @@ namespace Zoo.Models.Repositories
         /// <summary>
         /// Retrieves a single item by id
         /// </summary>
-        public virtual ZooBase Get(Guid Id, bool GetChilren = true)
+        public virtual ZooBase Get(Guid Id, bool GetChildren = true)
         {
             ZooModelsLogger.LogInfo(_ts, "Error: ZooBaseRepository::Get( Guid Id ) ) - Called on the base class");
             this.LastError = "Error: ZooBaseRepository::Get( Guid Id ) ) - Called on the base class";

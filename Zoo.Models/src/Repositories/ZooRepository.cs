@@ -594,7 +594,7 @@ namespace Zoo.Models.Repositories
         }
         #endregion Create_or_Update
 
-        #region SaveChild 
+        #region GetChildren
 
         /*Mapping of retrieving the child datastore.*/
 
@@ -718,12 +718,12 @@ namespace Zoo.Models.Repositories
             // through AnimalDA.GetByParentId. It then loads each child with
             // AnimalRepository.GetDerived, passing its ModelType and the GetChildren flag, so the
             // order of the result follows the order GetByParentId returns.
-            ObservableCollection<ZooBase> databases = new ObservableCollection<ZooBase>();
+            ObservableCollection<ZooBase> models = new ObservableCollection<ZooBase>();
             ZooModelsLogger.LogInfo(_ts, "Enter Get_Animals");
             var hasToEndConnection = StartConnection(Connection);
 
             if (Connection == null)
-                return databases;
+                return models;
 
             try
             {
@@ -734,7 +734,7 @@ namespace Zoo.Models.Repositories
                     // zoo that has no Id yet.
                     LastError = "Get_Animals Failed:: ParentId was not supplied.";
                     ZooModelsLogger.LogError(_ts, LastError);
-                    return databases;
+                    return models;
                 }
                 ZooModelsLogger.LogVerbose(_ts, "Query AnimalsRepository by animals Id");
                 List<Animal> children = new List<Animal>();
@@ -762,7 +762,7 @@ namespace Zoo.Models.Repositories
                 // The result collection is built only after every child has loaded, so an
                 // exception midway returns the initial empty collection rather than a partial
                 // list.
-                databases = new ObservableCollection<ZooBase>(children);
+                models = new ObservableCollection<ZooBase>(children);
 
             }
             catch (Exception ex)
@@ -775,10 +775,10 @@ namespace Zoo.Models.Repositories
                 FinishConnection(hasToEndConnection);
             }
 
-            return databases;
+            return models;
         }
 
-        #endregion SaveChild
+        #endregion GetChildren
 
         #region SaveChild Methods
 
@@ -1102,6 +1102,6 @@ namespace Zoo.Models.Repositories
             return string.IsNullOrWhiteSpace(LastError);
         }
 
-        #endregion DeleteChild Methods
+        #endregion DeleteChild
     }
 }
