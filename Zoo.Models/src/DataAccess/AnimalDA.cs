@@ -55,7 +55,6 @@ namespace Zoo.Models.DataAccess
         public Animal Get(Guid id)
         {
             LastError = string.Empty;
-            List<Animal> AnimalList = new List<Animal>();
             Animal Animal = new Animal();
             IDataReader dr = null;
 
@@ -63,7 +62,7 @@ namespace Zoo.Models.DataAccess
             {
                 string sp = "AnimalGetById";
                 dr = base.Get(sp, id, "@Id");
-                AnimalList = Fill(dr);
+                List<Animal> AnimalList = Fill(dr);
                 if (AnimalList.Count > 0) Animal = AnimalList[0];
             }
             catch (Exception ex)
@@ -355,7 +354,6 @@ namespace Zoo.Models.DataAccess
         /// </summary>
         public bool Delete(Guid Id)
         {
-            bool deleted = true;
 
             using (SqlTransaction transaction = Connection.BeginTransaction())
             {
@@ -374,12 +372,11 @@ namespace Zoo.Models.DataAccess
                 {
                     transaction.Rollback();
                     transaction.Dispose();
-                    deleted = false;
                     throw new Exception("Animal delete method failed!" + ex.Message);
                 }
                 transaction.Dispose();
             }
-            return deleted;
+            return true;
         }
 		
         /// <summary>

@@ -44,7 +44,6 @@ namespace Zoo.Models.DataAccess
         public Aquarium Get(Guid id)
         {
             LastError = string.Empty;
-            List<Aquarium> Aquariums = new List<Aquarium>();
             Aquarium ret = new Aquarium();
             IDataReader reader = null;
 
@@ -52,7 +51,7 @@ namespace Zoo.Models.DataAccess
             {
                 string Procedure = "AquariumGetById";
                 reader = Get(Procedure, id, "@Id");
-                Aquariums = Fill(reader);
+                List<Aquarium> Aquariums = Fill(reader);
                 if (Aquariums.Count > 0) ret = Aquariums[0];
             }
             catch (Exception ex)
@@ -289,7 +288,6 @@ namespace Zoo.Models.DataAccess
 
         public bool Delete(Guid Id)
         {
-            bool val = true;
             using (SqlTransaction transaction = Connection.BeginTransaction())
             {
                 try
@@ -308,13 +306,12 @@ namespace Zoo.Models.DataAccess
                 {
                     transaction.Rollback();
                     transaction.Dispose();
-                    val = false;
                     throw new Exception("Aquarium delete method failed!" + ex.Message);
                 }
                 transaction.Dispose();
             }
 
-            return val;
+            return true;
         }
 
         public List<Aquarium> ExecuteCustomStoredProcedure(string storedProcedureName, Dictionary<string, object> parameters)

@@ -423,7 +423,7 @@ namespace Zoo.Models.DataAccess
             {
                 using (SqlCommand command = new SqlCommand(SQL, Connection))
                 {
-                    reader = (IDataReader)command.ExecuteReader();
+                    reader = command.ExecuteReader();
                 }
             }
             catch (Exception ex)
@@ -454,8 +454,7 @@ namespace Zoo.Models.DataAccess
                     fieldOffset += retval;
                 }
                 while (retval == outByte.Length);
-                byte[] type = stream.ToArray();
-                return type;
+                return stream.ToArray();
             }
         }
 

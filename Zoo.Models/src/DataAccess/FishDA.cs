@@ -56,7 +56,6 @@ namespace Zoo.Models.DataAccess
         public Fish Get(Guid id)
         {
             LastError = string.Empty;
-            List<Fish> Fish = new List<Fish>();
             Fish fish = new Fish();
             IDataReader dr = null;
 
@@ -64,7 +63,7 @@ namespace Zoo.Models.DataAccess
             {
                 string StoredProcedureName = "FishGetById";
                 dr = Get(StoredProcedureName, id, "Id");
-                Fish = Fill(dr);
+                List<Fish> Fish = Fill(dr);
                 if (Fish.Count > 0) fish = Fish[0];
             }
             catch (Exception e)
@@ -275,7 +274,6 @@ namespace Zoo.Models.DataAccess
         public bool Save(Fish fish)
         {
 
-            bool result = true;
             /* create the necessary objects for committing data to the database:
                            - SqlTransaction and SqlCommand
             */
@@ -344,14 +342,12 @@ namespace Zoo.Models.DataAccess
                 }
                 transaction.Dispose();
             }
-            return result;
+            return true;
         }
 
 
         public bool Delete(Guid Id)
         {
-            //default our return
-            bool result = true;
 
 
             //create the necessary objects necessary to delete
@@ -377,12 +373,11 @@ namespace Zoo.Models.DataAccess
 
                     transaction.Rollback();
                     transaction.Dispose();
-                    result = false;
                     throw new Exception("Fish delete method failed!" + ex.Message); //will call calling method's try/catch and LastError
                 }
                 transaction.Dispose();
             }
-            return result;
+            return true;
         }
 
         /// <summary>

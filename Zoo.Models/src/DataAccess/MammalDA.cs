@@ -56,7 +56,6 @@ namespace Zoo.Models.DataAccess
         public Mammal Get(Guid id)
         {
             LastError = string.Empty;
-            List<Mammal> Mammal = new List<Mammal>();
             Mammal mammal = new Mammal();
             IDataReader dr = null;
 
@@ -64,7 +63,7 @@ namespace Zoo.Models.DataAccess
             {
                 string StoredProcedureName = "MammalGetById";
                 dr = Get(StoredProcedureName, id, "Id");
-                Mammal = Fill(dr);
+                List<Mammal> Mammal = Fill(dr);
                 if (Mammal.Count > 0) mammal = Mammal[0];
             }
             catch (Exception e)
@@ -236,7 +235,6 @@ namespace Zoo.Models.DataAccess
         public bool Save(Mammal mammal)
         {
 
-            bool result = true;
             /* create the necessary objects for committing data to the database:
                            - SqlTransaction and SqlCommand
             */
@@ -305,14 +303,12 @@ namespace Zoo.Models.DataAccess
                 }
                 transaction.Dispose();
             }
-            return result;
+            return true;
         }
 
 
         public bool Delete(Guid Id)
         {
-            //default our return
-            bool result = true;
 
 
             //create the necessary objects necessary to delete
@@ -338,12 +334,11 @@ namespace Zoo.Models.DataAccess
 
                     transaction.Rollback();
                     transaction.Dispose();
-                    result = false;
                     throw new Exception("Mammal delete method failed!" + ex.Message); //will call calling method's try/catch and LastError
                 }
                 transaction.Dispose();
             }
-            return result;
+            return true;
         }
 
         /// <summary>

@@ -47,14 +47,13 @@ namespace Zoo.Models.DataAccess
         public Models.Zoo Get(Guid id)
         {
             LastError = string.Empty; // must clear out this variable first to ensure a clean error every run
-            List<Models.Zoo> items = new List<Models.Zoo> { };
             Models.Zoo item = new Models.Zoo();
             IDataReader dr = null;
             try
             {
                 string sql = "ZooGetById";
                 dr = Get(sql, id, "@Id");
-                items = Fill(dr);
+                List<Models.Zoo> items = Fill(dr);
                 if (items.Count > 0) item = items[0];
             }
             catch (Exception ex)
@@ -292,7 +291,6 @@ namespace Zoo.Models.DataAccess
 
         public bool Delete(Guid Id)
         {
-            bool saved = true;
             using (SqlTransaction transaction = Connection.BeginTransaction())
             {
                 try
@@ -315,14 +313,13 @@ namespace Zoo.Models.DataAccess
                 {
                     transaction.Rollback();
                     transaction.Dispose();
-                    saved = false;
                     throw new Exception("Zoo delete method failed!" + ex.Message);
                 }
 
                 transaction.Dispose();
             }
 
-            return saved;
+            return true;
         }
 
         public List<Zoo> ExecuteCustomStoredProcedure(string storedProcedureName, Dictionary<string, object> parameters)

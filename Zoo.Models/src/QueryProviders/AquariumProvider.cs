@@ -82,10 +82,7 @@ namespace Zoo.Models.QueryProviders
 
             //Then translate expression into TSQL
             QueryTranslator translator = new QueryTranslator();
-            string sql = translator.Translate(expression);
-
-            //Return translated sql
-            return sql;
+            return translator.Translate(expression);
         }
 
         private static TraceSwitch _ts = new TraceSwitch(typeof(AquariumProvider).Name, "Aquarium provider used to load data.");

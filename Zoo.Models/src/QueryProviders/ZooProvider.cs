@@ -87,10 +87,7 @@ namespace Zoo.Models.QueryProviders
 
             //Then translate expression into TSQL
             QueryTranslator translator = new QueryTranslator();
-            string sql = translator.Translate(expression);
-
-            //Return translated sql
-            return sql;
+            return translator.Translate(expression);
         }
 
         private static TraceSwitch _ts = new TraceSwitch(typeof(ZooProvider).Name, "Zoo provider used to load data.");

@@ -193,8 +193,7 @@ namespace Zoo.Models.Repositories
         public ZooModelsQuery<Animal> QueryAll()
         {
             var dataaccess = new AnimalDA(ConnectionString);
-            var retVal = new ZooModelsQuery<Animal>(new AnimalProvider(dataaccess));
-            return retVal;
+            return new ZooModelsQuery<Animal>(new AnimalProvider(dataaccess));
         }
 
         /// <summary>
@@ -603,7 +602,7 @@ namespace Zoo.Models.Repositories
             };
             try
             {
-                if (animalModel.IsDirty || (int)SaveOptions != 0)
+                if (animalModel.IsDirty || SaveOptions != SaveOptions.Dirty)
                 {
                     if (!dataaccess.Save(animalModel))
                     {

@@ -131,9 +131,7 @@ namespace Zoo.Models.Repositories {
 
         public ZooModelsQuery<Aquarium> QueryAll() {
             AquariumDA da = new AquariumDA(this.ConnectionString);
-            ZooModelsQuery<Aquarium> Query = new ZooModelsQuery<Aquarium>(new AquariumProvider(da));
-
-            return Query;
+            return new ZooModelsQuery<Aquarium>(new AquariumProvider(da));
         }
 
         public override List<ZooBase> GetAllVersions(Guid id) {
@@ -387,10 +385,7 @@ namespace Zoo.Models.Repositories {
                 FishRepository FishRepo = new FishRepository(this.ConnectionString);
                 FishRepo.Connection = this.Connection;
 
-                List<Fish> Xrefs = new List<Fish>();
-                Xrefs.Clear();
-
-                Xrefs = dar.GetByParentId(ParentId, "Aquarium_Fish_Fish");
+                List<Fish> Xrefs = dar.GetByParentId(ParentId, "Aquarium_Fish_Fish");
 
                 foreach(Fish Xref in Xrefs)
                 {

@@ -207,9 +207,7 @@ namespace Zoo.Models.Repositories
             // Create the query provider.
             var fda = new FishDA(ConnectionString);
             // Create the query.
-            var query = new ZooModelsQuery<Fish>(new FishProvider(fda));
-            // Pass it back.
-            return query;
+            return new ZooModelsQuery<Fish>(new FishProvider(fda));
         }
 
         /// <summary>
@@ -375,7 +373,6 @@ namespace Zoo.Models.Repositories
             // Attempt to delete the base object.
             if ( !DeleteDerived( Id, _fish.ModelType ) )
             {
-                LastError = LastError;
                 ZooModelsLogger.LogError( _ts, LastError );
                 return false;
             }
@@ -561,7 +558,6 @@ namespace Zoo.Models.Repositories
              // Pass it back to base first. Animals have some children.
             if ( !base.DeleteChildren( ParentId ) )
             {
-                LastError = LastError;
                 ZooModelsLogger.LogError( _ts, LastError );
 
                 return false;
@@ -638,7 +634,6 @@ namespace Zoo.Models.Repositories
                 {
                     if ( !base.Save( _model, SaveOptions ) )
                     {
-                        LastError = LastError;
                         FinishConnection( hasToEndConnection );
                         return false;
                     }

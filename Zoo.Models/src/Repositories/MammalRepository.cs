@@ -157,11 +157,9 @@ namespace Zoo.Models.Repositories
         {
             var mammalDataAccess = new MammalDA(ConnectionString);
 
-            var query = new ZooModelsQuery<Mammal>(
+            return new ZooModelsQuery<Mammal>(
                 new MammalProvider(mammalDataAccess)
                 );
-
-            return query;
         }
 
         public override List<ZooBase> GetAllVersions(System.Guid id)
@@ -288,7 +286,6 @@ namespace Zoo.Models.Repositories
 
             if (!DeleteDerived(Id, model.ModelType))
             {
-                LastError = LastError;
                 ZooModelsLogger.LogError(_ts, LastError);
                 return false;
             }
@@ -431,7 +428,6 @@ namespace Zoo.Models.Repositories
         {
             if (!base.DeleteChildren(ParentId))
             {
-                LastError = LastError;
                 ZooModelsLogger.LogError(_ts, LastError);
                 return false;
             }
@@ -487,7 +483,6 @@ namespace Zoo.Models.Repositories
                 {
                     if (!base.Save(mammal, SaveOptions))
                     {
-                        LastError = LastError;
                         FinishConnection(hasToEndConnection);
                         return false;
                     }

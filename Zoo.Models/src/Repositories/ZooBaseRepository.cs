@@ -156,8 +156,7 @@ namespace Zoo.Models.Repositories
         /// </summary>
         public bool IsDirty(ZooBase model)
         {
-            var obj = model as ZooBase;
-            if (obj.Changes.Any())
+            if (model.Changes.Any())
                 return true;
             else
                 return false;

@@ -233,8 +233,7 @@ namespace Zoo.Models.Repositories
             // repository's Connection. No connection is started here, so when and how the query
             // runs is left to ZooProvider.
             var da = new ZooDA(ConnectionString);
-            var query = new ZooModelsQuery<Zoo>(new ZooProvider(da));
-            return query;
+            return new ZooModelsQuery<Zoo>(new ZooProvider(da));
         }
 
         public override List<ZooBase> GetAllVersions(Guid id)
@@ -748,8 +747,7 @@ namespace Zoo.Models.Repositories
                 var repository = new AnimalRepository(ConnectionString);
                 repository.Connection = Connection;
                 // The list holds Animal objects that are used only for their Id and ModelType.
-                var ids = new List<Animal>();
-                ids = da.GetByParentId(ParentId, "Zoo_Animals_Animal");
+                var ids = da.GetByParentId(ParentId, "Zoo_Animals_Animal");
 
                 foreach (var id in ids)
                 {
