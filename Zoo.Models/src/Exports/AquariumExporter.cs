@@ -41,7 +41,6 @@ namespace Zoo.Models.Exports
             if (string.IsNullOrWhiteSpace(rootNode)) { rootNode = "Aquarium"; }
             StringBuilder xmlBuilder = new StringBuilder();
             char indentChar = '\t';
-            var modelObj = model as Aquarium;
 
             // Append the class specific data for the derived class to the XML
             try

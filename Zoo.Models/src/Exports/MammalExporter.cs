@@ -31,8 +31,6 @@ namespace Zoo.Models.Exports
             StringBuilder builder = new StringBuilder();
             char indent = '\t';
 
-            var currentModel = model as Mammal;
-
             try
             {
                 // build the node start

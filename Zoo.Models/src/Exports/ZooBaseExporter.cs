@@ -96,8 +96,6 @@ namespace Zoo.Models.Exports
             StringBuilder builder = new StringBuilder();
             char indent = '\t';
 
-            var currentModel = model as ZooBase;
-
             try
             {
                 // build the node start
@@ -134,21 +132,19 @@ namespace Zoo.Models.Exports
             StringBuilder builder = new StringBuilder();
             char indent = '\t';
 
-            var currentModel = model as ZooBase;
-
             try
             {
                 // add each property
-                if (currentModel.Id != Guid.Empty) builder.AppendLine(new string(indent, indents + 1) + "<Id>" + currentModel.Id.ToString() + "</Id>");
-                if (!string.IsNullOrEmpty(currentModel.Name)) builder.AppendLine(new string(indent, indents + 1) + "<Name>" + System.Web.HttpUtility.HtmlEncode(currentModel.Name) + "</Name>");
-                builder.AppendLine(new string(indent, indents + 1) + "<CreatedDate>" + TimeZoneInfo.ConvertTimeToUtc(currentModel.CreatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "</CreatedDate>");
-                if (!string.IsNullOrEmpty(currentModel.CreatedBy)) builder.AppendLine(new string(indent, indents + 1) + "<CreatedBy>" + System.Web.HttpUtility.HtmlEncode(currentModel.CreatedBy) + "</CreatedBy>");
-                builder.AppendLine(new string(indent, indents + 1) + "<UpdatedDate>" + TimeZoneInfo.ConvertTimeToUtc(currentModel.UpdatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "</UpdatedDate>");
-                if (!string.IsNullOrEmpty(currentModel.UpdatedBy)) builder.AppendLine(new string(indent, indents + 1) + "<UpdatedBy>" + System.Web.HttpUtility.HtmlEncode(currentModel.UpdatedBy) + "</UpdatedBy>");
-                if (currentModel.Changes.Count > 0 && !Change.TrackingOff)
+                if (model.Id != Guid.Empty) builder.AppendLine(new string(indent, indents + 1) + "<Id>" + model.Id.ToString() + "</Id>");
+                if (!string.IsNullOrEmpty(model.Name)) builder.AppendLine(new string(indent, indents + 1) + "<Name>" + System.Web.HttpUtility.HtmlEncode(model.Name) + "</Name>");
+                builder.AppendLine(new string(indent, indents + 1) + "<CreatedDate>" + TimeZoneInfo.ConvertTimeToUtc(model.CreatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "</CreatedDate>");
+                if (!string.IsNullOrEmpty(model.CreatedBy)) builder.AppendLine(new string(indent, indents + 1) + "<CreatedBy>" + System.Web.HttpUtility.HtmlEncode(model.CreatedBy) + "</CreatedBy>");
+                builder.AppendLine(new string(indent, indents + 1) + "<UpdatedDate>" + TimeZoneInfo.ConvertTimeToUtc(model.UpdatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "</UpdatedDate>");
+                if (!string.IsNullOrEmpty(model.UpdatedBy)) builder.AppendLine(new string(indent, indents + 1) + "<UpdatedBy>" + System.Web.HttpUtility.HtmlEncode(model.UpdatedBy) + "</UpdatedBy>");
+                if (model.Changes.Count > 0 && !Change.TrackingOff)
                 {
                     builder.AppendLine(new string(indent, indents + 1) + "<Changes>");
-                    foreach (Change change in currentModel.Changes)
+                    foreach (Change change in model.Changes)
                     {
                         builder.AppendLine(new string(indent, indents + 2) + "<Change>");
                         builder.AppendLine(new string(indent, indents + 3) + "<Key>" + change.Key + "</Key>");
@@ -316,19 +312,18 @@ namespace Zoo.Models.Exports
                 return new List<string>();
             }
 
-            var currentModel = model as ZooBase;
             var properties = new List<string>();
 
             try
             {
                 // add properties 
-                if (currentModel.Id != Guid.Empty) properties.Add(new string('\t', indents + 1) + "\"id\":\"" + currentModel.Id.ToString() + "\"");
-                if (!string.IsNullOrEmpty(currentModel.Name)) properties.Add(new string('\t', indents + 1) + "\"name\":\"" + JsonEscape(currentModel.Name) + "\"");
-                properties.Add(new string('\t', indents + 1) + "\"createdDate\":" + "\"" + TimeZoneInfo.ConvertTimeToUtc(currentModel.CreatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "\"");
-                if (!string.IsNullOrEmpty(currentModel.CreatedBy)) properties.Add(new string('\t', indents + 1) + "\"createdBy\":\"" + JsonEscape(currentModel.CreatedBy) + "\"");
-                properties.Add(new string('\t', indents + 1) + "\"updatedDate\":" + "\"" + TimeZoneInfo.ConvertTimeToUtc(currentModel.UpdatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "\"");
-                if (!string.IsNullOrEmpty(currentModel.UpdatedBy)) properties.Add(new string('\t', indents + 1) + "\"updatedBy\":\"" + JsonEscape(currentModel.UpdatedBy) + "\"");
-                if (currentModel.Changes.Count > 0 && !Change.TrackingOff) properties.Add(ToJsonChanges(model, indents));
+                if (model.Id != Guid.Empty) properties.Add(new string('\t', indents + 1) + "\"id\":\"" + model.Id.ToString() + "\"");
+                if (!string.IsNullOrEmpty(model.Name)) properties.Add(new string('\t', indents + 1) + "\"name\":\"" + JsonEscape(model.Name) + "\"");
+                properties.Add(new string('\t', indents + 1) + "\"createdDate\":" + "\"" + TimeZoneInfo.ConvertTimeToUtc(model.CreatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "\"");
+                if (!string.IsNullOrEmpty(model.CreatedBy)) properties.Add(new string('\t', indents + 1) + "\"createdBy\":\"" + JsonEscape(model.CreatedBy) + "\"");
+                properties.Add(new string('\t', indents + 1) + "\"updatedDate\":" + "\"" + TimeZoneInfo.ConvertTimeToUtc(model.UpdatedDate, TimeZoneInfo.Local).ToString("M/d/yyyy h:mm:ss.fff tt", System.Globalization.CultureInfo.InvariantCulture) + "\"");
+                if (!string.IsNullOrEmpty(model.UpdatedBy)) properties.Add(new string('\t', indents + 1) + "\"updatedBy\":\"" + JsonEscape(model.UpdatedBy) + "\"");
+                if (model.Changes.Count > 0 && !Change.TrackingOff) properties.Add(ToJsonChanges(model, indents));
             }
             catch (Exception ex)
             {

@@ -47,7 +47,7 @@ namespace Zoo.Models.Imports
                 return new Animal();
             }
             this.LastError = string.Empty;
-            Animal obj = new Animal(base.FromXml(node)); ;
+            Animal obj = new Animal(base.FromXml(node));
             var cachedChanges = new ObservableCollection<Change>(obj.Changes.ToList());
             // old reference, so we have to update
             foreach (XmlNode childNode in node)
@@ -95,7 +95,6 @@ namespace Zoo.Models.Imports
         }
         public override List<ZooBase> FromCollectionXml(string xml)
         {
-            List<ZooBase> objs = new List<ZooBase>();
             this.LastError = string.Empty;
             try
             {
@@ -203,7 +202,6 @@ namespace Zoo.Models.Imports
 
                 if (rootElement.TryGetProperty(rootName, out JsonElement objects))
                 {
-                    var enumerator = objects.EnumerateArray();
                     var innerList = new List<Animal>();
                     for (int i = 0; i < objects.GetArrayLength(); i++)
                     {
@@ -259,8 +257,7 @@ namespace Zoo.Models.Imports
             }
 
             IImporter typeImporter = ZooModelsFactory.GetImporter(importExportType);
-            Animal obj = typeImporter.FromXml(node) as Animal;
-            return obj;
+            return typeImporter.FromXml(node) as Animal;
         }
         public virtual ZooBase DerivedFromXml(string xml)
         {
@@ -294,8 +291,7 @@ namespace Zoo.Models.Imports
             }
 
             IImporter typeImporter = ZooModelsFactory.GetImporter(importExportType);
-            Animal obj = typeImporter.FromXml(rootNode) as Animal;
-            return obj;
+            return typeImporter.FromXml(rootNode) as Animal;
         }
 
         public virtual List<ZooBase> DerivedFromCollectionXml(string xml)
@@ -380,8 +376,7 @@ namespace Zoo.Models.Imports
             }
 
             IImporter typeImporter = ZooModelsFactory.GetImporter(importExportType);
-            Animal obj = typeImporter.FromJson(json) as Animal;
-            return obj;
+            return typeImporter.FromJson(json) as Animal;
         }
 
         public virtual IEnumerable<ZooBase> DerivedFromCollectionJson(string json, string rootName = "Animals")
@@ -397,7 +392,6 @@ namespace Zoo.Models.Imports
 
                 if (rootElement.TryGetProperty(rootName, out JsonElement objects))
                 {
-                    var enumerator = objects.EnumerateArray();
                     var innerList = new List<Animal>();
                     for (int i = 0; i < objects.GetArrayLength(); i++)
                     {

@@ -45,7 +45,7 @@ namespace Zoo.Models.Imports
                 return new Aquarium();
             }
             this.LastError = string.Empty;
-            Aquarium obj = new Aquarium(base.FromXml(node)); ;
+            Aquarium obj = new Aquarium(base.FromXml(node));
             var cachedChanges = new ObservableCollection<Change>(obj.Changes.ToList());
             // old reference, so we have to update
             foreach (XmlNode childNode in node)
@@ -58,7 +58,6 @@ namespace Zoo.Models.Imports
                 switch (childNode.Name.ToLower())
                 {
                     case "fish":
-                        int count = 1;
                         foreach (XmlNode refNode in childNode)
                         {
                             FishImporter importer = new FishImporter();
@@ -69,7 +68,6 @@ namespace Zoo.Models.Imports
                                 return new Aquarium();
                             }
                             obj.Fish.Add(fish);
-                            count++;
                         }
                         break;
                     case "addressline1":
@@ -131,7 +129,6 @@ namespace Zoo.Models.Imports
         }
         public override List<ZooBase> FromCollectionXml(string xml)
         {
-            List<ZooBase> objs = new List<ZooBase>();
             this.LastError = string.Empty;
             try
             {
@@ -199,7 +196,6 @@ namespace Zoo.Models.Imports
 
                 if (rootElement.TryGetProperty("fish", out JsonElement fishProperty))
                 {
-                    var enumerator = fishProperty.EnumerateArray();
                     var innerList = new ObservableCollection<Fish>();
                     for (int i = 0; i < fishProperty.GetArrayLength(); i++)
                     {
@@ -256,7 +252,6 @@ namespace Zoo.Models.Imports
 
                 if (rootElement.TryGetProperty(rootName, out JsonElement objects))
                 {
-                    var enumerator = objects.EnumerateArray();
                     var innerList = new List<Aquarium>();
                     for (int i = 0; i < objects.GetArrayLength(); i++)
                     {

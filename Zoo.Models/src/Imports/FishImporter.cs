@@ -66,7 +66,6 @@ namespace Zoo.Models.Imports
         }
         public override List<ZooBase> FromCollectionXml(string xml)
         {
-            List<ZooBase> objs = new List<ZooBase>();
             this.LastError = string.Empty;
             try
             {
@@ -164,7 +163,6 @@ namespace Zoo.Models.Imports
 
                 if (rootElement.TryGetProperty(rootName, out JsonElement objects))
                 {
-                    var enumerator = objects.EnumerateArray();
                     var innerList = new List<Fish>();
                     for (int i = 0; i < objects.GetArrayLength(); i++)
                     {

@@ -78,7 +78,6 @@ namespace Zoo.Models.Imports
 
         public override List<ZooBase> FromCollectionXml(string xml)
         {
-            List<ZooBase> mammals = new List<ZooBase>();
 
             LastError = string.Empty;
             try
@@ -184,7 +183,6 @@ namespace Zoo.Models.Imports
 
                 if (root.TryGetProperty(rootName, out JsonElement returnArray))
                 {
-                            var items = returnArray.EnumerateArray();
                             List<Mammal> objectList = new List<Mammal>();
                             for (var i = 0; i < returnArray.GetArrayLength(); i++)
                             {

@@ -224,7 +224,6 @@ namespace Zoo.Models.Imports
 
         public virtual List<ZooBase> FromCollectionXml(string xml)
         {
-            List<ZooBase> zooBases = new List<ZooBase>();
 
             LastError = string.Empty;
             try
@@ -307,7 +306,6 @@ namespace Zoo.Models.Imports
                 {
                     if(!Change.TrackingOff) 
                     {
-                        var items = changesArray.EnumerateArray();
                         for (var i = 0; i < changesArray.GetArrayLength(); i++)
                         {
                             Change cachedChange = new Change();
@@ -350,7 +348,6 @@ namespace Zoo.Models.Imports
 
                 if (root.TryGetProperty(rootName, out JsonElement returnArray))
                 {
-                            var items = returnArray.EnumerateArray();
                             List<ZooBase> objectList = new List<ZooBase>();
                             for (var i = 0; i < returnArray.GetArrayLength(); i++)
                             {

@@ -147,7 +147,6 @@ namespace Zoo.Models.Imports
 
         public override List<ZooBase> FromCollectionXml(string xml)
         {
-            List<ZooBase> zoos = new List<ZooBase>();
 
             LastError = string.Empty;
             try
@@ -232,7 +231,6 @@ namespace Zoo.Models.Imports
                 }
                 if (root.TryGetProperty("animals", out JsonElement animalsArray))
                 {
-                    var items = animalsArray.EnumerateArray();
                     var objectList = new ObservableCollection<Animal>();
                     for (var i = 0; i < animalsArray.GetArrayLength(); i++)
                     {
@@ -285,7 +283,6 @@ namespace Zoo.Models.Imports
 
                 if (root.TryGetProperty(rootName, out JsonElement returnArray))
                 {
-                            var items = returnArray.EnumerateArray();
                             List<Zoo> objectList = new List<Zoo>();
                             for (var i = 0; i < returnArray.GetArrayLength(); i++)
                             {
