@@ -156,8 +156,7 @@ namespace ZenmeRel
                 Console.WriteLine("Data added successfully\r\n");
                 Console.WriteLine("Getting data from the DB can be done in a few different ways.\r\nThe first way would be to run GetAll. This will return a collection of LightLoaded objects.\r\nGetAll will also only return the latest versions of objects.\r\nWe use the term LightLoaded for returning only the top level information, meaning none of the child objects will be included.\r\nIf you want to quickly know whether an object is missing child data, you can check the IsFullyLoaded property on the model");
 
-                List<MM.Zoo> Zoos = new List<MM.Zoo>();
-                Zoos = ZRepository.GetAll().Cast<MM.Zoo>().ToList();
+                List<MM.Zoo> Zoos = ZRepository.GetAll().Cast<MM.Zoo>().ToList();
 
                 Console.WriteLine(string.Format("\r\nFound {0} Zoos in the database\r\nAny Zoo IsFullyLoaded : {1}\r\n", Zoos.Count(), Zoos.Any(z => z.IsFullyLoaded)));
 

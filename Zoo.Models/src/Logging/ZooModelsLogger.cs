@@ -29,8 +29,7 @@ namespace Zoo.Models.Logging
             sb.Append(BuildLogString(traceLevel, Message));
             sb.Append(" (took ");
 
-            TimeSpan ts = new TimeSpan();
-            ts = DateTime.Now - dtStartDate;
+            TimeSpan ts = DateTime.Now - dtStartDate;
             sb.Append(((long)ts.TotalMilliseconds).ToString());
             sb.Append(")");
 
@@ -113,7 +112,7 @@ namespace Zoo.Models.Logging
         {
             try
             {
-                Trace.WriteLineIf(LogTraceSwitch.TraceVerbose, new StringBuilder(BuildTimingString(Message, Timing)).ToString());
+                Trace.WriteLineIf(LogTraceSwitch.TraceVerbose, BuildTimingString(Message, Timing));
                 ExtendedLogger?.LogTiming(LogTraceSwitch, Message, Timing);
             }
             catch { }
@@ -242,7 +241,7 @@ namespace Zoo.Models.Logging
         {
             try
             {
-                ListenerWrite(LogTraceSource, SourceLevels.Verbose, new StringBuilder(BuildTimingString(Message, Timing)).ToString());
+                ListenerWrite(LogTraceSource, SourceLevels.Verbose, BuildTimingString(Message, Timing));
             }
             catch { }
         }
